@@ -1,0 +1,6 @@
+namespace F23
+{
+    public class HeaderPacket
+    {
+    }
+}

@@ -1,0 +1,257 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using LibUsbDotNet.LibUsb;
+using LibUsbDotNet.Main;
+using DDU10Display.Rendering;
+
+namespace DDU10Display.AlnonorLCD
+{
+    public class AlnonorLCDManager
+    {
+        private readonly IntPtr _renderData = System.Runtime.InteropServices.Marshal.AllocHGlobal(RenderDataLength);
+        private readonly RenderTargetBitmap _rtb = new RenderTargetBitmap(800, 480, 96, 96, PixelFormats.Pbgra32);
+        private readonly DrawingVisual _frameVisual = new DrawingVisual();
+        private readonly DoubleBufferManager _doubleBuffer;
+        
+        private UsbEndpointWriter _writer;
+        private readonly IUsbDevice _usbDevice;
+        private volatile bool _sendLoopRunning = false;
+        private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+
+        const int Width = 800;
+        const int Height = 480;
+        const int RenderDataLength = Width * Height * 4; // 8 bits per channel (Alpha is discarded)
+        const int FrameBufferLength = Width * Height * 2; // RGB565: 5 bits red, 6 bits green, 5 bits blue, 2 bytes per pixel
+
+        public AlnonorLCDManager(IUsbDevice usbDevice)
+        {
+            _usbDevice = usbDevice;
+            _doubleBuffer = new DoubleBufferManager(FrameBufferLength);
+        }
+
+        public void InitialiseRendering()
+        {
+            _writer = _usbDevice.OpenEndpointWriter(WriteEndpointID.Ep02, EndpointType.Bulk);
+            StartSendLoop();
+        }
+
+        public void StopAlnonorLCDTimers()
+        {
+            _cancellationTokenSource.Cancel();
+            _sendLoopRunning = false;
+        }
+
+        public void Dispose()
+        {
+            StopAlnonorLCDTimers();
+            // Give threads a moment to stop
+            System.Threading.Thread.Sleep(100);
+            
+            // Now safe to dispose unmanaged resources
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(_renderData);
+            _doubleBuffer?.Dispose();
+            _cancellationTokenSource?.Dispose();
+        }
+
+        private void StartSendLoop()
+        {
+            if (_sendLoopRunning) return;
+            
+            _sendLoopRunning = true;
+            Task.Run(() => SendLoop(_cancellationTokenSource.Token));
+        }
+
+        /// <summary>
+        /// Send loop - continuously transmits the most recent complete frame
+        /// </summary>
+        private void SendLoop(CancellationToken cancellationToken)
+        {
+            int consecutiveFailures = 0;
+            const int maxConsecutiveFailures = 30;
+            
+            Logging.Info("AlnonorLCDManager: Send loop started");
+            
+            while (!cancellationToken.IsCancellationRequested && !Globals.shuttingDown)
+            {
+                try
+                {
+                    // Get the most recent complete frame for reading
+                    var frameData = _doubleBuffer.AcquireFrontBufferForRead();
+                    
+                    if (frameData == IntPtr.Zero)
+                    {
+                        // No frame available yet, wait a bit
+                        System.Threading.Thread.Sleep(2);
+                        continue;
+                    }
+
+                    try
+                    {
+                        // Set up the control transfer
+                        var setup = new byte[] { 0x00, 0x2c, 0x00, 0xb8, 0x0b, 0x00 };
+                        var controlTransfer = new UsbSetupPacket(0x40, 0xB0, 0, 0, 6);
+                        
+                        // Execute control transfer for this frame
+                        var setupResult = _usbDevice.ControlTransfer(controlTransfer, setup, 6, setup.Length);
+                        
+                        // Send the frame data
+                        var error = _writer.Write(frameData, 0, FrameBufferLength, 100, out int actualLen);
+                        
+                        if (error != Error.Success)
+                        {
+                            consecutiveFailures++;
+                            Logging.Error($"AlnonorLCD USB Write Error: {error} (failure {consecutiveFailures}/{maxConsecutiveFailures})");
+                        }
+                        else if (actualLen != FrameBufferLength)
+                        {
+                            consecutiveFailures++;
+                            Logging.Warn($"AlnonorLCD Incomplete transfer: {actualLen}/{FrameBufferLength} bytes (failure {consecutiveFailures}/{maxConsecutiveFailures})");
+                        }
+                        else
+                        {
+                            consecutiveFailures = 0; // Reset on success
+                        }
+                        
+                        // Exit if too many consecutive failures
+                        if (consecutiveFailures >= maxConsecutiveFailures)
+                        {
+                            Logging.Error($"AlnonorLCD: USB connection lost ({consecutiveFailures} consecutive failures). Stopping send loop.");
+                            break;
+                        }
+                    }
+                    finally
+                    {
+                        // Always release the front buffer when done
+                        _doubleBuffer.ReleaseFrontBuffer();
+                    }
+                    
+                    // Small delay to prevent USB bus flooding
+                    System.Threading.Thread.Sleep(1);
+                }
+                catch (Exception ex)
+                {
+                    consecutiveFailures++;
+                    Logging.Error($"AlnonorLCDManager SendLoop error: {ex.Message} (failure {consecutiveFailures}/{maxConsecutiveFailures})");
+                    
+                    if (consecutiveFailures >= maxConsecutiveFailures)
+                    {
+                        Logging.Error($"AlnonorLCD: USB connection lost ({consecutiveFailures} consecutive failures). Stopping send loop.");
+                        break;
+                    }
+                    
+                    System.Threading.Thread.Sleep(50); // Longer delay on error
+                }
+            }
+            
+            _sendLoopRunning = false;
+            Logging.Info("AlnonorLCDManager: Send loop stopped");
+        }
+
+        public void SendBlackScreen()
+        {
+            // Fill with black (all zeros) and start transfer
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                using (var dc = _frameVisual.RenderOpen())
+                {
+                    dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, Width, Height));
+                }
+            });
+            RenderToFrameBuffer();
+        }
+
+        public void SendFrame(Visual renderElement)
+        {
+            // Capture UI snapshot and trigger transfer to LCD immediately
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                using (var dc = _frameVisual.RenderOpen())
+                {
+                    var drawingElement = new VisualBrush(renderElement);
+                    dc.DrawRectangle(drawingElement, null, new Rect(0, 0, Width, Height));
+                }
+            });
+            
+            // Process frame data on background thread
+            Task.Run(RenderToFrameBuffer);
+        }
+
+        public void SendIdentifyScreen(string serialNumber)
+        {
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                using (var dc = _frameVisual.RenderOpen())
+                {
+                    dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, Width, Height));
+                    GenerateText(dc, serialNumber, new FontFamily("Verdana"), 54, Color.FromRgb(255, 255, 255), 54, 800);
+                }
+            });
+            
+            Task.Run(RenderToFrameBuffer);
+        }
+
+        static void GenerateText(DrawingContext dc, string text, FontFamily fontType, int fontSize, Color color, int posX, int posY)
+        {
+            var formattedText = new FormattedText(
+                text,
+                System.Globalization.CultureInfo.CurrentCulture,
+                FlowDirection.LeftToRight,
+                new Typeface(fontType, FontStyles.Normal, FontWeights.Light, FontStretches.Normal),
+                fontSize,
+                new SolidColorBrush(color),
+                VisualTreeHelper.GetDpi(Globals.display).PixelsPerDip);
+
+            dc.PushTransform(new RotateTransform(270, posX, posY));
+            dc.DrawText(formattedText, new Point(posX, posY));
+        }
+
+        private unsafe void RenderToFrameBuffer()
+        {
+            try
+            {
+                // Render UI to RenderTargetBitmap - needs UI thread
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    _rtb.Render(_frameVisual);
+                    _rtb.CopyPixels(Int32Rect.Empty, _renderData, RenderDataLength, Width * 4);
+                    _rtb.Clear();
+                });
+                
+                // Convert RGB to RGB565 on background thread
+                var backBuffer = _doubleBuffer.GetBackBufferForWrite();
+                if (backBuffer != IntPtr.Zero)
+                {
+                    ColorArrayToBuffer((byte*)_renderData.ToPointer(), (byte*)backBuffer.ToPointer());
+                    _doubleBuffer.CommitBackBuffer();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Error($"AlnonorLCDManager RenderToFrameBuffer error: {ex}");
+            }
+        }
+
+        private unsafe void ColorArrayToBuffer(byte* sourceRgba, byte* destRgb565)
+        {
+            for (var i = 0; i < Width * Height; i++)
+            {
+                var rgb = ((sourceRgba[i * 4 + 2] & ~7) << 8)   // R (bits 15:11)
+                        | ((sourceRgba[i * 4 + 1] & ~3) << 3)   // G (bits 10:5)
+                        | (sourceRgba[i * 4] >> 3);             // B (bits 4:0)
+
+                // Write as little-endian 16-bit
+                destRgb565[i * 2] = (byte)(rgb & 0xFF);         // low byte
+                destRgb565[i * 2 + 1] = (byte)((rgb >> 8) & 0xFF); // high byte
+            }
+        }
+
+        public string GetBufferStats()
+        {
+            return _doubleBuffer?.GetStats() ?? "Buffer not initialized";
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace RaceDirector.Classes
+{
+    enum FirmwareUpdateStatus
+    {
+        Started,
+        Progress,
+        Anomaly,
+        Finished
+    }
+}

@@ -1,0 +1,4 @@
+namespace F26;
+public class HeaderPacket
+{
+}
