@@ -70,11 +70,3 @@ namespace Wpf.Ui.Controls
         }
     }
 }
-
-namespace Wpf.Ui.Controls.Interfaces
-{
-}
-
-namespace Wpf.Ui.Markup
-{
-}

@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Expression = NCalc.Expression;
 
 namespace DDU10Display
 {

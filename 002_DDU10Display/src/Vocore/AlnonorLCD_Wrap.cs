@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Timers;
-using SimData;
 using DDU10Display;
 using Timer = System.Timers.Timer;
 using LibUsbDotNet;

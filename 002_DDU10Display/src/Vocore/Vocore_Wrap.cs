@@ -8,7 +8,6 @@ using Timer = System.Timers.Timer;
 using LibUsbDotNet;
 using LibUsbDotNet.LibUsb;
 using LibUsbDotNet.Main;
-using SimData;
 using System.Runtime.InteropServices;
 using NCalc;
 using System.Threading.Tasks;

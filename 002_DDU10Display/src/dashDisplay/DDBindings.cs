@@ -1,6 +1,5 @@
 using System.Windows;
 using NCalc;
-using DDU10Display.SimConnector.IPCManager;
 
 namespace DDU10Display.DashDisplay
 {

@@ -429,7 +429,7 @@ namespace RaceDirector.Classes
             {
                 if (usbDevice is UsbDevice device)
                 {
-                    PropertyInfo busProperty = device.GetType().GetProperty("BusNumber");
+                    System.Reflection.PropertyInfo busProperty = device.GetType().GetProperty("BusNumber");
                     if (busProperty != null)
                     {
                         var val = busProperty.GetValue(device);
@@ -455,7 +455,7 @@ namespace RaceDirector.Classes
             {
                 if (usbDevice is UsbDevice device)
                 {
-                    PropertyInfo portProperty = device.GetType().GetProperty("PortNumber");
+                    System.Reflection.PropertyInfo portProperty = device.GetType().GetProperty("PortNumber");
                     if (portProperty != null)
                     {
                         var val = portProperty.GetValue(device);

@@ -1036,6 +1036,52 @@ namespace RaceDirector.Classes
             return false;
         }
 
+        /// <summary>
+        /// Creates the named FFB map for the drive on this port (64-byte header: MAGIC, VERSION, slot count;
+        /// then one 64-byte slot per channel) and starts the 1kHz writer. The server maps it by MemoryName.
+        /// </summary>
+        public static unsafe bool Initialize(string portName, int slots)
+        {
+            string name = "SOLO_FFB_" + portName;
+            if (IsConnected && _memoryName == name && _slotCount == slots) return true;
+            if (IsConnected) Disconnect();
+            try
+            {
+                uint size = (uint)(HEADER_SIZE + slots * SLOT_SIZE);
+                _hMap = CreateFileMappingA(INVALID_HANDLE_VALUE, IntPtr.Zero, PAGE_READWRITE, 0, size, name);
+                if (_hMap == IntPtr.Zero)
+                {
+                    Logging.Error($"FFBManager: CreateFileMapping '{name}' failed (error {Marshal.GetLastWin32Error()})");
+                    return false;
+                }
+                _pView = MapViewOfFile(_hMap, FILE_MAP_WRITE, 0, 0, size);
+                if (_pView == IntPtr.Zero)
+                {
+                    Logging.Error($"FFBManager: MapViewOfFile '{name}' failed (error {Marshal.GetLastWin32Error()})");
+                    CloseHandle(_hMap);
+                    _hMap = IntPtr.Zero;
+                    return false;
+                }
+                byte* basePtr = (byte*)_pView;
+                new Span<byte>(basePtr, (int)size).Clear();
+                *(uint*)(basePtr + 0) = MAGIC;
+                *(uint*)(basePtr + 4) = VERSION;
+                *(uint*)(basePtr + 8) = (uint)slots;
+                _generations = new ulong[slots];
+                _slotCount = slots;
+                _memoryName = name;
+                _basePtr = basePtr;
+                StartWriterThread();
+                Logging.Info($"FFBManager: mmap '{name}' created with {slots} slots");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logging.Error($"FFBManager: Initialize('{portName}') failed: {ex.Message}");
+                return false;
+            }
+        }
+
         // ==================== Write Methods ====================
 
         /// <summary>

@@ -35,6 +35,7 @@ static class HidManager
 
     internal static void Disconnect(HidDevice hidDevice, HidStream stream)
     {
+        stream?.Dispose();
     }
 
     internal static async Task<bool> SendBytes(HidStream usbStream, byte[] data)

@@ -1,11 +1,5 @@
 using RaceDirector;
-using RaceDirector.Wcf;
-using RaceDirector.Views.Miscellaneous;
 using RaceDirector.Hardware.Miscellaneous;
-using RaceDirector.Hardware.Lights;
-using RaceDirector.Hardware.Steering;
-using RaceDirector.Hardware.Telemetry;
-using RaceDirector.Views.Miscellaneous.Mld;
 
 namespace RaceDirector.Classes
 {

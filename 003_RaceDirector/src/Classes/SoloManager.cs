@@ -923,6 +923,25 @@ namespace RaceDirector.Classes
             }
         }
 
+        /// <summary>A read value (JSON token, number or text) as a double; false when it is none.</summary>
+        public static bool TryToDouble(object value, out double result)
+        {
+            result = 0;
+            if (value is JValue jv) value = jv.Value;
+            if (value == null) return false;
+            if (value is string s)
+                return double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out result);
+            try
+            {
+                result = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                return !double.IsNaN(result);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         // Parameter IDs for read/write are sent without the "0x" prefix.
         private static string StripHexPrefix(string id) => id.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? id.Substring(2) : id;
 

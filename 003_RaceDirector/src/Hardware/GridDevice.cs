@@ -185,6 +185,8 @@ namespace RaceDirector.Hardware
             return this switch
             {
                 Porsche_911_RSR => () => ((Porsche_911_RSR)this).SwitchToVirtualModeAsync(),
+                Porsche_963 => () => ((Porsche_963)this).SwitchToVirtualModeAsync(),
+                Alnonor_GTSL_Pro => () => ((Alnonor_GTSL_Pro)this).SwitchToVirtualModeAsync(),
                 Mercedes_W15 => () => ((Mercedes_W15)this).SwitchToVirtualModeAsync(),
                 Grid_MPX => () => ((Grid_MPX)this).SwitchToVirtualModeAsync(),
                 DDU5 => () => ((DDU5)this).SwitchToVirtualModeAsync(),
@@ -192,6 +194,7 @@ namespace RaceDirector.Hardware
                 Brows => () => ((Brows)this).SwitchToVirtualModeAsync(),
                 XP_1Pedals => () => ((XP_1Pedals)this).SwitchToVirtualModeAsync(),
                 XB_1Handbrake => () => ((XB_1Handbrake)this).SwitchToVirtualModeAsync(),
+                AlnonorButtonbox => () => ((AlnonorButtonbox)this).SwitchToVirtualModeAsync(),
                 _ => null
             };
         }

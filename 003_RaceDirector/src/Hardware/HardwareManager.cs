@@ -381,9 +381,17 @@ internal static class HardwareManager
             {
                 await rsrDevice.SwitchToVirtualModeAsync();
             }
+            else if (device is Porsche_963 p963Device)
+            {
+                await p963Device.SwitchToVirtualModeAsync();
+            }
             else if (device is Mercedes_W15 w15Device)
             {
                 await w15Device.SwitchToVirtualModeAsync();
+            }
+            else if (device is Alnonor_GTSL_Pro gtslProDevice)
+            {
+                await gtslProDevice.SwitchToVirtualModeAsync();
             }
             else if (device is Grid_MPX mpxDevice)
             {

@@ -1,5 +1,5 @@
 using RaceDirector.Classes;
-using RaceDirector.Classes.DirectInputManager;
+using static RaceDirector.Classes.DirectInputManager;
 using RaceDirector.Views.popups;
 using System;
 using System.Collections.Generic;

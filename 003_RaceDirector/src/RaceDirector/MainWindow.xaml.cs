@@ -52,7 +52,7 @@ namespace RaceDirector
         private System.Windows.Forms.NotifyIcon _notifyIcon;
         private System.Windows.Threading.DispatcherTimer _firmwareOverlayAutoCloseTimer;
         private bool _isExiting = false;
-        private const string ShowWindowEventName = "RaceDirector_ShowWindow_Event";
+        internal const string ShowWindowEventName = "RaceDirector_ShowWindow_Event";
         private System.Threading.EventWaitHandle _showWindowEvent;
         private System.Threading.Thread _showWindowThread;
         private readonly ObservableCollection<string> _firmwareOverlayLog = new();
@@ -61,6 +61,7 @@ namespace RaceDirector
 
         public MainWindow()
         {
+            Navigate = new RelayCommand<Type>(NavigateContent);
             InitializeComponent();
 
             // Set window title bar color when window is displayed
@@ -74,7 +75,6 @@ namespace RaceDirector
             // Initialize logging first (before any other initialization)
             Classes.Logging.Initialise();
 
-            Navigate = new RelayCommand<Type>(NavigateContent);
             FirmwareOverlayLog.ItemsSource = _firmwareOverlayLog;
             FirmwareUpdateManager.StatusChanged += OnFirmwareUpdateStatusChanged;
             StartStatusLine();

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using RaceDirector.Classes;
 using RaceDirector.Hardware;
 using RaceDirector.Hardware.Miscellaneous;
-using RaceDirector.Structures;
 using RaceDirector.Views.popups;
 using Microsoft.Win32;
 using TextBox = System.Windows.Controls.TextBox;
@@ -191,7 +190,7 @@ namespace RaceDirector.Views
         {
             if (_soloRestarting) return;
 
-            var dds = HardwareManager.DeviceManagers.OfType<DDS>().FirstOrDefault(d => d.IsConnected);
+            var dds = HardwareManager.DeviceManagers.OfType<Hardware.Miscellaneous.DDS>().FirstOrDefault(d => d.IsConnected);
             if (dds != null && FirmwareUpdateManager.IsDeviceUpdatingFirmware(dds))
             {
                 SoloApiPortWarning.Text = "Wait until the DDS firmware update has finished";

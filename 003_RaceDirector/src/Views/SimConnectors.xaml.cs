@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using RaceDirector.Enums;
-using RaceDirector.Structures;
-using StateIdentifier = RaceDirector.Enums.StateIdentifier;
 
 namespace RaceDirector.Views
 {

@@ -58,7 +58,7 @@ namespace DDU10Display.SimConnector
         static SimData()
         {
             data = new SimDataStruct.DataStruct();
-            SharedMemory = new MemoryMappedTools.SharedMemoryObject<SimDataStruct.DataStruct>("veldenix-data");
+            SharedMemory = new MemoryMappedTools.SharedMemoryObject<SimDataStruct.DataStruct>("srd-data");
         }
 
         public static void Read()

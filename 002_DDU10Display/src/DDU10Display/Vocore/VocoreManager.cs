@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using LibUsbDotNet;
 using LibUsbDotNet.LibUsb;
 using LibUsbDotNet.Main;
 using DDU10Display.Rendering;
@@ -130,7 +131,7 @@ namespace DDU10Display.Vocore
                             var setupResult = _usbDevice.ControlTransfer(controlTransfer, setup, 6, setup.Length);
                             
                             // Send the frame data
-                            var error = _writer.Write(frameData, 640, FrameBufferLength, 200, out int actualLen);
+                            var error = _writer.Write(frameData, 0, FrameBufferLength, 200, out int actualLen);
                             
                             if (error != Error.Success)
                             {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using ACRSharedMemory;
 using System.Timers;
-using RaceDirector.Classes.Settings;
 using Timer = System.Timers.Timer;
 
 namespace RaceDirector.Classes.Sims
@@ -267,7 +266,7 @@ namespace RaceDirector.Classes.Sims
 						_simData.latAcc = ((e.Physics.AccG != null) && (e.Physics.AccG.Length > 0)) ? e.Physics.AccG[0] : 0;
 						_simData.longAcc = ((e.Physics.AccG != null) && (e.Physics.AccG.Length > 1)) ? e.Physics.AccG[1] : 0;
 						_simData.onPitRoad = g.Graphics.IsInPitLane == 1;
-						_simData.DRSActive = (e.Physics.DrsEnabled == true);
+						_simData.DRSActive = e.Physics.DrsEnabled;
 						_simData.clutchPos = e.Physics.Clutch;
 
 						if (e.Physics.WheelsPressure != null)

@@ -1,5 +1,3 @@
-using CommonSimHandlers.NewSharedMemoryHelpers;
-using GongSolutions.Wpf.DragDrop.Utilities;
 using Microsoft.Win32;
 using RaceDirector.Classes.devices.SimDash;
 using RaceDirector.Classes.devices.SimDash.dashes;

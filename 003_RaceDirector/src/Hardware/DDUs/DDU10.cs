@@ -7,8 +7,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using RaceDirector.Classes;
-using RaceDirector.Util;
-using RaceDirector.Views.DDU10;
 using Timer = System.Timers.Timer;
 using RaceDirector.Hardware.Displays;
 using RaceDirector.Views;

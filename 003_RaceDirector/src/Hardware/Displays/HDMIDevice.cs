@@ -4,8 +4,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using DDU10Display;
 using RaceDirector.Classes;
-using RaceDirector.Classes.MemoryMappedFileManager;
+using static RaceDirector.Classes.MemoryMappedFileManager;
 using SimDataStruct;
 using Screen = System.Windows.Forms.Screen;
 
@@ -152,6 +153,12 @@ namespace RaceDirector.Hardware.Displays
         public override string GetConnectedSerialNumber()
         {
             return _screen.Device.DeviceID;
+        }
+
+        public override Task<string> GetMatchingLcdSerial(uint ledVid, uint ledPid)
+        {
+            // An HDMI screen has no USB LCD to match to an LED device
+            return Task.FromResult<string>(null);
         }
     }
     

@@ -390,7 +390,7 @@ namespace RaceDirector.Hardware.Miscellaneous
         }
 
         /// <summary>Title, message and button text of the confirmation the install needs, or null when none is needed.</summary>
-        internal static (string, string, string)? ReleaseConfirm(SoloRelease release, int installed, string installedText)
+        internal static (string Title, string Body, string Confirm)? ReleaseConfirm(SoloRelease release, int installed, string installedText)
         {
             if (release == null) return null;
             const string UpdateModeWarning = "\n\nThe base is in update mode for up to 10 minutes. Do not unplug or power off the base during the update.";
@@ -486,7 +486,7 @@ namespace RaceDirector.Hardware.Miscellaneous
                 Name = hardwareCode == Hardware39 ? "Drive firmware (DDS-39)"
                      : hardwareCode == Hardware26 ? "Drive firmware (DDS-26)"
                      : "Drive firmware",
-                DeviceType = GridDevice.DeviceType.Serial,
+                DeviceType = DeviceType.Serial,
                 LatestVersion = latestVersion,
                 DeviceVersion = installedNum >= 0 ? new Version(installedNum, 0) : string.IsNullOrEmpty(fwText) ? latestVersion : null,
                 DeviceVersionText = !string.IsNullOrEmpty(fwText) ? fwText : null,

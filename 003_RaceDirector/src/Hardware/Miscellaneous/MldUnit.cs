@@ -14,6 +14,9 @@ internal class MldUnit : INotifyPropertyChanged
 
     public string SerialNumber { get; }
 
+    /// <summary>The LED effect edit suspended while another unit is shown (MLD_leds resumes it).</summary>
+    internal RaceDirector.Classes.LedEffects.LedEffect SuspendedEdit { get; set; }
+
     public string DisplayName
     {
         get => _displayName;

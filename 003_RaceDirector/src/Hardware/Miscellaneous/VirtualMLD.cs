@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using RaceDirector.Classes;
-using RaceDirector.Hardware.IO;
 
 namespace RaceDirector.Hardware.Miscellaneous;
 

@@ -12,7 +12,6 @@ using System.Threading;
 using RaceDirector.Classes;
 using RaceDirector.Hardware.Displays;
 using Wpf.Ui.Controls;
-using static RaceDirector.Classes.ControllerInterface;
 using RaceDirector.Views.W15;
 using System.Windows;
 using static RaceDirector.Hardware.DeviceProperties;
@@ -102,7 +101,7 @@ namespace RaceDirector.Hardware.Steering_Wheels
                 if (settingsIndex >= _encoderSettings.Length) return;
                 
                 // Regular incremental encoder processing
-                if (_encoderSettings[settingsIndex] == EncoderSetting.Button || _wheelMode == RaceDirector.Hardware.DeviceProperties.WheelMode.Simple)
+                if (_encoderSettings[settingsIndex] == EncoderSetting.Incremental || _wheelMode == RaceDirector.Hardware.DeviceProperties.WheelMode.Simple)
                 {
                     _rotaries[encoderIndex] = _buttons[negativeButtonIndex] ? 97 :
                                               _buttons[positiveButtonIndex] ? 98 : 99;

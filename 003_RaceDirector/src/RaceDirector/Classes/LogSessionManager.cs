@@ -365,6 +365,56 @@ namespace RaceDirector.Classes
             }
         }
 
+        /// <summary>Fills end, version, sims, marks and firmware updates from the session's session.json.</summary>
+        private static void ReadSessionFile(string dir, SessionInfo info)
+        {
+            string file = Path.Combine(dir, SessionFileName);
+            try
+            {
+                if (!File.Exists(file)) return;
+                var doc = ReadJson(file);
+                info.End = ReadTime(doc["end"]);
+                info.RdVersion = (string)doc["rdVersion"];
+                info.Sims = doc["sims"]?.Values<string>().ToArray() ?? new string[0];
+                info.Marks = (int?)doc["marks"] ?? 0;
+                info.FirmwareUpdates = (doc["firmwareUpdates"] as JArray)?
+                    .Select(u => new FirmwareUpdateEntry { Device = (string)u["device"], Result = (string)u["result"] })
+                    .ToArray() ?? new FirmwareUpdateEntry[0];
+            }
+            catch (Exception ex)
+            {
+                Logging.Warn("LogSessionManager: cannot read " + file + ": " + ex.Message);
+            }
+        }
+
+        /// <summary>Fills the upload marker from the latest entry of the session's upload.json.</summary>
+        private static void ReadUploadFile(string dir, SessionInfo info)
+        {
+            string file = Path.Combine(dir, UploadFileName);
+            try
+            {
+                if (!File.Exists(file)) return;
+                var last = (ReadJson(file)["uploads"] as JArray)?.LastOrDefault();
+                if (last == null) return;
+                info.UploadCode = (string)last["code"];
+                info.UploadedAt = ReadTime(last["uploadedAt"]);
+                info.UploadTestMode = (bool?)last["testMode"] ?? false;
+            }
+            catch (Exception ex)
+            {
+                Logging.Warn("LogSessionManager: cannot read " + file + ": " + ex.Message);
+            }
+        }
+
+        private static JObject ReadJson(string file) =>
+            JsonConvert.DeserializeObject<JObject>(File.ReadAllText(file),
+                new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+
+        private static DateTime? ReadTime(JToken token) =>
+            token == null || token.Type == JTokenType.Null
+                ? (DateTime?)null
+                : DateTime.Parse((string)token, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+
         /// <summary>Returns false for the current session or a bad name.</summary>
         public static bool DeleteSession(string name)
         {

@@ -153,7 +153,7 @@ public static class NewsManager
             && Uri.TryCreate(items.link, UriKind.Absolute, out Uri uri)
             && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
         {
-            Process.Start(uri.AbsoluteUri);
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
         }
     }
 

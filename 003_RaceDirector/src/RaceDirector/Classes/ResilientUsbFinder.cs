@@ -5,7 +5,6 @@ using System.Management;
 using System.Reflection;
 using LibUsbDotNet.LibUsb;
 using LibUsbDotNet.Main;
-using RaceDirector.Functions;
 
 namespace RaceDirector.Classes
 {

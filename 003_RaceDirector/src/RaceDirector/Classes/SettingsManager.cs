@@ -26,6 +26,21 @@ namespace RaceDirector.Classes
         }
 
         /// <summary>
+        /// Data folder of a device under Settings: its LED profiles under Wheels\<device>, its dashes under
+        /// Dash\DDUDash (the dash type the wheel screens share with the DDU5), anything else under <device>\<kind>.
+        /// </summary>
+        public static string GetDataPath(string device, string kind)
+        {
+            var settingsFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings");
+            return kind switch
+            {
+                "ledProfiles" => Path.Combine(settingsFolder, "Wheels", device),
+                "dashes" => Path.Combine(settingsFolder, "Dash", "DDUDash"),
+                _ => Path.Combine(settingsFolder, device, kind)
+            };
+        }
+
+        /// <summary>
         /// Returns the user's manual port override for a given device type name,
         /// or null when no override is configured.
         /// </summary>
@@ -247,6 +262,9 @@ namespace RaceDirector.Classes
             public int f1Udp { get; set; } = 20789;
 
             public string SupportUploadEndpoint { get; set; } = "";
+
+            /// <summary>Address pinged to tell whether the internet can be reached.</summary>
+            public string ConnectivityCheckHost { get; set; } = "8.8.8.8";
 
             public bool SendErrorReports { get; set; } = true;
 

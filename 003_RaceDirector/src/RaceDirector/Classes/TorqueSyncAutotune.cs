@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using RaceDirector.Classes.Managers;
-using RaceDirector.ManagedConfig;
 
 namespace RaceDirector.Classes
 {

@@ -127,7 +127,7 @@ internal static class UpdateProgram
     {
         try
         {
-            var reply = await Ping.SendPingAsync(_pingHost, 2000); 
+            var reply = await Ping.SendPingAsync(SettingsManager.ActiveSettings?.ConnectivityCheckHost ?? _pingHost, 2000); 
 
             if (reply?.Status == IPStatus.Success)
             {

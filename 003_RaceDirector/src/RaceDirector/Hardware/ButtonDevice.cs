@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using RaceDirector.Classes;
-using RaceDirector.Hardware.Shifters;
-using RaceDirector.Views.PedalGraph;
+using static RaceDirector.Views.PedalGraph;
+using ChartPoints = RaceDirector.Views.PedalGraph.ChartPoints;
 using ControllerDevice = RaceDirector.Classes.DirectInputManager.ControllerDevice;
 
 namespace RaceDirector.Hardware
@@ -113,7 +113,7 @@ namespace RaceDirector.Hardware
                     return false;
                 }
         
-                if(!await _directInputDevice.Connect())
+                if(!_directInputDevice.Connect())
                 {
                     Logging.Error($"{GetType().Name}: Failed to connect to DirectInput");
                     return false;

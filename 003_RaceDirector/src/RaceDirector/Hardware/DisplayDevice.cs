@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using RaceDirector.Classes;
-using RaceDirector.Classes.MemoryMappedFileManager;
+using static RaceDirector.Classes.MemoryMappedFileManager;
 
 namespace RaceDirector.Hardware
 {

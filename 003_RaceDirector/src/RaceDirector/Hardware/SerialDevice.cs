@@ -81,6 +81,15 @@ public class SerialDevice : HardwareInterface
     
     internal SerialPortStream GetSerialPort() => _serial;
 
+    internal SerialPortStream SerialPort => _serial;
+
+    /// <summary>A serial device is known by its COM port.</summary>
+    internal override string GetSerialNumber()
+    {
+        DeviceProperties.SerialNumber = _serial.PortName;
+        return DeviceProperties.SerialNumber;
+    }
+
     internal override async Task<bool> Connect()
     {
         SerialPortManager.Connect(_serial, 115200);

@@ -1,11 +1,11 @@
 using RaceDirector.Classes;
-using RaceDirector.Classes.SettingsManager;
+using static RaceDirector.Classes.SettingsManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using static RaceDirector.Classes.SettingsManager.DeviceProperties;
+using static RaceDirector.Hardware.DeviceProperties;
 
 namespace RaceDirector.Hardware
 {
@@ -61,7 +61,7 @@ namespace RaceDirector.Hardware
                 string defaultProfileName = LedProfile.GetDefaultProfileName(deviceTypeName);
                 LedProfile defaultProfile = LedProfiles.FirstOrDefault(p => p.Name == defaultProfileName);
 
-                if (ActiveSettings.EnabledDevices.TryGetValue(ParentDevice.GetType(), out DeviceProperties device)
+                if (ActiveSettings.EnabledDevices.TryGetValue(ParentDevice.GetType(), out SettingsManager.DeviceProperties device)
                     && !string.IsNullOrEmpty(device.SelectedLedProfile))
                 {
                     LedProfile configuredProfile = LedProfiles.FirstOrDefault(p => p.Name == device.SelectedLedProfile);

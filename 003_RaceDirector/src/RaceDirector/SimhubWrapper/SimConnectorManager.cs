@@ -62,16 +62,18 @@ namespace RaceDirector.Classes
 
         public static ObservableCollection<SimConnector> SimConnectors { get; } = new()
         {
-            new AccConnector(),
-            new F1_23Connector(),
-            new F1_24Connector(),
-            new F1_25Connector(),
-            new F1_25AndF1_26Connector(),
-            new IRacingConnector(),
-            new AssettoCorsaCompetizioneConnector(), //must keep name, renaming will break SimReplay
-            new RFactor2Connector(),
-            new AssettoCorsaConnector(),
-            new RaceRoomConnector(),
+            new AssettoCorsaCompetizione(), //must keep name, renaming will break SimReplay
+            new F1_23(),
+            new F1_24(),
+            new F1_25(),
+            new iRacing(),
+            new Rfactor2(),
+            new RaceRoomRacingExperience(),
+            new LeMansUltimate(),
+            new Automobilista2(),
+            new AssettoCorsaEvo(),
+            new AssettoCorsaRally(),
+            new Rennsport(),
         };
 
         private static bool _isSettingSimulatedConnector;

@@ -141,13 +141,13 @@ internal partial class FirmwareUpdate : System.Windows.Controls.UserControl, INo
     public bool IsConnectedToInternet => ConnectivityManager.IsConnectedToInternet;
     public bool ShowUpdateButton => IsDds ? DdsVersions.Count > 0 || UpdateFailed || IsUpdating : IsUpdateAvailable || UpdateFailed || SettingsManager.ActiveSettings.DebugMode;
     public bool ShowUpdateSection => ShowUpdateButton && (IsConnectedToInternet || IsDds);
-    public bool IsDds => Device is DDS;
+    public bool IsDds => Device is Hardware.Miscellaneous.DDS;
     public bool CanPickDdsVersion => !IsUpdating;
 
     /// <summary>A firmware version offered in the list.</summary>
     public sealed class DdsVersionChoice
     {
-        internal DDS.SoloRelease Release { get; set; }
+        internal Hardware.Miscellaneous.DDS.SoloRelease Release { get; set; }
         public string Label { get; set; }
         public override string ToString() => Label;
     }
@@ -194,7 +194,7 @@ internal partial class FirmwareUpdate : System.Windows.Controls.UserControl, INo
     }
 
     /// <summary>What the update button will do with the version selected now.</summary>
-    private string DdsActionText => DDS.ReleaseAction(_selectedDdsVersion?.Release, _ddsInstalled);
+    private string DdsActionText => Hardware.Miscellaneous.DDS.ReleaseAction(_selectedDdsVersion?.Release, _ddsInstalled);
     private int _ddsInstalled = -1;
     private bool _rebuildingDdsVersions;
     private string _chosenDdsPackage;
@@ -213,16 +213,16 @@ internal partial class FirmwareUpdate : System.Windows.Controls.UserControl, INo
         int installed = connected ? SoloManager.ParseSoloFirmwareNumber(SoloManager.FirmwareVersion) : -1;
         _ddsInstalled = installed;
 
-        List<DDS.SoloRelease> releases = connected
-            ? DDS.AvailableReleases(model, UpdateProgram.FirmwareVersions, DDS.ScanLocalFirmwareFiles())
-            : new List<DDS.SoloRelease>();
+        List<Hardware.Miscellaneous.DDS.SoloRelease> releases = connected
+            ? Hardware.Miscellaneous.DDS.AvailableReleases(model, UpdateProgram.FirmwareVersions, Hardware.Miscellaneous.DDS.ScanLocalFirmwareFiles())
+            : new List<Hardware.Miscellaneous.DDS.SoloRelease>();
         // number of the default release, used for the labels
-        int latestCdn = DDS.DefaultRelease(releases)?.Number ?? -1;
+        int latestCdn = Hardware.Miscellaneous.DDS.DefaultRelease(releases)?.Number ?? -1;
 
         List<DdsVersionChoice> choices = releases.Select(r => new DdsVersionChoice
         {
             Release = r,
-            Label = DDS.ReleaseLabel(r, installed, latestCdn)
+            Label = Hardware.Miscellaneous.DDS.ReleaseLabel(r, installed, latestCdn)
         }).ToList();
 
         // log the offered versions whenever they change, with the model string
@@ -237,7 +237,7 @@ internal partial class FirmwareUpdate : System.Windows.Controls.UserControl, INo
         // backup folder row disappearing and the same version coming down instead of it) must not
         // move the selection, or an update already running switches to the other file
         string keep = _selectedDdsVersion?.Release?.Package ?? _chosenDdsPackage;
-        DDS.SoloRelease defaultRelease = DDS.DefaultRelease(releases);
+        Hardware.Miscellaneous.DDS.SoloRelease defaultRelease = Hardware.Miscellaneous.DDS.DefaultRelease(releases);
         var pick = choices.FirstOrDefault(c => c.Release.Package == keep) ?? choices.FirstOrDefault(c => ReferenceEquals(c.Release, defaultRelease));
 
         _rebuildingDdsVersions = true;
@@ -358,7 +358,7 @@ internal partial class FirmwareUpdate : System.Windows.Controls.UserControl, INo
 
         Logging.FirmwareInfo($"===== FIRMWARE UPDATE STARTED for {_device.Name} =====");
 
-        var isDds = _device is DDS;
+        var isDds = _device is Hardware.Miscellaneous.DDS;
         var chosen = isDds ? SelectedDdsVersion?.Release : null;
 
         // A base station needs a chosen version before anything else is done.
@@ -371,7 +371,7 @@ internal partial class FirmwareUpdate : System.Windows.Controls.UserControl, INo
 
         if (isDds)
         {
-            var question = DDS.ReleaseConfirm(chosen, _ddsInstalled, SoloManager.FirmwareVersion);
+            var question = Hardware.Miscellaneous.DDS.ReleaseConfirm(chosen, _ddsInstalled, SoloManager.FirmwareVersion);
             if (question != null)
             {
                 var go = SoloDfuDriver.Ask(question.Value.Title, question.Value.Body, question.Value.Confirm, "Cancel");
@@ -455,7 +455,7 @@ internal partial class FirmwareUpdate : System.Windows.Controls.UserControl, INo
         try
         {
             result = isDds
-                ? await ((DDS)_device).RunSoloFirmwareUpdateAsync(progress, chosen)
+                ? await ((Hardware.Miscellaneous.DDS)_device).RunSoloFirmwareUpdateAsync(progress, chosen)
                 : await FirmwareUpdateManager.StartFirmwareUpdate(_device, progress, reflashAll);
         }
         catch (Exception ex)

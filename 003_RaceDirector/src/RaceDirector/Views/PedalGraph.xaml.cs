@@ -1,5 +1,4 @@
 using RaceDirector.Hardware;
-using RaceDirector.Views.Brakes;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
@@ -14,7 +13,7 @@ using System.Windows.Shapes;
 using RaceDirector.Views.Pedals;
 using System.ComponentModel;
 using System.Windows.Controls.Primitives;
-using RaceDirector.Hardware.ButtonDevice;
+using static RaceDirector.Hardware.ButtonDevice;
 using RaceDirector.Views.Handbrake;
 using System.Runtime.CompilerServices;
 using System.Linq.Expressions;

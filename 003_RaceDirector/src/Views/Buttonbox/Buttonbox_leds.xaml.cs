@@ -1,9 +1,12 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
 using System.ComponentModel;
 using System.Drawing.Printing;
 using System.Text.RegularExpressions;
 using RaceDirector.Classes;
 using RaceDirector.Hardware;
-using Color = RaceDirector.Classes.ButtonDeviceLib.Lighting.Color;
 using RaceDirector.Views.Shared;
 
 namespace RaceDirector.Views.Buttonbox

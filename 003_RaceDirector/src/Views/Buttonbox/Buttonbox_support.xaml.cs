@@ -1,3 +1,9 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using RaceDirector.Views.popups;
 using Button = Wpf.Ui.Controls.Button;
 

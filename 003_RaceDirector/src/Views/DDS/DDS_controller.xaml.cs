@@ -15,16 +15,13 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using RaceDirector.Classes;
-using RaceDirector.Hardware.Advertisement;
-using RaceDirector.Hardware.Buttons;
 using RaceDirector.Hardware.Miscellaneous;
-using RaceDirector.Hardware.Pedals;
 using RaceDirector.Views.popups;
 using Newtonsoft.Json;
-using Wpf.Ui.Markup;
 
 namespace RaceDirector.Views.DDS
 {
+    using DDS = RaceDirector.Hardware.Miscellaneous.DDS;
     /// <summary>
     /// Interaction logic for DDS_controller.xaml
     /// </summary>

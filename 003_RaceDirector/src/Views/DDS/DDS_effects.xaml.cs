@@ -19,7 +19,7 @@ namespace RaceDirector.Views.DDS
             InitializeComponent();
             Resources["DdsPageFont"] = DdsPageHost.Font;
             DdsPageHost host = new DdsPageHost(this, controller, ProfileBarHost,
-                                               "effects page", hasRenderPreview: false);
+                                               "effects page", wheelImage: false);
 
             foreach (DdsParamRow row in new[]
                      { MasterGainRow, RoadGroupRow, RoadTextureRow, RumbleStripRow,

@@ -23,7 +23,7 @@ namespace RaceDirector.Views.DDS
             InitializeComponent();
             Resources["DdsPageFont"] = DdsPageHost.Font;
             DdsPageHost host = new DdsPageHost(this, controller, ProfileBarHost,
-                                               "tuning page", hasRenderPreview: true);
+                                               "tuning page", wheelImage: true);
 
             TorqueLimitRow.Formatter = DdsFormat.Torque;
             SteeringAngleRow.Formatter = DdsFormat.Degrees;

@@ -1,12 +1,10 @@
 using System.Windows;
-using System.Runtime.Remoting.Messaging;
 using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Windows.Input;
 using System.Windows.Interop;
 using RaceDirector.Hardware.Steering_Wheels;
-using RaceDirector.AlnoNor_Settings;
 
 namespace RaceDirector.Views.GTSL_Pro
 {

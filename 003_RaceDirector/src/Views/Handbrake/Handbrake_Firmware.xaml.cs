@@ -92,7 +92,7 @@ internal partial class Handbrake_Firmware : UserControl,  INotifyPropertyChanged
 
             usbEventWatcher.Start();
             
-           await ActiveDevice.Disconnect();
+           await ActiveDevice.Disconnect(false);
           
           var device = await ActiveDevice.SearchForAvailableDevices();
          var hid = ((Hardware.Miscellaneous.XB_1Handbrake)device[0]).ButtonDevice;

@@ -9,9 +9,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using RaceDirector.Classes;
-using RaceDirector.Classes.DirectInputManager;
+using static RaceDirector.Classes.DirectInputManager;
 using RaceDirector.Hardware;
-using RaceDirector.Hardware.DeviceProperties;
+using static RaceDirector.Hardware.DeviceProperties;
 using RaceDirector.Hardware.Steering_Wheels;
 using Wpf.Ui.Input;
 
@@ -125,7 +125,7 @@ namespace RaceDirector.Views.P911
         {
             try
             {
-                Process.Start(ManualUrl);
+                Process.Start(new ProcessStartInfo(ManualUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -6,12 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using RaceDirector.Annotations;
 using RaceDirector.Classes;
-using RaceDirector.Classes.DirectInputManager;
-using RaceDirector.Finder;
+using static RaceDirector.Classes.DirectInputManager;
 using RaceDirector.Hardware;
 using RaceDirector.Hardware.Steering_Wheels;
 using RaceDirector.Properties;
-using RaceDirector.Windows;
 
 namespace RaceDirector.Views.P911
 {

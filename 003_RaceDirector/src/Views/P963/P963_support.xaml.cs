@@ -1,11 +1,8 @@
 using Microsoft.Win32;
-using RaceDirector.Core;
-using RaceDirector.Core.Services;
 using RaceDirector.Views.popups;
 using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using System.Runtime.Remoting.Messaging;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;

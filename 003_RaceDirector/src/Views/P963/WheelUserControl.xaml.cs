@@ -1,7 +1,5 @@
-using RaceDirector.Core.Handlers;
 using RaceDirector.Hardware;
-using RaceDirector.Hardware.DeviceProperties;
-using RaceDirector.Hardware.Steering_Wheels.Button_Boxes;
+using static RaceDirector.Hardware.DeviceProperties;
 using RaceDirector.Views.LedEffects;
 using RaceDirector.Views.Shared;
 using RaceDirector.Views.P963;
@@ -81,7 +79,7 @@ namespace RaceDirector.Views.P963
 
             // Toggle Absolute <-> Relative
             device.EncoderSettings[index] = device.EncoderSettings[index] == EncoderSetting.Absolute
-                ? EncoderSetting.Relative
+                ? EncoderSetting.Incremental
                 : EncoderSetting.Absolute;
 
             // Refresh encoder positions

@@ -1,5 +1,4 @@
 using RaceDirector.Classes;
-using RaceDirector.Classes.SimulatorIntegrations;
 using RaceDirector.Hardware;
 using RaceDirector.Views.popups;
 using System;

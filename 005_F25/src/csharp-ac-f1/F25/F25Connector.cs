@@ -177,203 +177,7 @@ namespace F25
                 try
                 {
                     Byte[] receiveBytes = u.EndReceive(ar, ref e);
-                    if (receiveBytes.Length >= Marshal.SizeOf<PacketHeader>())
-                    {
-                        _headerData = ByteArrayToData<PacketHeader>(receiveBytes);
-                        if (_headerData.m_packetId == 0) // Motion
-                        {
-                            try
-                            {
-                                _motionData = ByteArrayToData<PacketCarMotionData>(receiveBytes);
-                                this.MotionUpdated?.Invoke(this, new CarMotionPacket(_motionData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 1) // Session
-                        {
-                            try
-                            {
-                                _sessionData = ByteArrayToData<PacketSessionData>(receiveBytes);
-                                this.SessionUpdated?.Invoke(this, new SessionPacket(_sessionData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 2) // Lap
-                        {
-                            try
-                            {
-                                _lapData = ByteArrayToData<PacketLapData>(receiveBytes);
-                                this.LapDataUpdated?.Invoke(this, new LapDataPacket(_lapData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 3) //Event
-                        {
-                            try
-                            {
-                                _eventData = ByteArrayToData<PacketEventData>(receiveBytes);
-                                this.EventDataUpdated?.Invoke(this, new EventPacket(_eventData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 4) // Participant
-                        {
-                            try
-                            {
-                                _participantsData = ByteArrayToData<PacketParticipantsData>(receiveBytes);
-                                this.ParticipantsUpdated?.Invoke(this, new ParticipantsPacket(_participantsData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 5) // CarSetup
-                        {
-                            try
-                            {
-                                _carSetupData = ByteArrayToData<PacketCarSetupData>(receiveBytes);
-                                this.CarSetupUpdated?.Invoke(this, new CarSetupPacket(_carSetupData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine("Failed to process CarSetup packet: " + ex.Message);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 6) // Telemetry
-                        {
-                            try
-                            {
-                                _telemetryData = ByteArrayToData<PacketCarTelemetryData>(receiveBytes);
-                                this.TelemetryUpdated?.Invoke(this, new CarTelemetryPacket(_telemetryData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 7) // CarStatus
-                        {
-                            try
-                            {
-                                _carStatusData = ByteArrayToData<PacketCarStatusData>(receiveBytes);
-                                this.CarStatusUpdated?.Invoke(this, new CarStatusPacket(_carStatusData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 8) // Final
-                        {
-                            try
-                            {
-                                _finalClassificationData = ByteArrayToData<PacketFinalClassificationData>(receiveBytes);
-                                this.FinalClassificationsUpdated?.Invoke(this, new FinalClassificationPacket(_finalClassificationData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 9) // LobbyInfo
-                        {
-                            try
-                            {
-                                _lobbyInfoData = ByteArrayToData<PacketLobbyInfoData>(receiveBytes);
-                                this.LobbyInfoUpdated?.Invoke(this, new LobbyInfoPacket(_lobbyInfoData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 10) // CarDamage
-                        {
-                            try
-                            {
-                                _carDamageData = ByteArrayToData<PacketCarDamageData>(receiveBytes);
-                                this.CarDamageUpdated?.Invoke(this, new CarDamagePacket(_carDamageData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 11) // SessionHistory
-                        {
-                            try
-                            {
-                                _sessionHistoryData = ByteArrayToData<PacketSessionHistoryData>(receiveBytes);
-                                this.SessionHistoryUpdated?.Invoke(this, new SessionHistoryPacket(_sessionHistoryData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 12) // TyreSetData
-                        {
-                            try
-                            {
-                                _tyreSetData = ByteArrayToData<PacketTyreSetsData>(receiveBytes);
-                                this.TyreSetUpdated?.Invoke(this, new TyreSetPacket(_tyreSetData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 13) // MotionEx
-                        {
-                            try
-                            {
-                                _motionExData = ByteArrayToData<PacketMotionExData>(receiveBytes);
-                                this.MotionExUpdated?.Invoke(this, new ExMotionPacket(_motionExData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 14) // TimeTrial
-                        {
-                            try
-                            {
-                                _timeTrialData = ByteArrayToData<PacketTimeTrialData>(receiveBytes);
-                                this.TimeTrialUpdated?.Invoke(this, new TimeTrialPacket(_timeTrialData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-                        else if (_headerData.m_packetId == 15) // LapPositions
-                        {
-                            try
-                            {
-                                _lapPositionData = ByteArrayToData<PacketLapPositionData>(receiveBytes);
-                                this.LapPositionUpdated?.Invoke(this, new LapPositionPacket(_lapPositionData));
-                            }
-                            catch (Exception ex)
-                            {
-                                Console.WriteLine(ex);
-                            }
-                        }
-
-                }
+                    ProcessPacket(receiveBytes);
                 }
                 catch (SocketException se)
                 {
@@ -385,6 +189,208 @@ namespace F25
                 u.BeginReceive(new AsyncCallback(ReceiveCallback), u);
             }
 
+        }
+
+        public void ProcessPacket(byte[] receiveBytes)
+        {
+            if (receiveBytes == null || receiveBytes.Length < Marshal.SizeOf<PacketHeader>())
+            {
+                return;
+            }
+
+            _headerData = ByteArrayToData<PacketHeader>(receiveBytes);
+            if (_headerData.m_packetId == 0) // Motion
+            {
+                try
+                {
+                    _motionData = ByteArrayToData<PacketCarMotionData>(receiveBytes);
+                    this.MotionUpdated?.Invoke(this, new CarMotionPacket(_motionData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 1) // Session
+            {
+                try
+                {
+                    _sessionData = ByteArrayToData<PacketSessionData>(receiveBytes);
+                    this.SessionUpdated?.Invoke(this, new SessionPacket(_sessionData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 2) // Lap
+            {
+                try
+                {
+                    _lapData = ByteArrayToData<PacketLapData>(receiveBytes);
+                    this.LapDataUpdated?.Invoke(this, new LapDataPacket(_lapData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 3) //Event
+            {
+                try
+                {
+                    _eventData = ByteArrayToData<PacketEventData>(receiveBytes);
+                    this.EventDataUpdated?.Invoke(this, new EventPacket(_eventData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 4) // Participant
+            {
+                try
+                {
+                    _participantsData = ByteArrayToData<PacketParticipantsData>(receiveBytes);
+                    this.ParticipantsUpdated?.Invoke(this, new ParticipantsPacket(_participantsData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 5) // CarSetup
+            {
+                try
+                {
+                    _carSetupData = ByteArrayToData<PacketCarSetupData>(receiveBytes);
+                    this.CarSetupUpdated?.Invoke(this, new CarSetupPacket(_carSetupData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Failed to process CarSetup packet: " + ex.Message);
+                }
+            }
+            else if (_headerData.m_packetId == 6) // Telemetry
+            {
+                try
+                {
+                    _telemetryData = ByteArrayToData<PacketCarTelemetryData>(receiveBytes);
+                    this.TelemetryUpdated?.Invoke(this, new CarTelemetryPacket(_telemetryData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 7) // CarStatus
+            {
+                try
+                {
+                    _carStatusData = ByteArrayToData<PacketCarStatusData>(receiveBytes);
+                    this.CarStatusUpdated?.Invoke(this, new CarStatusPacket(_carStatusData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 8) // Final
+            {
+                try
+                {
+                    _finalClassificationData = ByteArrayToData<PacketFinalClassificationData>(receiveBytes);
+                    this.FinalClassificationsUpdated?.Invoke(this, new FinalClassificationPacket(_finalClassificationData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 9) // LobbyInfo
+            {
+                try
+                {
+                    _lobbyInfoData = ByteArrayToData<PacketLobbyInfoData>(receiveBytes);
+                    this.LobbyInfoUpdated?.Invoke(this, new LobbyInfoPacket(_lobbyInfoData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 10) // CarDamage
+            {
+                try
+                {
+                    _carDamageData = ByteArrayToData<PacketCarDamageData>(receiveBytes);
+                    this.CarDamageUpdated?.Invoke(this, new CarDamagePacket(_carDamageData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 11) // SessionHistory
+            {
+                try
+                {
+                    _sessionHistoryData = ByteArrayToData<PacketSessionHistoryData>(receiveBytes);
+                    this.SessionHistoryUpdated?.Invoke(this, new SessionHistoryPacket(_sessionHistoryData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 12) // TyreSetData
+            {
+                try
+                {
+                    _tyreSetData = ByteArrayToData<PacketTyreSetsData>(receiveBytes);
+                    this.TyreSetUpdated?.Invoke(this, new TyreSetPacket(_tyreSetData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 13) // MotionEx
+            {
+                try
+                {
+                    _motionExData = ByteArrayToData<PacketMotionExData>(receiveBytes);
+                    this.MotionExUpdated?.Invoke(this, new ExMotionPacket(_motionExData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 14) // TimeTrial
+            {
+                try
+                {
+                    _timeTrialData = ByteArrayToData<PacketTimeTrialData>(receiveBytes);
+                    this.TimeTrialUpdated?.Invoke(this, new TimeTrialPacket(_timeTrialData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+            else if (_headerData.m_packetId == 15) // LapPositions
+            {
+                try
+                {
+                    _lapPositionData = ByteArrayToData<PacketLapPositionData>(receiveBytes);
+                    this.LapPositionUpdated?.Invoke(this, new LapPositionPacket(_lapPositionData));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
         }
 
         private static T ByteArrayToData<T>(byte[] bytes)

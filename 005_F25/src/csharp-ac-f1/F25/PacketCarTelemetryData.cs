@@ -7,11 +7,11 @@ namespace F25
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct PacketCarTelemetryData
     {
-        // Car telemetry data (repeated for 22 cars)
-        public CarTelemetryData m_carTelemetryData;
+        public PacketHeader m_header;
 
-        // Indicates which button is being pressed. See PacketEventData for flag details.
-        public uint m_buttonStatus;
+        // Car telemetry data (repeated for 22 cars)
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 22)]
+        public CarTelemetryData[] m_carTelemetryData;
 
         // MFD panel information (Updated at 10 Hz)
         public byte m_mfdPanelIndex;

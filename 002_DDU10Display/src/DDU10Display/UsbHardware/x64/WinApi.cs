@@ -84,6 +84,21 @@ namespace DDU10Display
         }
     }
 
+    /// <summary>DISPLAY_DEVICE.StateFlags (wingdi.h).</summary>
+    [Flags]
+    public enum DisplayDeviceStateFlags
+    {
+        AttachedToDesktop = 0x1,
+        MultiDriver = 0x2,
+        PrimaryDevice = 0x4,
+        MirroringDriver = 0x8,
+        VGACompatible = 0x10,
+        Removable = 0x20,
+        Disconnect = 0x2000000,
+        Remote = 0x4000000,
+        ModesPruned = 0x8000000
+    }
+
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
     internal struct DISPLAY_DEVICE
     {

@@ -9,9 +9,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using RaceDirector.Classes;
-using RaceDirector.Classes.DirectInputManager;
+using static RaceDirector.Classes.DirectInputManager;
 using RaceDirector.Hardware;
-using RaceDirector.Hardware.DeviceProperties;
+using static RaceDirector.Hardware.DeviceProperties;
 using RaceDirector.Hardware.Steering_Wheels;
 using Wpf.Ui.Input;
 
@@ -160,7 +160,7 @@ internal partial class MPX_controller : UserControl
     {
         try
         {
-            Process.Start(ManualUrl);
+            Process.Start(new ProcessStartInfo(ManualUrl) { UseShellExecute = true });
         }
         catch (Exception ex)
         {
@@ -177,7 +177,7 @@ internal partial class MPX_controller : UserControl
     {
         if (e.NewValue is bool && (bool)e.NewValue)
         {
-            Dispatcher.BeginInvoke(new Action(() =>
+            Dispatcher.BeginInvoke(new System.Action(() =>
             {
                 HookupSliderEvents(sender);
             }), System.Windows.Threading.DispatcherPriority.Loaded);

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Media;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using RaceDirector.Hardware.Miscellaneous.MLD;
+using static RaceDirector.Hardware.Miscellaneous.MLD;
 
 namespace RaceDirector.Classes.LedEffects
 {

@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NCalc;
+using Expression = NCalc.Expression;
 using System.Windows;
 using System.Windows.Media;
 using SimDataStruct;
-using SimDataStruct.Descriptions;
-using SimDataStruct.Extensions;
 
 
 namespace RaceDirector.Classes.LedEffects

@@ -4,11 +4,12 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using MemoryMappedFileManager;
+using static RaceDirector.Classes.MemoryMappedFileManager;
 using RaceDirector.Classes.devices.SimDash.dashes;
 using RaceDirector.Hardware;
 using RaceDirector.Hardware.DDUs;
 using SimDataStruct;
+using Relative = SimDataStruct.Relative;
 
 namespace RaceDirector.Classes.Sims
 {
@@ -68,7 +69,7 @@ namespace RaceDirector.Classes.Sims
         {
             try
             {
-                _sharedMemory = new SharedMemoryObject<AMS2SharedMemory>(AMS2.SharedMemoryName, allowOpen: true, disposeOnClose: false, createWhenNoFile: true);
+                _sharedMemory = new SharedMemoryObject<AMS2SharedMemory>(AMS2.SharedMemoryName, openExisting: true, useMutex: false);
 
                 // validate the struct definition against the file the game is actually writing
                 AMS2SharedMemory probe = _sharedMemory.Read();

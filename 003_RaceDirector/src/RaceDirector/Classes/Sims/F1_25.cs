@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Timers;
 using System.Windows;
-using static SimDataStruct;
+using SimDataStruct;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -303,10 +303,10 @@ namespace RaceDirector.Classes.Sims
                 {
                     try
                     {
-                        _simData.LFwear = tyreSet.TyreSetsData.m_tyreSetData[playerCarIndex].m_wear;
-                        _simData.RFwear = tyreSet.TyreSetsData.m_tyreSetData[playerCarIndex].m_wear;
-                        _simData.LRwear = tyreSet.TyreSetsData.m_tyreSetData[playerCarIndex].m_wear;
-                        _simData.RRwear = tyreSet.TyreSetsData.m_tyreSetData[playerCarIndex].m_wear;
+                        _simData.LFwear = tyreSet.TyreSetsData.m_tyreSetData[j].m_wear;
+                        _simData.RFwear = tyreSet.TyreSetsData.m_tyreSetData[j].m_wear;
+                        _simData.LRwear = tyreSet.TyreSetsData.m_tyreSetData[j].m_wear;
+                        _simData.RRwear = tyreSet.TyreSetsData.m_tyreSetData[j].m_wear;
                         _simData.predictedLapTime = _simData.bestLapTime + _simData.bestLapDelta;
                     }
                     catch (Exception)

@@ -1248,6 +1248,25 @@ namespace RaceDirector.Classes.Sims
             });
             return changed ? config.ToString(Newtonsoft.Json.Formatting.Indented) : null;
         }
+
+        // Sets the plugin's section in CustomPluginVariables to the given values; true when anything changed.
+        private static bool EnsurePluginConfig(JObject config, string dll, Dictionary<string, int> settings)
+        {
+            if (!(config[dll] is JObject plugin))
+            {
+                plugin = new JObject();
+                config[dll] = plugin;
+            }
+            bool changed = false;
+            foreach (var setting in settings)
+            {
+                if (plugin[setting.Key] is JValue value && value.Type == JTokenType.Integer && value.Value<int>() == setting.Value)
+                    continue;
+                plugin[setting.Key] = setting.Value;
+                changed = true;
+            }
+            return changed;
+        }
         #endregion
 
         private void ResetDriverAids()

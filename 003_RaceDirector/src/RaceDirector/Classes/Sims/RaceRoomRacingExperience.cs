@@ -1,7 +1,6 @@
-using MemoryMappedFileManager;
+using static RaceDirector.Classes.MemoryMappedFileManager;
 using Newtonsoft.Json.Linq;
 using R3E.Data;
-using RaceDirector.Classes.Hardware_Interfaces.FFB;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,7 +35,7 @@ namespace RaceDirector.Classes.Sims
         {
             try
             {
-                _sharedMemory = new SharedMemoryObject<Shared>("$R3E", true);
+                _sharedMemory = new SharedMemoryObject<Shared>("$R3E", true, useMutex: false);
                 LoadCarDatabase();
                 _cancellationTokenSource = new CancellationTokenSource();
                 CreatePollingTask(PollingInterval, _cancellationTokenSource).Start();

@@ -112,7 +112,7 @@ namespace RaceDirector.Classes.Sims
             // Try right away — if telemetry is already
             // live (e.g. user re-selected an already-running iRacing from the
             // dropdown manually) the read succeeds and we skip the timer.
-            IRacingVarTable.Refresh(_wrapper, "connect", logSuccess: true);
+            IRacingVarTable.Refresh(_wrapper, "connect", logUnchanged: true);
             _varTableRecheckAtTick = Environment.TickCount + VarTableRecheckDelayMs;
             _varTableRecheckPending = true;
         }
@@ -162,7 +162,7 @@ namespace RaceDirector.Classes.Sims
                 unchecked(Environment.TickCount - _varTableRecheckAtTick) >= 0)
             {
                 _varTableRecheckPending = false;
-                IRacingVarTable.Refresh(_wrapper, "5 s after connect", logSuccess: true);
+                IRacingVarTable.Refresh(_wrapper, "5 s after connect", logUnchanged: true);
             }
 
             // FFB from raw signals — see IRacingFfbProcessor.

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Brushes = System.Drawing.Brushes;
 using Controls = System.Windows.Controls;
-using HardwareDeviceManager = RaceDirector.Classes.HardwareDeviceManager;
 using Image = System.Windows.Controls.Image;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using TextBox = System.Windows.Controls.TextBox;
@@ -33,7 +32,7 @@ namespace RaceDirector.Hardware.DDUs
         public VirtualDDU5()
         {
             // Initialize virtual devices directly
-            LedDevice = new VirtualLedDevice(NumLeds, VidLeds, PidLeds, mapLeds: false);
+            LedDevice = new VirtualLedDevice(NumLeds, VidLeds, PidLeds, isHidDevice: false);
             DisplayDevice = new VirtualDisplayDevice(typeof(VirtualDDU5));
         }
 

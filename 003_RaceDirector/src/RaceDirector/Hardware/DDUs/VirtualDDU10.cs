@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Brushes = System.Drawing.Brushes;
 using Controls = System.Windows.Controls;
-using HardwareDeviceManager = RaceDirector.Classes.HardwareDeviceManager;
 using Image = System.Windows.Controls.Image;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using TextBox = System.Windows.Controls.TextBox;

@@ -4,7 +4,6 @@ using System;
 using System.Management;
 using System.Net.Http;
 using LibUsbDotNet.LibUsb;
-using static RaceDirector.RDLogo;
 
 namespace RaceDirector.Hardware.Displays
 {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using SimDataStruct;
 using RaceDirector.Classes;
-using RaceDirector.Plugins;
 
 namespace RaceDirector.Hardware.Displays
 {
@@ -70,6 +69,18 @@ namespace RaceDirector.Hardware.Displays
             var deviceName = _deviceType?.Name ?? "VirtualDisplay";
             Logging.Info($"{deviceName}: Virtual display initialized without external plugin (no MMF created)");
             return true;
+        }
+
+        public override string GetConnectedSerialNumber()
+        {
+            // A virtual display has no hardware serial number
+            return null;
+        }
+
+        public override Task<string> GetMatchingLcdSerial(uint ledVid, uint ledPid)
+        {
+            // A virtual display has no USB LCD to match to an LED device
+            return Task.FromResult<string>(null);
         }
 
         // IDisposable implementation

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using LibUsbDotNet.LibUsb;
 using Newtonsoft.Json;
 using SimDataStruct;
-using static RaceDirector.RDLogo;
 using RaceDirector.Classes;
 
 namespace RaceDirector.Hardware.Displays

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using Newtonsoft.Json;
 using RaceDirector.Classes;
-using RaceDirector.Classes.DirectInputManager;
+using static RaceDirector.Classes.DirectInputManager;
 using RaceDirector.Classes.LedEffects;
 using RaceDirector.Views;
 using RaceDirector.Views.MLD;

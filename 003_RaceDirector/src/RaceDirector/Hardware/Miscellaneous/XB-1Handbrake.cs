@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using RaceDirector.Classes;
 using RaceDirector.Views;
 using RaceDirector.Views.Handbrake;
-using RaceDirector.Views.PedalGraph;
+using static RaceDirector.Views.PedalGraph;
 using MessageBox = System.Windows.MessageBox;
 using ChartPoints = RaceDirector.Views.PedalGraph.ChartPoints;
 

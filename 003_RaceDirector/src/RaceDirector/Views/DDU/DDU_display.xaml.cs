@@ -1,5 +1,4 @@
 using RaceDirector.Classes;
-using RaceDirector.Classes.Classes.Plugins;
 using RaceDirector.Hardware;
 using RaceDirector.Hardware.DDUs;
 using RaceDirector.Views.Shared;

@@ -10,7 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using RaceDirector.Hardware;
 using RaceDirector.Hardware.Steering_Wheels;
-using RaceDirector.Hardware.DeviceProperties;
+using static RaceDirector.Hardware.DeviceProperties;
 using RaceDirector.Classes;
 using Wpf.Ui.Input;
 
@@ -108,7 +108,7 @@ namespace RaceDirector.Views.GTSL_Pro
         {
             try
             {
-                Process.Start(ManualUrl);
+                Process.Start(new ProcessStartInfo(ManualUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

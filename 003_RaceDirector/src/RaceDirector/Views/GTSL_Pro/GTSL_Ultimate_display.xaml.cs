@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using RaceDirector.Classes;
 using RaceDirector.Hardware.Steering_Wheels;
 using RaceDirector.Hardware;
-using RaceDirector.Classes.DirectInputManager;
+using static RaceDirector.Classes.DirectInputManager;
 using RaceDirector.Views.Shared;
 
 namespace RaceDirector.Views.GTSL_Pro

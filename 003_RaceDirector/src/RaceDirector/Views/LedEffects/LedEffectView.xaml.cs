@@ -172,7 +172,7 @@ namespace RaceDirector.Views
 
                 leddevice.BlockLeds();
 
-                if (effect == null) leddevice.ResetShowLedsForEdit();
+                if (effect == null) leddevice.ResetShowLedsForEdit(null);
 
                 if (effect != null)
                 {

@@ -7,11 +7,9 @@ using RaceDirector.Classes;
 using RaceDirector.Classes.LedEffects;
 
 using RaceDirector.Views.popups;
-using RaceDirector.Views.usercontrols;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using RaceDirector.Views.ledeffects;
 using PropertyInfo = RaceDirector.Classes.PropertyInfo;
 
 namespace RaceDirector.Views.LedEffects

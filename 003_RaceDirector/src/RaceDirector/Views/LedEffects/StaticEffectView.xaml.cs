@@ -7,12 +7,10 @@ using RaceDirector.Classes;
 using RaceDirector.Classes.LedEffects;
 
 using RaceDirector.Views.popups;
-using RaceDirector.Views.usercontrols;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using RaceDirector.Views.ledeffects;
 using PropertyInfo = RaceDirector.Classes.PropertyInfo;
 
 namespace RaceDirector.Views.LedEffects

@@ -17,6 +17,7 @@ using RaceDirector.Extensions;
 
 namespace RaceDirector.Views.MLD
 {
+    using MLD = RaceDirector.Hardware.Miscellaneous.MLD;
     internal partial class MLD_leds : BaseMldLedControl
     {
         private string _roleNoticeText;
@@ -204,7 +205,14 @@ namespace RaceDirector.Views.MLD
                 Logging.Error($"MLD_leds: Error in SetupLedEffectsControl: {ex.Message}\n{ex.StackTrace}");
             }
             // Restore any unsaved edits the device kept for the selected unit
-            ActiveDevice?.SelectedUnit?.LedDevice?.ResumeEffectEditor();
+            ResumeSuspendedEdit(ActiveDevice?.SelectedUnit);
+        }
+
+        private static void ResumeSuspendedEdit(MldUnit unit)
+        {
+            if (unit?.SuspendedEdit == null) return;
+            unit.LedDevice?.ResumeEffectEditor(unit.SuspendedEdit);
+            unit.SuspendedEdit = null;
         }
 
         private void DeviceSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -216,12 +224,13 @@ namespace RaceDirector.Views.MLD
                 {
                     if (u != null && !ReferenceEquals(u, ActiveDevice.SelectedUnit))
                     {
-                        u.LedDevice?.SuspendEffectEditor();
+                        u.SuspendedEdit = u.LedDevice?.SuspendEffectEditor() ?? u.SuspendedEdit;
                     }
                 }
 
                 // Update the LED device for the selected unit
                 LedEffectsControl.LedDevice = ActiveDevice.SelectedUnit.LedDevice;
+                ResumeSuspendedEdit(ActiveDevice.SelectedUnit);
 
                 // Refresh profiles for the newly selected device
                 LedEffectsControl.RefreshProfilesExternal();

@@ -10,9 +10,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using RaceDirector.Classes;
-using RaceDirector.Classes.DirectInputManager;
+using static RaceDirector.Classes.DirectInputManager;
 using RaceDirector.Hardware;
-using RaceDirector.Hardware.DeviceProperties;
+using static RaceDirector.Hardware.DeviceProperties;
 using RaceDirector.Hardware.Steering_Wheels;
 using Usb.Events;
 using Wpf.Ui.Input;
@@ -126,7 +126,7 @@ internal partial class P963_controller : UserControl
     {
         try
         {
-            Process.Start(ManualUrl);
+            Process.Start(new ProcessStartInfo(ManualUrl) { UseShellExecute = true });
         }
         catch (Exception ex)
         {

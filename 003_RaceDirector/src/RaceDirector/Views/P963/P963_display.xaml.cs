@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using RaceDirector.Classes;
-using RaceDirector.Classes.DirectInputManager;
+using static RaceDirector.Classes.DirectInputManager;
 using RaceDirector.Hardware.Steering_Wheels;
 using RaceDirector.Views.Shared;
 using Wpf.Ui.Input;

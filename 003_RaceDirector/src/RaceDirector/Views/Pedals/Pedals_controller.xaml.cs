@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RaceDirector.Classes;
 using RaceDirector.Views.popups;
-using static RaceDirector.Classes.Mapper;
 using static RaceDirector.Hardware.ButtonDevice;
 using Path = System.IO.Path;
 using RaceDirector.Hardware;

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using RaceDirector.Annotations;
 using RaceDirector.Hardware;
 using RaceDirector.Hardware.Miscellaneous;
-using RaceDirector.Views.Firmware;
 using Usb.Events;
 using System.Windows;
 using RaceDirector.Classes;
@@ -23,7 +22,7 @@ namespace RaceDirector.Views.Pedals
     internal partial class Pedals_firmware : UserControl, INotifyPropertyChanged
     {
         private bool _isUpdateAvailable;
-        public Miscellaneous.XP_1Pedals ActiveDevice { get; }
+        public XP_1Pedals ActiveDevice { get; }
 
         public ICommand StartFirmwareUpdate { get; }
 
@@ -38,7 +37,7 @@ namespace RaceDirector.Views.Pedals
             }
         }
 
-        internal Pedals_firmware(Miscellaneous.XP_1Pedals pedals)
+        internal Pedals_firmware(XP_1Pedals pedals)
         {
             StartFirmwareUpdate = new RelayCommand<bool?>(StartUpdate, CanUpdate);
 

@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using Path = System.IO.Path;
 using System.Security.Cryptography;
 using System.Dynamic;
-using RaceDirector.Updater.Settings;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;

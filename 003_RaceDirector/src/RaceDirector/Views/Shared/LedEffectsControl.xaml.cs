@@ -668,7 +668,7 @@ public partial class LedEffectsControl : UserControl, INotifyPropertyChanged
         if (LedDevice == null || !LedDevice.BlockLedsStatus)
             return;
 
-        foreach (var effectView in FindVisualChildren<Views.Shared.LedEffectView>(this).ToList())
+        foreach (var effectView in FindVisualChildren<LedEffectView>(this).ToList())
         {
             var expander = effectView.FindName("effectExpander") as Expander;
             if (expander is { IsExpanded: true })

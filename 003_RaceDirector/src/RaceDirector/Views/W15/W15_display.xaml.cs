@@ -1,6 +1,5 @@
 using RaceDirector.Classes;
 using RaceDirector.Hardware.Steering_Wheels;
-using RaceDirector.Views.Helpers;
 using RaceDirector.Views.Shared;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using RaceDirector.Classes;
 using RaceDirector.Hardware.Steering_Wheels;
-using RaceDirector.Views.Helpers;
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;

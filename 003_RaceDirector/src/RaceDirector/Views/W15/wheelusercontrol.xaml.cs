@@ -38,7 +38,7 @@ namespace RaceDirector.Views.W15
             
             // Toggle the encoder setting
             Hardware.DeviceProperties.EncoderSetting  newSetting = Device.EncoderSettings[int.Parse(encoderIndex)] == Hardware.DeviceProperties.EncoderSetting .Absolute
-                ? Hardware.DeviceProperties.EncoderSetting .Relative
+                ? Hardware.DeviceProperties.EncoderSetting .Incremental
                 : Hardware.DeviceProperties.EncoderSetting .Absolute;
             
             Device.EncoderSettings[int.Parse(encoderIndex)] = newSetting;

@@ -8,6 +8,7 @@ using RaceDirector.Classes;
 using RaceDirector.Hardware.Miscellaneous;
 
 namespace RaceDirector.Views.popups;
+using MLD = RaceDirector.Hardware.Miscellaneous.MLD;
 
 /// <summary>
 /// Maps the serial numbers of a loaded profile onto the MLD modules that are

@@ -69,7 +69,7 @@ namespace RaceDirector.Classes
             {
                 _checkInProgress = true;
                 using var ping = new Ping();
-                var reply = await ping.SendPingAsync(PingHost, 2000); // 2 second timeout
+                var reply = await ping.SendPingAsync(SettingsManager.ActiveSettings?.ConnectivityCheckHost ?? PingHost, 2000); // 2 second timeout
                 _lastCheck = DateTime.Now;
 
                 if (reply?.Status == IPStatus.Success)

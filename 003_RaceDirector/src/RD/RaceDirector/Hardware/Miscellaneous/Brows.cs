@@ -4,9 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using RaceDirector.Classes;
-using RaceDirector.Hardware.Communication;
 using RaceDirector.Views;
-using RaceDirector.Views.Brows;
 
 // ReSharper disable once CheckNamespace
 namespace RaceDirector.Hardware.Miscellaneous

@@ -164,16 +164,16 @@ namespace RaceDirector.Classes.LedEffects
                 {
                     // Blink off phase - apply Color2 (blink off color)
                     // P963: apply to all 10 LEDs for redline flash effect
-                    bool hasColor2 = _cachedCarData.RedlineColor2.R != 0 ||
-                                    _cachedCarData.RedlineColor2.G != 0 ||
-                                    _cachedCarData.RedlineColor2.B != 0;
+                    bool hasColor2 = _cachedCarData.RedlineColor2.r != 0 ||
+                                    _cachedCarData.RedlineColor2.g != 0 ||
+                                    _cachedCarData.RedlineColor2.b != 0;
 
                     if (hasColor2)
                     {
                         Color blinkOffColor = Color.FromRgb(
-                            _cachedCarData.RedlineColor2.R,
-                            _cachedCarData.RedlineColor2.G,
-                            _cachedCarData.RedlineColor2.B);
+                            _cachedCarData.RedlineColor2.r,
+                            _cachedCarData.RedlineColor2.g,
+                            _cachedCarData.RedlineColor2.b);
 
                         for (int i = 0; i < P963LedCount; i++)
                         {
@@ -200,9 +200,9 @@ namespace RaceDirector.Classes.LedEffects
                 if (!_cachedCarData.RedlinePatternBlink)
                 {
                     Color redlineColor = Color.FromRgb(
-                        _cachedCarData.RedlineColor.R,
-                        _cachedCarData.RedlineColor.G,
-                        _cachedCarData.RedlineColor.B);
+                        _cachedCarData.RedlineColor.r,
+                        _cachedCarData.RedlineColor.g,
+                        _cachedCarData.RedlineColor.b);
 
                     for (int i = 0; i < P963LedCount; i++)
                     {

@@ -152,7 +152,7 @@ namespace RaceDirector.Views.W15
         {
             try
             {
-                System.Diagnostics.Process.Start(ManualUrl);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ManualUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

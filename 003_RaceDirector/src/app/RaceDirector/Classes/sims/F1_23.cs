@@ -476,7 +476,7 @@ namespace RaceDirector.Classes.Sims
                 _simData.drs = 2;
                 _simData.DRSActive = 2;
             }
-            else if (_telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
+            else if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
             {
                 _simData.drs = 3;
                 _simData.DRSActive = 3;
@@ -497,12 +497,12 @@ namespace RaceDirector.Classes.Sims
 
 
             //block pit launch
-            if (_lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 0 || _simData.pitLimiterActive) _blockSpecialScreen = true;
+            if (_lapData != null && _lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 0 || _simData.pitLimiterActive) _blockSpecialScreen = true;
 
 
             if (_blockSpecialScreen && _blockTimerRunning == false)
             {
-                if (_lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 3 && _simData.pitLimiterActive == false)
+                if (_lapData != null && _lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 3 && _simData.pitLimiterActive == false)
                 {
                     _blockTimerRunning = true;
                     blockSpecialScreenAfterStart.Start();
@@ -623,7 +623,7 @@ namespace RaceDirector.Classes.Sims
 
             _simData.f1RevLeds = _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_revLightsBitValue;
 
-            if (_lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 0)
+            if (_lapData != null && _lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 0)
             {
                 _simData.gearSync = 0;
                 _simData.fuelLapTargetDelta = 0;

@@ -62,8 +62,8 @@ namespace RaceDirector.Views
         {
             try
             {
-                System.Diagnostics.Process.Start(
-                    "https://shop.example/products/racing-wheel");
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+                    "https://shop.example/products/racing-wheel") { UseShellExecute = true });
             }
             catch (Exception ex)
             {
