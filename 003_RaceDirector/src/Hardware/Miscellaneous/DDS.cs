@@ -134,6 +134,7 @@ namespace RaceDirector.Hardware.Miscellaneous
                     new TabItem { Header = "Presets", Content = new DDS_presets() },
                     new TabItem { Header = "Live data", Content = new DDS_livedata() },
                     new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) },
+                    new TabItem { Header = "Support", Content = new DDS_support() },
                     new TabItem
                     {
                         Header = "Controller",

@@ -40,7 +40,8 @@ internal class XP_1Pedals : XB_1Handbrake
     public override List<TabItem> GetDeviceTabs() =>
     [
         new TabItem { Header = "Controller", Content = new Pedals_controller(this) },
-        new TabItem { Header = "Firmware", Content = new Pedals_firmware(this) }
+        new TabItem { Header = "Firmware", Content = new Pedals_firmware(this) },
+        new TabItem { Header = "Support", Content = new Pedals_support() }
     ];
 
     // The pedals are updated from their own firmware page (USB drive or the maker's updater), so the entry only tells whether one is due.

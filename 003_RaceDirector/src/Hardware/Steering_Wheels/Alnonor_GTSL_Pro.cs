@@ -51,7 +51,8 @@ namespace RaceDirector.Hardware.Steering_Wheels
         [
             new TabItem { Header = "Controller", Content = new GTSL_Pro_controller(this) },
             new TabItem { Header = "LEDs", Content = new GTSL_Pro_leds(this) },
-            new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) }
+            new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) },
+            new TabItem { Header = "Support", Content = new GTSL_Pro_support() }
         ];
 
         #region State shown by the controller page

@@ -46,7 +46,8 @@ namespace RaceDirector.Hardware.Steering_Wheels
             new TabItem { Header = "Controller", Content = new GTSL_Pro_controller(this) },
             new TabItem { Header = "Display", Content = new GTSL_Ultimate_display(this) },
             new TabItem { Header = "LEDs", Content = new GTSL_Pro_leds(this) },
-            new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) }
+            new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) },
+            new TabItem { Header = "Support", Content = new GTSL_Pro_support() }
         ];
 
         public override async Task<bool> Initialise()
@@ -68,6 +69,8 @@ namespace RaceDirector.Hardware.Steering_Wheels
                     DisplayDevice.MaxPage = SelectedDash.pages.Length - 1;
                     DisplayDevice.SetDash("DDUDash", SelectedDash);
                 }
+                DirectInputManager.ControllerAction -= HandleController;
+                DirectInputManager.ControllerAction += HandleController;
             }
             catch (Exception ex)
             {
@@ -76,6 +79,17 @@ namespace RaceDirector.Hardware.Steering_Wheels
             }
 
             return await base.Initialise();
+        }
+
+        /// <summary>Dash page buttons bound on the display page.</summary>
+        private void HandleController(DirectInputManager.BindingWithDevice action)
+        {
+            if (action.DeviceName != GetType().Name || DisplayDevice == null)
+                return;
+            if (action.Binding.Action == DirectInputManager.Action.DASH_NEXT_PAGE)
+                DisplayDevice.IncrementPage();
+            else if (action.Binding.Action == DirectInputManager.Action.DASH_PREVIOUS_PAGE)
+                DisplayDevice.DecrementPage();
         }
 
         protected override async Task<bool> AdoptFoundDevices(LedDevice ledDevice, ButtonDevice buttonDevice)

@@ -48,7 +48,8 @@ namespace RaceDirector.Hardware.Steering_Wheels
         [
             new TabItem { Header = "Controller", Content = new MPX_controller(this) },
             new TabItem { Header = "LEDs", Content = new MPX_leds(this) },
-            new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) }
+            new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) },
+            new TabItem { Header = "Support", Content = new MPX_support() }
         ];
 
         #region State shown by the controller page

@@ -146,7 +146,8 @@ namespace RaceDirector.Hardware.Steering_Wheels
                 new TabItem { Header = "Controller", Content = new W15_controller(this) },
                 new TabItem { Header = "Display", Content = new W15_display(this) },
                 new TabItem { Header = "LEDs", Content = new W15_leds(this) },
-                new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) }
+                new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) },
+                new TabItem { Header = "Support", Content = new W15_support() }
             };
 
             return items;

@@ -100,6 +100,17 @@ namespace RaceDirector.Hardware.Steering_Wheels
 
         #endregion
 
+        /// <summary>Dash page buttons bound on the display page.</summary>
+        private void HandleController(DirectInputManager.BindingWithDevice action)
+        {
+            if (action.DeviceName != GetType().Name || DisplayDevice == null)
+                return;
+            if (action.Binding.Action == DirectInputManager.Action.DASH_NEXT_PAGE)
+                DisplayDevice.IncrementPage();
+            else if (action.Binding.Action == DirectInputManager.Action.DASH_PREVIOUS_PAGE)
+                DisplayDevice.DecrementPage();
+        }
+
         public override FirmwareVersion[] FirmwareUpdates
         {
             get
@@ -156,6 +167,8 @@ namespace RaceDirector.Hardware.Steering_Wheels
                 await LedDevice.Initialise();
                 await ButtonDevice.Initialise();
 
+                DirectInputManager.ControllerAction -= HandleController;
+                DirectInputManager.ControllerAction += HandleController;
                 var serial = ButtonDevice.GetSerialDevice();
                 if (serial != null)
                 {

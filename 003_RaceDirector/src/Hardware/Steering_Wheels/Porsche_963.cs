@@ -67,7 +67,8 @@ namespace RaceDirector.Hardware.Steering_Wheels
             new TabItem { Header = "Controller", Content = new P963_controller(this) },
             new TabItem { Header = "Display", Content = new P963_display(this) },
             new TabItem { Header = "LEDs", Content = new P963_leds(this) },
-            new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) }
+            new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) },
+            new TabItem { Header = "Support", Content = new P963_support() }
         ];
 
         #region State shown by the controller page
@@ -126,6 +127,17 @@ namespace RaceDirector.Hardware.Steering_Wheels
 
         #endregion
 
+        /// <summary>Dash page buttons bound on the display page.</summary>
+        private void HandleController(DirectInputManager.BindingWithDevice action)
+        {
+            if (action.DeviceName != GetType().Name || DisplayDevice == null)
+                return;
+            if (action.Binding.Action == DirectInputManager.Action.DASH_NEXT_PAGE)
+                DisplayDevice.IncrementPage();
+            else if (action.Binding.Action == DirectInputManager.Action.DASH_PREVIOUS_PAGE)
+                DisplayDevice.DecrementPage();
+        }
+
         public override FirmwareVersion[] FirmwareUpdates
         {
             get
@@ -180,6 +192,8 @@ namespace RaceDirector.Hardware.Steering_Wheels
                 await LedDevice.Initialise();
                 await ButtonDevice.Initialise();
 
+                DirectInputManager.ControllerAction -= HandleController;
+                DirectInputManager.ControllerAction += HandleController;
                 HidDevice.DevicePropertiesChanged -= DevicePropertiesChanged;
                 HidDevice.DevicePropertiesChanged += DevicePropertiesChanged;
                 DevicePropertiesChanged();

@@ -27,7 +27,6 @@ namespace RaceDirector.Classes
             _active = profile;
             _queuedForConnect = queueDeviceApply && !SoloManager.IsConnected ? profile?.ProfileName : null;
             SoloCommsLog.Log($"DdsProfileSync: active profile '{ActiveProfileName}' ({reason})");
-            if (!queueDeviceApply) IsSynced = false;
             Changed?.Invoke();
             Evaluate(reason);
         }

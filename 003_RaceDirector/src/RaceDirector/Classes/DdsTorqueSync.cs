@@ -27,18 +27,18 @@ namespace RaceDirector.Classes
         /// <summary>This machine's manual value (settings.json), used while the autotune is off.</summary>
         public static double ManualReal => SettingsManager.ActiveSettings?.DdsTorqueSyncManualReal ?? 0.2;
 
-        /// <summary>Writes the value to the drive; a manual value (autotune off) is also kept in the settings.</summary>
+        /// <summary>Writes the value to the drive; a manual value (autotune off) is kept in the settings even while no drive is connected.</summary>
         public static async Task<bool> SetAsync(double value01, string source, bool notifyUi)
         {
-            if (!await SoloManager.WriteParameterAsync(P.TorqueSyncSet, value01, P.TorqueSyncDataType))
-            {
-                Logging.Warn($"DdsTorqueSync: write of {value01.ToString("0.000", CultureInfo.InvariantCulture)} from {source} failed");
-                return false;
-            }
             if (!SettingsManager.ActiveSettings.DdsTorqueSyncAutotune && source != "autotune")
             {
                 SettingsManager.ActiveSettings.DdsTorqueSyncManualReal = value01;
                 SettingsManager.Save();
+            }
+            if (!await SoloManager.WriteParameterAsync(P.TorqueSyncSet, value01, P.TorqueSyncDataType))
+            {
+                Logging.Warn($"DdsTorqueSync: write of {value01.ToString("0.000", CultureInfo.InvariantCulture)} from {source} failed");
+                return false;
             }
             AdoptWithoutWrite(value01, source);
             if (notifyUi) OverlayNotification.Show($"TorqueSync {value01.ToString("0.000", CultureInfo.InvariantCulture)}", false);

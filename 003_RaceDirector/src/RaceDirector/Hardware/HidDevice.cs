@@ -263,7 +263,7 @@ public class HidDevice : HardwareInterface
     internal override int[] GetEncoderPosition(bool refresh)
     {
         if (refresh)
-            Read(SETTING_ENCODER_POSITIONS).Wait(ReplyTimeoutMs);
+            Task.Run(() => Read(SETTING_ENCODER_POSITIONS)).Wait(ReplyTimeoutMs); // off the caller's (UI) context
         return DeviceProperties.EncoderPosition ?? new int[0];
     }
 
@@ -388,7 +388,7 @@ public class HidDevice : HardwareInterface
     }
 
     /// <summary>Stores the values of an input report in DeviceProperties.</summary>
-    internal void HandleReply(byte[] report)
+    private void HandleReply(byte[] report)
     {
         var setting = report[2];
         switch (setting)

@@ -1,10 +1,12 @@
+using System.Windows;
 using System.Windows.Controls;
 using RaceDirector.Hardware;
+using RaceDirector.Views.popups;
 
 namespace RaceDirector.Views
 {
     /// <summary>
-    /// The page of the selected device: its own tabs (GridDevice.GetDeviceTabs).
+    /// The page of the selected device: its own tabs (GridDevice.GetDeviceTabs), and the help text of the tab shown.
     /// </summary>
     public partial class DeviceView : UserControl
     {
@@ -19,5 +21,9 @@ namespace RaceDirector.Views
             foreach (TabItem tab in device.GetDeviceTabs())
                 DeviceTabs.Items.Add(tab);
         }
+
+        /// <summary>Help texts are kept per page type (Modals_Help, e.g. "W15_controller").</summary>
+        private void Help_Click(object sender, RoutedEventArgs e)
+            => new Modals_Help().OpenModal(Device, DeviceTabs.SelectedContent?.GetType().Name);
     }
 }

@@ -97,17 +97,8 @@ namespace RaceDirector.Hardware.Miscellaneous
 
         #region Setup
 
-        public bool AdvancedMode
-        {
-            get => _config.AdvancedMode;
-            set
-            {
-                if (_config.AdvancedMode == value) return;
-                _config.AdvancedMode = value;
-                OnPropertyChanged();
-                UpdateLedPage();
-            }
-        }
+        /// <summary>Whether the buttons are mapped per page (<see cref="PageMap"/>) instead of one joystick button each.</summary>
+        public bool AdvancedMode => _config.AdvancedMode;
 
         /// <summary>The profile the setup was last loaded from or saved as; null for none.</summary>
         public string ActiveProfileName

@@ -80,7 +80,8 @@ namespace RaceDirector.Hardware.Miscellaneous
             return new List<TabItem>
             {
                 new TabItem { Header = "LEDs", Content = new MLD_leds(this) },
-                new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) }
+                new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) },
+                new TabItem { Header = "Support", Content = new MLD_support() }
             };
         }
 

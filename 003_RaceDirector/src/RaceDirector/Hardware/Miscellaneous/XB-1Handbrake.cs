@@ -39,6 +39,7 @@ internal class XB_1Handbrake : GridDevice
             Header = "Firmware", 
             Content = new FirmwareUpdate(this) 
         });
+        tabs.Add(new TabItem { Header = "Support", Content = new Handbrake_support() });
         return tabs;
     }
 
