@@ -25,6 +25,12 @@ namespace SoloApiServer
         private static readonly ConcurrentDictionary<string, bool> _connectedPorts = new ConcurrentDictionary<string, bool>();
         // Parameter values by "port/device/register".
         private static readonly ConcurrentDictionary<string, JToken> _parameters = new ConcurrentDictionary<string, JToken>();
+        // The drive reports a setting at its own read register (RaceDirector's DDS_controller.Parameters: set -> get).
+        private static readonly Dictionary<string, string> _readRegisterOf = new Dictionary<string, string>
+        {
+            ["03"] = "8C", ["08"] = "C7", ["17"] = "91", ["18"] = "92", ["21"] = "AA", ["22"] = "AB", ["23"] = "AC",
+            ["24"] = "AD", ["25"] = "AE", ["31"] = "BC", ["32"] = "BD", ["34"] = "BF", ["35"] = "C0", ["37"] = "D0"
+        };
         private static readonly ConcurrentDictionary<string, JObject> _mmap = new ConcurrentDictionary<string, JObject>();
         private static readonly ConcurrentDictionary<string, bool> _packages = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         private static JObject _flashStatus = new JObject { ["running"] = false, ["progress"] = 0, ["phase"] = "idle" };
@@ -165,6 +171,7 @@ namespace SoloApiServer
                     {
                         if (json["value"] == null) return (400, Error("value missing"));
                         _parameters[key] = json["value"];
+                        if (_readRegisterOf.TryGetValue(Register(s[8]), out string readRegister)) _parameters[prefix + readRegister] = json["value"];
                         return (200, new JObject { ["value"] = json["value"] });
                     }
                     if (method == "GET")

@@ -30,6 +30,7 @@ namespace DDU10Display
         private int _dashDisplayIndex;
         private byte _brightness;
         private long _tick;
+        private int _shutdownStarted;
 
         internal MainWindow(DDUBase driver)
         {
@@ -66,7 +67,14 @@ namespace DDU10Display
 
         private void DDU10DataTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (Globals.shuttingDown || !Monitor.TryEnter(_tickLock))
+            if (Globals.shuttingDown)
+            {
+                // a driver that lost its device stops the plugin
+                Shutdown();
+                return;
+            }
+
+            if (!Monitor.TryEnter(_tickLock))
             {
                 return;
             }
@@ -171,7 +179,7 @@ namespace DDU10Display
 
         internal void Shutdown()
         {
-            if (Globals.shuttingDown)
+            if (Interlocked.Exchange(ref _shutdownStarted, 1) != 0)
             {
                 return;
             }

@@ -103,7 +103,7 @@ namespace RaceDirector.Hardware.Steering_Wheels
                     DisplayDevice.DecrementPage();
                     break;
                 case DirectInputManager.Action.W15_LAUNCH_PRACTICE_ACTIVE:
-                    if (_launchPracticeStart == null)
+                    if (!SimConnectorManager.SimDataStruct.launchPractice)   // a finished run keeps its results up until toggled off
                         StartLaunchPractice();
                     else
                         StopLaunchPractice();
@@ -141,7 +141,7 @@ namespace RaceDirector.Hardware.Steering_Wheels
 
         private void StopLaunchPractice()
         {
-            if (_launchPracticeStart == null)
+            if (!SimConnectorManager.SimDataStruct.launchPractice)
                 return;
             _launchPracticeStart = null;
             var data = SimConnectorManager.SimDataStruct;

@@ -47,7 +47,7 @@ public class HidDevice : HardwareInterface
     private const byte SETTING_BOOTLOADER = 0x7F;
 
     private const int LedsPerReport = (ReportLength - 4) / 3;
-    private const int MaxLeds = 128;
+    private const int MaxLeds = 256;   // the first LED of a report is one byte; the MLD has 150
     private const int ReplyTimeoutMs = 1000;
 
     /// <summary>Raised when a device reports its properties (bite point, wheel mode, clutch mode, encoders).</summary>
@@ -419,6 +419,9 @@ public class HidDevice : HardwareInterface
                 break;
             case SETTING_BRAKE_RAW:
                 DeviceProperties.BrakeRawValue = (report[3] | report[4] << 8).ToString();
+                break;
+            case SETTING_CURRENT_PAGE:   // the buttonbox reports its page when it is changed on the box
+                DeviceProperties.CurrentPage = report[3];
                 break;
         }
 

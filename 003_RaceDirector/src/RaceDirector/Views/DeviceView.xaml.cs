@@ -19,7 +19,10 @@ namespace RaceDirector.Views
             if (device == null) return;
 
             foreach (TabItem tab in device.GetDeviceTabs())
+            {
+                (tab.Parent as ItemsControl)?.Items.Remove(tab); // cached tabs (DDS) are still held by the previous page
                 DeviceTabs.Items.Add(tab);
+            }
         }
 
         /// <summary>Help texts are kept per page type (Modals_Help, e.g. "W15_controller").</summary>

@@ -101,7 +101,7 @@ namespace RaceDirector.Classes.LedEffects
 
             var display = now < _deltaUntil
                 ? new LapTimerDisplay(LapTimerDisplayKind.Delta, data.bestLapDeltaPreviousLap)
-                : new LapTimerDisplay(LapTimerDisplayKind.Timer, data.currentLapTime);
+                : new LapTimerDisplay(LapTimerDisplayKind.Timer, data.currentLapTime / 1000);   // the sims give the lap time in ms
             Color colour = display.Kind != LapTimerDisplayKind.Delta ? _timerColor
                 : display.Value <= 0 ? _fasterColor : _slowerColor;
 
