@@ -1200,7 +1200,7 @@ namespace RaceDirector.Classes
             }
         }
 
-        // Firmware number from a version string: the digits after the last '_' that follow a
+        // Firmware number from a version string: the hex digits after the last '_' that follow a
         // non-digit prefix. -1 when no number can be extracted.
         public static int ParseSoloFirmwareNumber(string version)
         {
@@ -1210,7 +1210,7 @@ namespace RaceDirector.Classes
             if (u >= 0) s = s.Substring(u + 1);
             int i = 0;
             while (i < s.Length && !Char.IsDigit(s[i])) i++;
-            return i > 0 && i < s.Length && Int32.TryParse(s.Substring(i), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int n) ? n : -1;
+            return i > 0 && i < s.Length && Int32.TryParse(s.Substring(i), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out int n) ? n : -1;
         }
 
         // ---- Shared memory (mmap) methods ----

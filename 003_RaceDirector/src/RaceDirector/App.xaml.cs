@@ -1,4 +1,6 @@
+using System;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using RaceDirector.Classes;
 
@@ -24,7 +26,16 @@ namespace RaceDirector
             // The window's constructor runs the start-up: logging, settings, hardware detection, Start.StartAll.
             var window = new RaceDirector.MainWindow();
             ErrorReporter.Initialize();
+            DispatcherUnhandledException += (_, args) => ErrorReporter.CaptureExceptionSync(args.Exception, "DispatcherUnhandledException");
+            AppDomain.CurrentDomain.UnhandledException += (_, args) => ErrorReporter.CaptureExceptionSync(args.ExceptionObject as Exception, "UnhandledException");
+            TaskScheduler.UnobservedTaskException += (_, args) => ErrorReporter.CaptureException(args.Exception, "UnobservedTaskException");
             window.Show();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            ErrorReporter.Shutdown();
+            base.OnExit(e);
         }
     }
 }

@@ -124,6 +124,8 @@ namespace RaceDirector.Classes
             {
                 Logging.Error($"Application shutdown error: {ex}");
             }
+
+            LogSessionManager.Close();
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -14,7 +15,10 @@ using LibUsbDotNet.Info;
 using LibUsbDotNet.LibUsb;
 using LibUsbDotNet.Main;
 using Newtonsoft.Json;
+using SimDataStruct;
 using Xunit;
+using DashManager = RaceDirector.Classes.DashManager;
+using SettingsManager = RaceDirector.Classes.SettingsManager;
 
 namespace RaceDirector.Tests.DDU10Display
 {
@@ -24,17 +28,8 @@ namespace RaceDirector.Tests.DDU10Display
     {
         private const int VocoreFrameLength = 854 * 480 * 2;
 
-        [Fact]
-        public void DashFileLoadsIntoTheModel()
+        static DisplayPluginTests()
         {
-            const string json = @"{ ""Name"": ""Basic"", ""author"": ""a"", ""pages"": [
-                { ""page"": 0, ""items"": [
-                    { ""type"": ""text"", ""X"": 10, ""Y"": 20, ""font"": ""Arial"", ""text"": ""N"",
-                      ""bindings"": [ { ""property"": ""text"", ""expression"": ""[dd.gear]"", ""format"": ""0"", ""updateInterval"": 100, ""fallback"": ""-"" } ] },
-                    { ""type"": ""group"", ""X"": 100, ""Y"": 50, ""items"": [ { ""type"": ""rectangle"", ""X"": 110, ""Y"": 60, ""fill"": ""#FF0000"" } ] },
-                    { ""type"": ""instance"", ""X"": 5, ""items"": [ { ""type"": ""text"", ""text"": ""RPM"" } ] } ] },
-                { ""page"": 1, ""items"": [] } ] }";
-
             // JsonKnownTypes looks for PageItem's kinds among all types of the plugin assembly; here its WPF types
             // do not load, so it is handed the ones that do
             JsonKnownTypesSettingsManager.GetDerivedByBase = parent =>
@@ -48,6 +43,18 @@ namespace RaceDirector.Tests.DDU10Display
                     return ex.Types.Where(type => type != null).ToArray();
                 }
             };
+        }
+
+        [Fact]
+        public void DashFileLoadsIntoTheModel()
+        {
+            const string json = @"{ ""Name"": ""Basic"", ""author"": ""a"", ""pages"": [
+                { ""page"": 0, ""items"": [
+                    { ""type"": ""text"", ""X"": 10, ""Y"": 20, ""font"": ""Arial"", ""text"": ""N"",
+                      ""bindings"": [ { ""property"": ""text"", ""expression"": ""[dd.gear]"", ""format"": ""0"", ""updateInterval"": 100, ""fallback"": ""-"" } ] },
+                    { ""type"": ""group"", ""X"": 100, ""Y"": 50, ""items"": [ { ""type"": ""rectangle"", ""X"": 110, ""Y"": 60, ""fill"": ""#FF0000"" } ] },
+                    { ""type"": ""instance"", ""X"": 5, ""items"": [ { ""type"": ""text"", ""text"": ""RPM"" } ] } ] },
+                { ""page"": 1, ""items"": [] } ] }";
 
             var dash = JsonConvert.DeserializeObject<GridDash>(json);
 
@@ -61,6 +68,23 @@ namespace RaceDirector.Tests.DDU10Display
             Assert.Equal("#FF0000", rectangle.fill);
             Assert.Empty(rectangle.bindings);
             Assert.IsType<PageText>(Assert.Single(Assert.IsType<PageInstance>(dash.pages[0].items[2]).items));
+        }
+
+        [Fact]
+        public void ShippedDashesLoadForEachDashTypeAndDraw()
+        {
+            // DDU10 reads Settings\Dash\DDU10Dash, the DDU5 and the wheel screens GetDataPath(.., "dashes")
+            foreach (var (folder, device) in new[] { (Path.Combine(AppContext.BaseDirectory, "Settings", "Dash", "DDU10Dash"), "DDU10"), (SettingsManager.GetDataPath("W15", "dashes"), "Mercedes_W15") })
+            {
+                var dash = DashManager.LoadDashes(folder, device).First();
+                Assert.NotEmpty(dash.pages);
+
+                // the file DisplayDevice.SetDash hands the plugin: <dash type>\<Name, spaces as _>.json
+                var model = JsonConvert.DeserializeObject<GridDash>(File.ReadAllText(Path.Combine(folder, dash.Name.Replace(" ", "_") + ".json")));
+                var expressions = model.pages.SelectMany(page => page.items).SelectMany(item => item.bindings).Select(binding => binding.expression).ToList();
+                Assert.Equal(new[] { "[dd.gear]", "[dd.speed]", "[dd.RPM]" }, expressions);
+                Assert.All(expressions, expression => Assert.NotNull(typeof(DataStruct).GetField(expression.Trim('[', ']').Split('.')[1])));
+            }
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using RaceDirector.Classes;
+using RaceDirector.Hardware.Miscellaneous;
 using Xunit;
 
 namespace RaceDirector.Tests.Dds
@@ -60,6 +61,19 @@ namespace RaceDirector.Tests.Dds
             SettingsManager.ActiveSettings.SoloApiPort = _server.Port;
             await SoloManager.InitializeAsync();
             Assert.True(await SoloManager.ConnectPortAsync("COM7"));
+        }
+
+        // The download list's build "001004" names the package DD350390_DD001004 (hex, as the firmware files are
+        // named); the server's package of that name is picked, and its number is the release's.
+        [Fact]
+        public void ReleaseFromTheDownloadListIsPickedFromTheServerPackages()
+        {
+            var list = new[] { new FirmwareVersion { DeviceType = "dds39", Build = "001004", Filehash = "ab" } };
+            var release = DDS.FindRelease(DDS.Hardware39, list);
+
+            Assert.Equal("DD350390_DD001004", release.Package);
+            Assert.Equal(release.Package, DDS.PickFirmwarePackage(new[] { "DD350390_DD000FFF", release.Package }, DDS.Hardware39));
+            Assert.Equal(release.Number, SoloManager.ParseSoloFirmwareNumber(release.Package));
         }
 
         [Fact]

@@ -52,6 +52,18 @@ namespace RaceDirector.Tests.F1
             return data;
         }
 
+        // Car motion (22 cars, 60 bytes a car): world position X, Y (up) and Z (floats) at 0, 4, 8; the rest at 0.
+        public static byte[] Motion(ushort format, params (byte car, float x, float z)[] cars)
+        {
+            var data = Packet(format, 0, 29 + 22 * 60);
+            foreach (var (car, x, z) in cars)
+            {
+                BinaryPrimitives.WriteSingleLittleEndian(data.AsSpan(29 + car * 60), x);
+                BinaryPrimitives.WriteSingleLittleEndian(data.AsSpan(29 + car * 60 + 8), z);
+            }
+            return data;
+        }
+
         // Event: 4-byte code at 29, details at 33 (start lights: numLights).
         public static byte[] Event(ushort format, string code, byte detail)
         {

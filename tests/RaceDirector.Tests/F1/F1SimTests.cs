@@ -120,6 +120,50 @@ namespace RaceDirector.Tests.F1
             }
         }
 
+        // A short datagram parses as an empty packet; F1_23 skips it, as F1_24 and F1_25 do, and reads the next.
+        [Fact]
+        public void F1_23SkipsAShortDatagram()
+        {
+            var sim = new F1_23();
+            int port = ListenOnFreePort();
+            sim.Connect().Wait();
+            try
+            {
+                Send(port, Packet(2023, 2, 40), Packet(2023, 6, 40), LapData(2023, 22, 92000, 6, 2), Telemetry(2023, 22, 60, 263, 5, 9800));
+
+                var record = WaitForRecord(d => d.speed == 263);
+                Assert.Equal((9800f, 6), (record.RPM, record.position));
+            }
+            finally
+            {
+                sim.Disconnect().Wait();
+            }
+        }
+
+        // Side detection reads world X and Z (Y is up, the track flat here): a car 50 m ahead is not alongside.
+        [Theory]
+        [InlineData(2024, 271)]
+        [InlineData(2025, 272)]
+        public void F1_24And25FlagOnlyTheCarAlongside(ushort format, ushort speed)
+        {
+            SimConnector sim = format == 2024 ? new F1_24() : new F1_25();
+            int port = ListenOnFreePort();
+            sim.Connect().Wait();
+            try
+            {
+                Send(port, LapData(format, 22, 90000, 4, 3));
+                Thread.Sleep(200);
+                Send(port, Motion(format, (1, 3, 50), (2, -3, 1)), Telemetry(format, 22, 60, speed, 7, 11000));
+
+                var record = WaitForRecord(d => d.speed == speed);
+                Assert.Equal((false, true), (record.carLeftActive, record.carRightActive));
+            }
+            finally
+            {
+                sim.Disconnect().Wait();
+            }
+        }
+
         private static int ListenOnFreePort()
         {
             int port = FreePort();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using RaceDirector.Hardware;
 using RaceDirector.Hardware.Miscellaneous;
@@ -33,6 +34,21 @@ namespace RaceDirector.Tests.Hardware
             var found = await new ButtonDevice(0x04D8, 0xE5DB, true).SearchForAvailableDevices();
 
             Assert.Empty(found);
+        }
+
+        // The XB-1's curve read over HID: the handbrake's answer to a read of setting 0x29, as the reader hands it on,
+        // comes back from GetHandbrakeCurvePoints with its five points and no extra ones.
+        [Fact]
+        public async Task HidHandbrakeCurveIsReadWithItsFivePoints()
+        {
+            var hid = new HidDevice(null);
+            var reply = new byte[64];
+            new byte[] { 0x02, 0x01, 0x29, 0, 0, 25, 10, 50, 35, 75, 70, 100, 100 }.CopyTo(reply, 0);
+            typeof(HidDevice).GetMethod("HandleReply", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hid, new object[] { reply });
+
+            var profile = await hid.GetHandbrakeCurvePoints();
+
+            Assert.Equal(new[] { 0, 0, 25, 10, 50, 35, 75, 70, 100, 100 }, profile.Pedals[0].chartPoints.SelectMany(p => new[] { p.X, p.Y }));
         }
 
         // The pedals keep their profiles in Settings/Pedals: the default profile is written there on the first

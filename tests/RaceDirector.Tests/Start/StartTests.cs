@@ -95,6 +95,22 @@ namespace RaceDirector.Tests.Start
             Assert.Contains(result.Code, File.ReadAllText(Path.Combine(dir, LogSessionManager.UploadFileName)));
         }
 
+        [Fact]
+        public async Task ShutdownClosesTheSessionAndItsTestUploadOutlivesTheNextStart()
+        {
+            LogSessionManager.Initialise();
+            SettingsManager.ActiveSettings.SupportUploadEndpoint = "test";
+            var session = LogSessionManager.GetSessions().Single(s => s.IsCurrent);
+            var upload = await LogUploader.UploadAsync(session, "", null, CancellationToken.None);
+
+            await RaceDirector.Classes.Start.Shutdown();
+            Assert.NotNull(LogSessionManager.GetSessions().Single(s => s.Name == session.Name).End);
+
+            typeof(LogSessionManager).GetField("_initialised", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            LogSessionManager.Initialise(); // the next start
+            Assert.True(File.Exists(Path.Combine(upload.LocalFolder, session.Name + ".zip")));
+        }
+
         /// <summary>A V2 shift-point file of one car with one threshold, obfuscated as the database reads it.</summary>
         private static byte[] ShiftDataFile(string name, ushort maxRpm, byte gear, ushort rpm)
         {

@@ -778,7 +778,7 @@ blueActive;
             _simData.throttle = (float)rfData.telemetry.mVehicles[playerIDTelemetry].mUnfilteredThrottle;
             _simData.airTemp = (float)rfData.scoring.mScoringInfo.mAmbientTemp;
             _simData.averageFuelUsage = avgFuelUsage;
-            _simData.lapDistPerc = (float)distFromStartLine3;
+            _simData.lapDistPerc = (float)(distFromStartLine3 / trackLength3);
             _simData.numDrivers = rfData.scoring.mScoringInfo.mNumVehicles;
 
             _simData.visibility = (float)rfData.scoring.mScoringInfo.mRaining;

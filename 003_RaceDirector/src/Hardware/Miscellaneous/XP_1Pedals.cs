@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using RaceDirector.Classes;
+using RaceDirector.Views;
 using RaceDirector.Views.Pedals;
 
 namespace RaceDirector.Hardware.Miscellaneous;
@@ -40,7 +41,7 @@ internal class XP_1Pedals : XB_1Handbrake
     public override List<TabItem> GetDeviceTabs() =>
     [
         new TabItem { Header = "Controller", Content = new Pedals_controller(this) },
-        new TabItem { Header = "Firmware", Content = new Pedals_firmware(this) },
+        new TabItem { Header = "Firmware", Content = new FirmwareUpdate(this) },
         new TabItem { Header = "Support", Content = new Pedals_support() }
     ];
 

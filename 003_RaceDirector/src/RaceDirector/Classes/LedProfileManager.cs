@@ -54,6 +54,7 @@ internal static class LedProfileManager
             Directory.CreateDirectory(path);
         }
 
+        await EnsureDefaultProfile(path, deviceType);
         var profileFiles = Directory.GetFiles(path, "*.json");
         if (profileFiles.Length > 0)
         {

@@ -35,7 +35,7 @@ namespace RaceDirector.Classes
 
         private const string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
 
-        public static string LocalTestRoot => Path.Combine(LogSessionManager.LogRoot, "uploads");
+        public static string LocalTestRoot => SettingsManager.GetDataPath("Log", "uploads");
 
         public static bool IsTestMode => SettingsManager.ActiveSettings?.SupportUploadEndpoint == "test";
 

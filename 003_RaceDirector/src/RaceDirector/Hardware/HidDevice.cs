@@ -412,10 +412,10 @@ public class HidDevice : HardwareInterface
             case SETTING_CURVE_CLUTCH:
             case SETTING_CURVE_BRAKE:
             case SETTING_CURVE_THROTTLE:
-                DeviceProperties.PedalProfile.Pedals[setting - SETTING_CURVE_CLUTCH].chartPoints = CurvePoints(report);
+                DeviceProperties.PedalProfile.Pedals[setting - SETTING_CURVE_CLUTCH].chartPoints = CurvePoints(report, 7);
                 break;
             case SETTING_CURVE_HANDBRAKE:
-                DeviceProperties.HandbrakeProfile.Pedals[0].chartPoints = CurvePoints(report);
+                DeviceProperties.HandbrakeProfile.Pedals[0].chartPoints = CurvePoints(report, 5);
                 break;
             case SETTING_BRAKE_RAW:
                 DeviceProperties.BrakeRawValue = (report[3] | report[4] << 8).ToString();
@@ -429,11 +429,11 @@ public class HidDevice : HardwareInterface
             reply.TrySetResult(true);
     }
 
-    /// <summary>Seven curve points as X, Y bytes from byte 3 on.</summary>
-    private static List<ChartPoints> CurvePoints(byte[] report)
+    /// <summary>The curve's points (seven for a pedal, five for the handbrake) as X, Y bytes from byte 3 on.</summary>
+    private static List<ChartPoints> CurvePoints(byte[] report, int count)
     {
-        var points = new List<ChartPoints>(7);
-        for (var i = 0; i < 7; i++)
+        var points = new List<ChartPoints>(count);
+        for (var i = 0; i < count; i++)
             points.Add(new ChartPoints { X = report[3 + i * 2], Y = report[4 + i * 2] });
         return points;
     }

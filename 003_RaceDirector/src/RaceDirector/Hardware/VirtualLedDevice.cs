@@ -25,6 +25,16 @@ namespace RaceDirector.Hardware
         {
             _numLeds = numLeds;
             _disposed = false;
+
+            // LedDevice's render loop, as for a real board: the selected profile reaches LedColours (SetLed and the UI frame).
+            Task.Run(async () =>
+            {
+                while (!_disposed)
+                {
+                    try { await base.RenderLedEffects(); } catch (Exception) { }
+                    await Task.Delay(UpdateFrequency);
+                }
+            });
         }
 
         /// The virtual panel isn't found by searching.
@@ -93,7 +103,9 @@ namespace RaceDirector.Hardware
 
             if (index >= 0 && index < LedColours.Length)
             {
-                LedColours[index] = new SolidColorBrush(colour);
+                var brush = new SolidColorBrush(colour);
+                brush.Freeze(); // written from the render loop's thread, shown by the UI thread
+                LedColours[index] = brush;
             }
 
             await Task.CompletedTask;

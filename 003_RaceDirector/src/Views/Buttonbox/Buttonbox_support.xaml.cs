@@ -28,7 +28,7 @@ namespace RaceDirector.Views.Buttonbox
             {
                 process.StartInfo = new System.Diagnostics.ProcessStartInfo
                 {
-                    FileName = linkTarget
+                    FileName = linkTarget, UseShellExecute = true
                 };
 
                 process.Start();
@@ -45,7 +45,7 @@ namespace RaceDirector.Views.Buttonbox
             {
                 process.StartInfo = new System.Diagnostics.ProcessStartInfo
                 {
-                    FileName = linkTarget
+                    FileName = linkTarget, UseShellExecute = true
                 };
 
                 process.Start();
@@ -84,7 +84,7 @@ namespace RaceDirector.Views.Buttonbox
             {
                 process.StartInfo = new System.Diagnostics.ProcessStartInfo
                 {
-                    FileName = linkTarget
+                    FileName = linkTarget, UseShellExecute = true
                 };
 
                 process.Start();

@@ -33,7 +33,7 @@ namespace RaceDirector.Views.DDS
             {
                 myProcess.StartInfo = new ProcessStartInfo
                 {
-                    FileName = url
+                    FileName = url, UseShellExecute = true
                 };
                 myProcess.Start();
             }
@@ -51,7 +51,7 @@ namespace RaceDirector.Views.DDS
             {
                 myProcess.StartInfo = new ProcessStartInfo
                 {
-                    FileName = url
+                    FileName = url, UseShellExecute = true
                 };
                 myProcess.Start();
             }
@@ -96,7 +96,7 @@ namespace RaceDirector.Views.DDS
             {
                 myProcess.StartInfo = new ProcessStartInfo
                 {
-                    FileName = url
+                    FileName = url, UseShellExecute = true
                 };
                 myProcess.Start();
             }

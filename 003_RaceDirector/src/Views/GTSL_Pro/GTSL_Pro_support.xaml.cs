@@ -29,7 +29,7 @@ namespace RaceDirector.Views.GTSL_Pro
 
             try
             {
-                myProcess.StartInfo = new ProcessStartInfo { FileName = url };
+                myProcess.StartInfo = new ProcessStartInfo { FileName = url, UseShellExecute = true };
                 myProcess.Start();
             }
             catch (Exception)
@@ -43,7 +43,7 @@ namespace RaceDirector.Views.GTSL_Pro
 
             try
             {
-                myProcess.StartInfo = new ProcessStartInfo { FileName = url };
+                myProcess.StartInfo = new ProcessStartInfo { FileName = url, UseShellExecute = true };
                 myProcess.Start();
             }
             catch (Exception)
@@ -91,7 +91,7 @@ namespace RaceDirector.Views.GTSL_Pro
 
             try
             {
-                myProcess.StartInfo = new ProcessStartInfo { FileName = url };
+                myProcess.StartInfo = new ProcessStartInfo { FileName = url, UseShellExecute = true };
                 myProcess.Start();
             }
             catch (Exception)

@@ -73,7 +73,7 @@ internal partial class Handbrake_Firmware : UserControl,  INotifyPropertyChanged
             try
             {
                 proc.StartInfo = new ProcessStartInfo
-                    { FileName = url };
+                    { FileName = url, UseShellExecute = true };
                 proc.Start();
             }
             catch (Exception e)
@@ -121,7 +121,7 @@ internal partial class Handbrake_Firmware : UserControl,  INotifyPropertyChanged
         try
         {
             proc.StartInfo = new ProcessStartInfo
-                { FileName = url };
+                { FileName = url, UseShellExecute = true };
             proc.Start();
         }
         catch (Exception exception)

@@ -30,7 +30,7 @@ public partial class Handbrake_support : System.Windows.Controls.UserControl
         try
         {
             proc.StartInfo = new ProcessStartInfo // define process to open window
-                { FileName = url };
+                { FileName = url, UseShellExecute = true };
             proc.Start(); // open
         }
         catch (Exception)
@@ -46,7 +46,7 @@ public partial class Handbrake_support : System.Windows.Controls.UserControl
         try
         {
             proc.StartInfo = new ProcessStartInfo // define process to open window
-                { FileName = url };
+                { FileName = url, UseShellExecute = true };
             proc.Start(); // open
         }
         catch (Exception)
@@ -93,7 +93,7 @@ public partial class Handbrake_support : System.Windows.Controls.UserControl
         try
         {
             proc.StartInfo = new ProcessStartInfo // define process to open window
-                { FileName = url };
+                { FileName = url, UseShellExecute = true };
             proc.Start(); // open
         }
         catch (Exception)

@@ -32,7 +32,7 @@ namespace RaceDirector.Views.MPX
             {
                 webpage.StartInfo = new ProcessStartInfo()
                 {
-                    FileName = webpageUrl
+                    FileName = webpageUrl, UseShellExecute = true
                 };
                 webpage.Start();
             }
@@ -55,7 +55,7 @@ namespace RaceDirector.Views.MPX
             {
                 webpage.StartInfo = new ProcessStartInfo()
                 {
-                    FileName = webpageUrl
+                    FileName = webpageUrl, UseShellExecute = true
                 };
                 webpage.Start();
             }
@@ -113,7 +113,7 @@ namespace RaceDirector.Views.MPX
             {
                 webpage.StartInfo = new ProcessStartInfo()
                 {
-                    FileName = webpageUrl
+                    FileName = webpageUrl, UseShellExecute = true
                 };
                 webpage.Start();
             }

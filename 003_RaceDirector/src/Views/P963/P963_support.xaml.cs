@@ -40,7 +40,7 @@ namespace RaceDirector.Views.P963
             {
                 p.StartInfo = new ProcessStartInfo()
                 {
-                    FileName = url
+                    FileName = url, UseShellExecute = true
                 };
                 p.Start();
             }
@@ -59,7 +59,7 @@ namespace RaceDirector.Views.P963
             {
                 p.StartInfo = new ProcessStartInfo()
                 {
-                    FileName = url
+                    FileName = url, UseShellExecute = true
                 };
                 p.Start();
             }
@@ -114,7 +114,7 @@ namespace RaceDirector.Views.P963
             {
                 p.StartInfo = new ProcessStartInfo()
                 {
-                    FileName = url
+                    FileName = url, UseShellExecute = true
                 };
                 p.Start();
             }

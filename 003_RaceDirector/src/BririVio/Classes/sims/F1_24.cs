@@ -738,8 +738,8 @@ namespace RaceDirector.Classes.Sims
             {
                 if (i != playerIndex && _lapData.LapData.m_lapData[playerIndex].m_pitStatus == (int)F24.PitStatus.None && _lapData.LapData.m_lapData[i].m_pitStatus == (int)F24.PitStatus.None)
                 {
-                    float[] relativeCoords = getAlignedXZCoordinates(motion.Motion.m_carMotionData[playerIndex].m_yaw, motion.Motion.m_carMotionData[playerIndex].m_worldPositionX, motion.Motion.m_carMotionData[playerIndex].m_worldPositionY,
-                        motion.Motion.m_carMotionData[i].m_worldPositionX, motion.Motion.m_carMotionData[i].m_worldPositionY);
+                    float[] relativeCoords = getAlignedXZCoordinates(motion.Motion.m_carMotionData[playerIndex].m_yaw, motion.Motion.m_carMotionData[playerIndex].m_worldPositionX, motion.Motion.m_carMotionData[playerIndex].m_worldPositionZ,
+                        motion.Motion.m_carMotionData[i].m_worldPositionX, motion.Motion.m_carMotionData[i].m_worldPositionZ);
 
                     if (relativeCoords[0] < 0 && Math.Abs(relativeCoords[0]) < distanceSideB && Math.Abs(relativeCoords[1]) < 5)
                     {

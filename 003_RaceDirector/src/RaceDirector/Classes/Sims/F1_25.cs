@@ -459,7 +459,7 @@ namespace RaceDirector.Classes.Sims
                 {
                     if (j != playerCarIndex && _lapData.LapData.m_lapData[playerCarIndex].m_pitStatus == 0 && _lapData.LapData.m_lapData[j].m_pitStatus == 0)
                     {
-                        float[] xzAligned = getAlignedXZCoordinates(motion.Motion.m_carMotionData[playerCarIndex].m_yaw, motion.Motion.m_carMotionData[playerCarIndex].m_worldPositionX, motion.Motion.m_carMotionData[playerCarIndex].m_worldPositionY, motion.Motion.m_carMotionData[j].m_worldPositionX, motion.Motion.m_carMotionData[j].m_worldPositionY);
+                        float[] xzAligned = getAlignedXZCoordinates(motion.Motion.m_carMotionData[playerCarIndex].m_yaw, motion.Motion.m_carMotionData[playerCarIndex].m_worldPositionX, motion.Motion.m_carMotionData[playerCarIndex].m_worldPositionZ, motion.Motion.m_carMotionData[j].m_worldPositionX, motion.Motion.m_carMotionData[j].m_worldPositionZ);
                         if (xzAligned[0] < 0.0 && Math.Abs(xzAligned[0]) < maxDistanceToConsiderCars && Math.Abs(xzAligned[1]) < trackWidth)
                         {
                             driversRightOfPlayer++;

@@ -704,7 +704,7 @@ namespace RaceDirector.Classes.Sims
                     _simData.airTemp = (float)scoring.mScoringInfo.mAmbientTemp;
 
                     _simData.averageFuelUsage = avgFuelUsage;
-                    _simData.lapDistPerc = (float)carDist;
+                    _simData.lapDistPerc = (float)(carDist / trackLength);
                     _simData.numDrivers = scoring.mScoringInfo.mNumVehicles;
                     _simData.visibility = (float)scoring.mScoringInfo.mRaining;
                     _simData.trackTemp = (float)scoring.mScoringInfo.mTrackTemp;

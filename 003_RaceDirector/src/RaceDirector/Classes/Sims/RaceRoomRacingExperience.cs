@@ -229,11 +229,11 @@ namespace RaceDirector.Classes.Sims
             _simData.position = _data.Position;
             _simData.remainingTime = _data.SessionTimeRemaining;
             _simData.bestLapDelta = _data.TimeDeltaBestSelf;
-            _simData.currentLapTime = _data.LapTimeCurrentSelf;
+            _simData.currentLapTime = _data.LapTimeCurrentSelf * 1000;
             _simData.averageFuelUsage = _data.FuelPerLap;
             _simData.throttle = _data.Throttle * 100;
             _simData.brake = _data.Brake * 100;
-            _simData.lapDistPerc = _data.LapDistance;
+            _simData.lapDistPerc = _data.LapDistanceFraction;
             _simData.brakeBias = _data.BrakeBias;
             _simData.latAcc = _data.LocalAcceleration.X;
             _simData.longAcc = _data.LocalAcceleration.Y;

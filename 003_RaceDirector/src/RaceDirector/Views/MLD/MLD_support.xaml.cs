@@ -20,13 +20,13 @@ namespace RaceDirector.Views.MLD
         {
             Process P = new Process();
             string path = "https://www.vendor.example/pages/downloads";
-            try { P.StartInfo = new ProcessStartInfo { FileName = path }; P.Start(); } catch (Exception ex) { }
+            try { P.StartInfo = new ProcessStartInfo { FileName = path, UseShellExecute = true }; P.Start(); } catch (Exception ex) { }
         }
         private void openDownloads(object sender, MouseEventArgs e)
         {
             Process P = new Process();
             string path = "https://vendor.example/pages/downloads";
-            try { P.StartInfo = new ProcessStartInfo { FileName = path }; P.Start(); } catch (Exception ex) { }
+            try { P.StartInfo = new ProcessStartInfo { FileName = path, UseShellExecute = true }; P.Start(); } catch (Exception ex) { }
         }
         private void openContact(object sender, MouseEventArgs e)
         {
@@ -55,7 +55,7 @@ namespace RaceDirector.Views.MLD
         {
             Process P = new Process();
             string path = "https://vendor.example/discord";
-            try { P.StartInfo = new ProcessStartInfo { FileName = path }; P.Start(); } catch (Exception ex) { }
+            try { P.StartInfo = new ProcessStartInfo { FileName = path, UseShellExecute = true }; P.Start(); } catch (Exception ex) { }
         }
     }
 }

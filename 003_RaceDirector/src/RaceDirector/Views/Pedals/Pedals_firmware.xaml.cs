@@ -74,7 +74,7 @@ namespace RaceDirector.Views.Pedals
                 string url = @"https://velotrack.example/pages/downloads";
                 try
                 {
-                    proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url);
+                    proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true };
                     proc.Start();
                 }
                 catch (Exception ex)
@@ -119,7 +119,7 @@ namespace RaceDirector.Views.Pedals
             string url = "https://velotrack.example/pages/downloads#fwupdate";
             try
             {
-                proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url);
+                proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true };
                 proc.Start();
             }
             catch (Exception ex)

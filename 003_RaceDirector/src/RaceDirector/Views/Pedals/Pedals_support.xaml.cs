@@ -31,7 +31,7 @@ namespace RaceDirector.Views.Pedals
             string url = "https://velotrack.example/xp1-lc-manual";
             try
             {
-                proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url);
+                proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true };
                 proc.Start();
             }
             catch (Exception ex)
@@ -46,7 +46,7 @@ namespace RaceDirector.Views.Pedals
             string url = "https://velotrack.example/pages/downloads#pedals";
             try
             {
-                proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url);
+                proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true };
                 proc.Start();
             }
             catch (Exception ex)
@@ -88,7 +88,7 @@ namespace RaceDirector.Views.Pedals
             string url = "https://velotrack.example/discord";
             try
             {
-                proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url);
+                proc.StartInfo = new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true };
                 proc.Start();
             }
             catch (Exception ex)

@@ -43,7 +43,7 @@ namespace RaceDirector.Views.W15
             {
                 myProcess.StartInfo = new ProcessStartInfo(url)
                 {
-                    FileName = url
+                    FileName = url, UseShellExecute = true
                 };
                 myProcess.Start();
             }
@@ -61,7 +61,7 @@ namespace RaceDirector.Views.W15
             {
                 myProcess.StartInfo = new ProcessStartInfo(url)
                 {
-                    FileName = url
+                    FileName = url, UseShellExecute = true
                 };
                 myProcess.Start();
             }
@@ -108,7 +108,7 @@ namespace RaceDirector.Views.W15
             {
                 myProcess.StartInfo = new ProcessStartInfo(url)
                 {
-                    FileName = url //url is String variable with Link
+                    FileName = url, UseShellExecute = true //url is String variable with Link
                 };
                 myProcess.Start();
             }

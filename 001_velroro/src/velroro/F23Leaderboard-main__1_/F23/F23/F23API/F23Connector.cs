@@ -188,6 +188,10 @@ namespace F23
                 {
                     Console.WriteLine("SocketException occurred: " + ex.Message);
                 }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
                 udpClient.BeginReceive(ReceiveCallback, udpClient);
             }
         }
