@@ -43,6 +43,7 @@ namespace RaceDirector.Classes
             {
                 if (ConnectivityManager.IsConnectedToInternet)
                 {
+                    await NewsManager.LoadNews();
                     await CheckForUpdates();
                     await CarShiftPointDatabase.InitializeAsync();
                     await CarShiftPointDatabaseW15.InitializeAsync();

@@ -50,6 +50,18 @@ namespace RaceDirector.Views
             DeviceSelected = new RelayCommand<GridDevice>(OnDeviceSelected);
             SettingsManager.Read();
             Logging.Info("Homepage loaded");
+
+            // News items are inserted into the same list, which the binding does not see: refresh on every change
+            NewsManager.StaticPropertyChanged += OnNewsChanged;
+            Unloaded += (s, e) => NewsManager.StaticPropertyChanged -= OnNewsChanged;
+        }
+
+        private void OnNewsChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(NewsManager.News))
+            {
+                Dispatcher.BeginInvoke(NewsFlash.Items.Refresh);
+            }
         }
 
         private void HeaderBar_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
