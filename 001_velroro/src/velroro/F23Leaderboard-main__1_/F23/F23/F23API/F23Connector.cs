@@ -192,7 +192,13 @@ namespace F23
                 {
                     Console.WriteLine(ex);
                 }
-                udpClient.BeginReceive(ReceiveCallback, udpClient);
+                try
+                {
+                    udpClient.BeginReceive(ReceiveCallback, udpClient);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
         }
 
