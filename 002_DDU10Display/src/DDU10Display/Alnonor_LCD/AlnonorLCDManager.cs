@@ -22,6 +22,7 @@ namespace DDU10Display.AlnonorLCD
         private readonly IUsbDevice _usbDevice;
         private volatile bool _sendLoopRunning = false;
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+        private int _refCount = 1;
 
         const int Width = 800;
         const int Height = 480;
@@ -52,18 +53,38 @@ namespace DDU10Display.AlnonorLCD
             // Give threads a moment to stop
             System.Threading.Thread.Sleep(100);
             
-            // Now safe to dispose unmanaged resources
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(_renderData);
-            _doubleBuffer?.Dispose();
-            _cancellationTokenSource?.Dispose();
+            // Unmanaged resources are freed once all background work has finished
+            ReleaseResources();
+        }
+
+        private bool AcquireResources()
+        {
+            int c;
+            do
+            {
+                c = _refCount;
+                if (c == 0) return false;
+            } while (Interlocked.CompareExchange(ref _refCount, c + 1, c) != c);
+            return true;
+        }
+
+        private void ReleaseResources()
+        {
+            if (Interlocked.Decrement(ref _refCount) == 0)
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(_renderData);
+                _doubleBuffer?.Dispose();
+                _cancellationTokenSource?.Dispose();
+            }
         }
 
         private void StartSendLoop()
         {
             if (_sendLoopRunning) return;
+            if (!AcquireResources()) return;
             
             _sendLoopRunning = true;
-            Task.Run(() => SendLoop(_cancellationTokenSource.Token));
+            Task.Run(() => { try { SendLoop(_cancellationTokenSource.Token); } finally { ReleaseResources(); } });
         }
 
         /// <summary>
@@ -212,6 +233,7 @@ namespace DDU10Display.AlnonorLCD
 
         private unsafe void RenderToFrameBuffer()
         {
+            if (!AcquireResources()) return;
             try
             {
                 // Render UI to RenderTargetBitmap - needs UI thread
@@ -233,6 +255,10 @@ namespace DDU10Display.AlnonorLCD
             catch (Exception ex)
             {
                 Logging.Error($"AlnonorLCDManager RenderToFrameBuffer error: {ex}");
+            }
+            finally
+            {
+                ReleaseResources();
             }
         }
 
