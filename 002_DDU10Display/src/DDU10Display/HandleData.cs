@@ -113,12 +113,13 @@ namespace DDU10Display
 
         public void SwitchPage(int pageIndex)
         {
+            DashPage dashPage = _dashPages.Find(p => p.Index == pageIndex);
             Application.Current.Dispatcher.Invoke(() =>
             {
                 Globals.display.canvas.Children.Clear();
-                Globals.display.canvas.Children.Add(_dashPages[pageIndex].Canvas);
+                Globals.display.canvas.Children.Add(dashPage.Canvas);
             });
-            dynamicElements = _dashPages[pageIndex].DynamicElements;
+            dynamicElements = dashPage.DynamicElements;
         }
 
         private DashPage DrawPage(int page)
@@ -127,7 +128,6 @@ namespace DDU10Display
             Page _page = _dashContent.pages.Find(p => p.page == page);
 
             DashPage dashPage = new DashPage();
-            if (_page.page > _dashPages.Count) _page.page = _dashPages.Count;
             dashPage.Index = _page.page;
             Application.Current.Dispatcher.Invoke(() =>
             {
