@@ -26,11 +26,12 @@ namespace DDU10Display.SimConnector
 
             private void TryConnect()
             {
+                MemoryMappedFile viewMemory = null;
                 try
                 {
                     //Open memory-mapped file 
                     Logging.Info("Attempting to open shared memory " + _name);
-                    var viewMemory = MemoryMappedFile.OpenExisting(_name);
+                    viewMemory = MemoryMappedFile.OpenExisting(_name);
                     SharedMemoryList.Add(viewMemory);
                     _viewStream = viewMemory.CreateViewStream();
 
@@ -46,6 +47,22 @@ namespace DDU10Display.SimConnector
                 catch (FileNotFoundException)
                 {
                     Logging.Warn("Shared memory " + _name + " not found - will retry on next read");
+                    _viewStream = null;
+                    _mutex = null;
+                    _connected = false;
+                }
+                catch (WaitHandleCannotBeOpenedException)
+                {
+                    Logging.Warn("Mutex " + _name + "-mutex not found - will retry on next read");
+                    if (_viewStream != null)
+                    {
+                        _viewStream.Dispose();
+                    }
+                    if (viewMemory != null)
+                    {
+                        SharedMemoryList.Remove(viewMemory);
+                        viewMemory.Dispose();
+                    }
                     _viewStream = null;
                     _mutex = null;
                     _connected = false;
