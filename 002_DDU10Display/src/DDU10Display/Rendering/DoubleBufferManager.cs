@@ -50,6 +50,12 @@ namespace DDU10Display.Rendering
             lock (_lock)
             {
                 _frontInUse = false;
+                if (_disposed)
+                {
+                    FreeBuffers();
+                    return;
+                }
+
                 if (_swapPending)
                 {
                     Swap();
@@ -116,11 +122,21 @@ namespace DDU10Display.Rendering
                 }
 
                 _disposed = true;
-                Marshal.FreeHGlobal(_frontBuffer);
-                Marshal.FreeHGlobal(_backBuffer);
-                _frontBuffer = IntPtr.Zero;
-                _backBuffer = IntPtr.Zero;
+                if (_frontInUse)
+                {
+                    return;
+                }
+
+                FreeBuffers();
             }
+        }
+
+        private void FreeBuffers()
+        {
+            Marshal.FreeHGlobal(_frontBuffer);
+            Marshal.FreeHGlobal(_backBuffer);
+            _frontBuffer = IntPtr.Zero;
+            _backBuffer = IntPtr.Zero;
         }
     }
 }
