@@ -27,6 +27,7 @@ namespace DDU10Display.Vocore
         private readonly DrawingVisual _drawingVisual = new DrawingVisual();
         private readonly RenderTargetBitmap _rtb = new RenderTargetBitmap(800, 480, 96, 96, PixelFormats.Pbgra32);
         private readonly DrawingVisual _frameVisual = new DrawingVisual();
+        private Task _renderTask = Task.CompletedTask;
 
         private bool oddFrame;
         private bool reconnecting = false;
@@ -112,7 +113,7 @@ namespace DDU10Display.Vocore
                     dc.DrawRectangle(vb, null, new Rect(new Point(0, 0), new Size(800, 480)));
                 }
             });
-            Task.Run(RenderToFrameBuffer);
+            _renderTask = Task.Run(RenderToFrameBuffer);
 
         }
 
@@ -120,7 +121,7 @@ namespace DDU10Display.Vocore
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
-                using (var dc = _drawingVisual.RenderOpen())
+                using (var dc = _frameVisual.RenderOpen())
                 {
                     dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, 800, 480));
                     GenerateText(dc,
@@ -180,6 +181,8 @@ namespace DDU10Display.Vocore
                 return;
             };
             _busy = true;
+            try
+            {
 
             if(!Globals.alnonorLCDConnect.lcdDevices[_screenNumber].FirstRun)
             {
@@ -227,7 +230,11 @@ namespace DDU10Display.Vocore
             {
                 Console.WriteLine("busy....i think.");
             }
-            _busy = false;
+            }
+            finally
+            {
+                _busy = false;
+            }
         }
 
         private void QuitSleep(int screenNumber)
@@ -251,6 +258,7 @@ namespace DDU10Display.Vocore
 
             Globals.alnonorLCDConnect.SetBackLight(_screenNumber, 0);
             await Task.Delay(100);
+            await _renderTask;
             Globals.alnonorLCDConnect.lcdDevices[_screenNumber].UsbDevice.Close();
             Marshal.FreeHGlobal(_renderData);
             Marshal.FreeHGlobal(_imageOdd);
