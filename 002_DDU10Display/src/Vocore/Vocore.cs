@@ -70,7 +70,7 @@ namespace DDU10Display.Vocore
             {
 
             }
-            else
+            else while (true)
             {
                 for (int i = 0; i < vocores.Count; i++)
                 {
@@ -109,7 +109,7 @@ namespace DDU10Display.Vocore
 
                 usbCount = number;
                 Thread.Sleep(5000);
-                Check();
+                if (StaticData.staticData != null && StaticData.staticData.Value.shuttingDown == true) break;
             }
             
         }
