@@ -34,6 +34,7 @@ namespace DDU10Display.Vocore
         private bool oddFrame;
 
         private bool reconnecting = false;
+        private bool _released;
         private bool _busy;
         private int _busyFrameCount = 0;
 
@@ -112,7 +113,7 @@ namespace DDU10Display.Vocore
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
-                using (var dc = _drawingVisual.RenderOpen())
+                using (var dc = _frameVisual.RenderOpen())
                 {
                     dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, 854, 480));
                     GenerateText(dc,
@@ -151,6 +152,8 @@ namespace DDU10Display.Vocore
         {
             lock (Globals._renderLock)
             {
+                if (_released)
+                    return;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     _rtb.Render(_frameVisual);
@@ -167,6 +170,8 @@ namespace DDU10Display.Vocore
         {
             lock (Globals._renderLock)
             {
+                if (_released)
+                    return;
                 if (_busy)
                 {
                     _busyFrameCount++;
@@ -199,12 +204,12 @@ namespace DDU10Display.Vocore
                     Error ec = 0;
                     if (oddFrame)
                     {
-                        ec = _writer.Write(_imageEven, 640, 819840, 60, out var transfered);
+                        ec = _writer.Write(_imageEven, 0, 819840, 60, out var transfered);
 
                     }
                     else
                     {
-                        ec = _writer.Write(_imageOdd, 640, 819840, 60, out var transfered);
+                        ec = _writer.Write(_imageOdd, 0, 819840, 60, out var transfered);
                     }
                     if (ec != 0)
                         Console.WriteLine($@"Error: {ec}");
@@ -239,10 +244,14 @@ namespace DDU10Display.Vocore
 
             Globals.vocoreConnect.SetBackLight(_screenNumber, 0);
             await Task.Delay(100);
-            Globals.vocoreConnect.vocores[_screenNumber].UsbDevice.Close();
-            Marshal.FreeHGlobal(_renderData);
-            Marshal.FreeHGlobal(_imageOdd);
-            Marshal.FreeHGlobal(_imageEven);
+            lock (Globals._renderLock)
+            {
+                _released = true;
+                Globals.vocoreConnect.vocores[_screenNumber].UsbDevice.Close();
+                Marshal.FreeHGlobal(_renderData);
+                Marshal.FreeHGlobal(_imageOdd);
+                Marshal.FreeHGlobal(_imageEven);
+            }
 
         }
 
