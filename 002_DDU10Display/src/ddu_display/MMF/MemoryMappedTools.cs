@@ -12,8 +12,11 @@ namespace DDU10Display.SimConnector
         {
             try
             {
-                Mutex mutex = Mutex.OpenExisting(mutexName);
+                using (Mutex mutex = Mutex.OpenExisting(mutexName))
+                {
                 mutex.WaitOne();
+                try
+                {
 
                 using (MemoryMappedFile mmf = MemoryMappedFile.OpenExisting(mmfName, MemoryMappedFileRights.Read))
                 {
@@ -22,9 +25,14 @@ namespace DDU10Display.SimConnector
                         byte[] bytes = new BinaryReader(stream).ReadBytes(Marshal.SizeOf(typeof(T)));
 
                         T data = byteArrayToDataStruct(bytes);
-                        mutex.ReleaseMutex();
                         return data;
                     }
+                }
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
+                }
                 }
             }
             catch (FileNotFoundException)
