@@ -22,6 +22,8 @@ namespace DDU10Display.SimConnector
                 try
                 {
                     data = MemoryMappedTools<StaticDataStruct>.GetMMFData("veldenix-mutex-ddu10", "veldenix-ddu10-data");
+                    if (data.HasValue && data.Value.Equals(default(StaticDataStruct)))
+                        data = null;
                 }
                 catch (Exception e)
                 {
