@@ -29,6 +29,12 @@ namespace DDU10Display.DDUDrivers
 
             _vocoreDevice = FindDevice(serial);
 
+            if (_vocoreDevice == null)
+            {
+                Logging.Error("Vocore device not found or could not be opened: " + serial);
+                return;
+            }
+
             _vocoreManager = new DDU10Display.Vocore.VocoreManager(_vocoreDevice.UsbDevice);
 
             // start screen
