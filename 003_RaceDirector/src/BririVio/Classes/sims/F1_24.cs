@@ -803,7 +803,7 @@ namespace RaceDirector.Classes.Sims
                 _simData.drs = 2;
                 _simData.DRSActive = 2;
             }
-            else if (_telemetry.Telemetry.m_carTelemetryData[playerIndex].m_drs == 1)
+            else if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerIndex].m_drs == 1)
             {
                 _simData.drs = 3;
                 _simData.DRSActive = 3;
@@ -820,14 +820,14 @@ namespace RaceDirector.Classes.Sims
             }
 
 
-            if (_lapData.LapData.m_lapData[playerIndex].m_driverStatus == (int)F24.DriverStatus.InGarage || _simData.pitLimiterActive)
+            if ((_lapData != null && _lapData.LapData.m_lapData[playerIndex].m_driverStatus == (int)F24.DriverStatus.InGarage) || _simData.pitLimiterActive)
             {
                 _blockSpecialScreen = true;
             }
 
             if (_blockSpecialScreen && _blockTimerRunning == false)
             {
-                if (_lapData.LapData.m_lapData[playerIndex].m_driverStatus == 3 && _simData.pitLimiterActive == false)
+                if (_lapData != null && _lapData.LapData.m_lapData[playerIndex].m_driverStatus == 3 && _simData.pitLimiterActive == false)
                 {
                     _blockTimerRunning = true;
                     blockSpecialScreenAfterStart.Start();
@@ -967,7 +967,7 @@ namespace RaceDirector.Classes.Sims
 
             _simData.f1RevLeds = _telemetry.Telemetry.m_carTelemetryData[playerIndex].m_revLightsBitValue;
 
-            if (_lapData.LapData.m_lapData[playerIndex].m_driverStatus == (int)F24.DriverStatus.InGarage && !_simData.redActive)
+            if (_lapData != null && _lapData.LapData.m_lapData[playerIndex].m_driverStatus == (int)F24.DriverStatus.InGarage && !_simData.redActive)
             {
                 _simData.gearSync = 0;
                 _simData.fuelLapTargetDelta = 0;
