@@ -248,7 +248,7 @@ namespace RaceDirector.Classes.Sims
 						
 						_simData.runningSim = "ACR";
 						_simData.gear = gear;
-						_simData.speed = (SettingsManager.ActiveSettings.DashSettings.metric) ? e.Physics.SpeedKmh * 0.62137 : e.Physics.SpeedKmh;
+						_simData.speed = (SettingsManager.ActiveSettings.DashSettings.metric) ? e.Physics.SpeedKmh : e.Physics.SpeedKmh * 0.62137;
 						_simData.RPM = e.Physics.Rpms;
 						_simData.fuelLevel = e.Physics.Fuel;
 						_simData.waterTemp = g.Graphics.WaterTemp;
