@@ -308,7 +308,7 @@ blueActive;
 
             double trackLength = rfData.scoring.mScoringInfo.mLapDist;
 
-            double distFromStartLine = rfData.scoring.mVehicles[playerIDTelemetry].mLapDist;
+            double distFromStartLine = rfData.scoring.mVehicles[scoringPlayerID].mLapDist;
 
 
             if (distFromStartLine < 0)
@@ -344,11 +344,11 @@ blueActive;
 
                 elapsedTimeAtLapStart = (float)rfData.telemetry.mVehicles[playerIDTelemetry].mElapsedTime;
 
-                Logging.Info($"Last lap: {rfData.scoring.mVehicles[playerIDTelemetry].mLastLapTime}, Fastest: {rfData.scoring.mVehicles[playerIDTelemetry].mBestLapTime}");
+                Logging.Info($"Last lap: {rfData.scoring.mVehicles[scoringPlayerID].mLastLapTime}, Fastest: {rfData.scoring.mVehicles[scoringPlayerID].mBestLapTime}");
 
-                if (rfData.scoring.mVehicles[playerIDTelemetry].mLastLapTime == rfData.scoring.mVehicles[playerIDTelemetry].mBestLapTime)
+                if (rfData.scoring.mVehicles[scoringPlayerID].mLastLapTime == rfData.scoring.mVehicles[scoringPlayerID].mBestLapTime)
                 {
-                    Logging.Info($"Best lap set: {rfData.scoring.mVehicles[playerIDTelemetry].mBestLapTime}");
+                    Logging.Info($"Best lap set: {rfData.scoring.mVehicles[scoringPlayerID].mBestLapTime}");
                     bestDeltaTimes.Clear();
                     foreach (DeltaTimes deltaTime in deltaTimes)
                     {
@@ -401,7 +401,7 @@ blueActive;
                 _simData.fuelLapTarget = SettingsManager.ActiveSettings.DashSettings.fuelLapTarget;
             }
 
-            if (rfData.scoring.mVehicles[playerIDTelemetry].mPitState == 4)
+            if (rfData.scoring.mVehicles[scoringPlayerID].mPitState == 4)
             {
                 fuelInCar = 0;
                 elapsedTimeAtLapStart = (float)rfData.telemetry.mVehicles[playerIDTelemetry].mElapsedTime;
@@ -506,11 +506,11 @@ blueActive;
             }
 
 
-            if (rfData.scoring.mVehicles[playerIDTelemetry].mInPits == 0)
+            if (rfData.scoring.mVehicles[scoringPlayerID].mInPits == 0)
             {
                 inPit = false;
             }
-            else if (rfData.scoring.mVehicles[playerIDTelemetry].mInPits == 1)
+            else if (rfData.scoring.mVehicles[scoringPlayerID].mInPits == 1)
             {
                 inPit = true;
             }
@@ -545,18 +545,18 @@ blueActive;
                         if (rfData.scoring.mVehicles[i].mInPits == 0 && rfData.telemetry.mVehicles[i].mEngineRPM > 0)
                         {
 
-                            float relative = calculateRelative((float)rfData.scoring.mVehicles[playerIDTelemetry].mTimeIntoLap,
-                                (float)rfData.scoring.mVehicles[i].mTimeIntoLap, (float)rfData.scoring.mVehicles[playerIDTelemetry].mEstimatedLapTime);
+                            float relative = calculateRelative((float)rfData.scoring.mVehicles[scoringPlayerID].mTimeIntoLap,
+                                (float)rfData.scoring.mVehicles[i].mTimeIntoLap, (float)rfData.scoring.mVehicles[scoringPlayerID].mEstimatedLapTime);
 
                             trackMap.relative.Add(new RaceDirector.Classes.devices.SimDash.dashes.Relative(i, relative, driverName, rfData.scoring.mVehicles[i].mPlace));
                             trackMap_ddu10.relative.Add(new RaceDirector.Classes.devices.SimDash.dashes.Relative_ddu10(i, relative, driverName, rfData.scoring.mVehicles[i].mPlace));
                         }
                         else
                         {
-                            if (i == playerIDTelemetry)
+                            if (i == scoringPlayerID)
                             {
-                                float relative = calculateRelative((float)rfData.scoring.mVehicles[playerIDTelemetry].mTimeIntoLap,
-         (float)rfData.scoring.mVehicles[playerIDTelemetry].mTimeIntoLap, (float)rfData.scoring.mVehicles[playerIDTelemetry].mEstimatedLapTime);
+                                float relative = calculateRelative((float)rfData.scoring.mVehicles[scoringPlayerID].mTimeIntoLap,
+         (float)rfData.scoring.mVehicles[scoringPlayerID].mTimeIntoLap, (float)rfData.scoring.mVehicles[scoringPlayerID].mEstimatedLapTime);
                                 trackMap.relative.Add(new RaceDirector.Classes.devices.SimDash.dashes.Relative(i, relative, driverName, rfData.scoring.mVehicles[i].mPlace));
                                 trackMap_ddu10.relative.Add(new RaceDirector.Classes.devices.SimDash.dashes.Relative_ddu10(i, relative, driverName, rfData.scoring.mVehicles[i].mPlace));
                             }
@@ -571,14 +571,14 @@ blueActive;
 
                     trackMap.relative.Sort((x, y) => y.relative.CompareTo(x.relative));
 
-                    int index = trackMap.relative.FindIndex(a => a.id == playerIDTelemetry);
+                    int index = trackMap.relative.FindIndex(a => a.id == scoringPlayerID);
 
                     if (RaceDirector.Classes.devices.SimDash.dashes.trackMap.relative.Count > 5)
                     {
                         if (index > 2 && index < RaceDirector.Classes.devices.SimDash.dashes.trackMap.relative.Count - 2)
                         {
                             RaceDirector.Classes.devices.SimDash.dashes.trackMap.relative.RemoveRange(0, index - 2);
-                            index = RaceDirector.Classes.devices.SimDash.dashes.trackMap.relative.FindIndex(a => a.id == playerIDTelemetry);
+                            index = RaceDirector.Classes.devices.SimDash.dashes.trackMap.relative.FindIndex(a => a.id == scoringPlayerID);
                             RaceDirector.Classes.devices.SimDash.dashes.trackMap.relative.RemoveRange(index + 3,
     RaceDirector.Classes.devices.SimDash.dashes.trackMap.relative.Count - (index + 3));
                         }
@@ -671,7 +671,7 @@ blueActive;
 
 
 
-                    int index = trackMap.timeTable.FindIndex(a => a.id == playerIDTelemetry);
+                    int index = trackMap.timeTable.FindIndex(a => a.id == scoringPlayerID);
                     if ((index == -1 || index == 0) && trackMap.timeTable.Count > 6)
                     {
                         trackMap.timeTable.RemoveRange(6, trackMap.timeTable.Count - 6);
@@ -681,7 +681,7 @@ blueActive;
                         if (index > 2 && index < trackMap.timeTable.Count - 2)
                         {
                             trackMap.timeTable.RemoveRange(1, index - 3);
-                            index = trackMap.timeTable.FindIndex(a => a.id == playerIDTelemetry);
+                            index = trackMap.timeTable.FindIndex(a => a.id == scoringPlayerID);
                             trackMap.timeTable.RemoveRange(index
                                 + 3, trackMap.timeTable.Count - (index + 3));
                         }
@@ -733,7 +733,7 @@ blueActive;
 
             double trackLength3 = rfData.scoring.mScoringInfo.mLapDist;
 
-            double distFromStartLine3 = rfData.scoring.mVehicles[playerIDTelemetry].mLapDist;
+            double distFromStartLine3 = rfData.scoring.mVehicles[scoringPlayerID].mLapDist;
 
 
             if (distFromStartLine3 < 0)
@@ -760,19 +760,19 @@ blueActive;
 
 
             _simData.runningSim = "rFactor2";
-            _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? speedMS * 3.6 * 0.62137 : speedMS * 3.6;
+            _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? speedMS * 3.6 : speedMS * 3.6 * 0.62137;
             _simData.RPM = (float)rfData.telemetry.mVehicles[playerIDTelemetry].mEngineRPM;
             _simData.revPerc = (int)revPerc;
             _simData.gear = gear;
             _simData.fuelLevel = (float)rfData.telemetry.mVehicles[playerIDTelemetry].mFuel;
-            _simData.lastLapTime = (float)rfData.scoring.mVehicles[playerIDTelemetry].mLastLapTime * 1000;
-            _simData.bestLapTime = (float)rfData.scoring.mVehicles[playerIDTelemetry].mBestLapTime * 1000;
+            _simData.lastLapTime = (float)rfData.scoring.mVehicles[scoringPlayerID].mLastLapTime * 1000;
+            _simData.bestLapTime = (float)rfData.scoring.mVehicles[scoringPlayerID].mBestLapTime * 1000;
             _simData.waterTemp = (float)rfData.telemetry.mVehicles[playerIDTelemetry].mEngineWaterTemp;
             _simData.oilTemp = (float)rfData.telemetry.mVehicles[playerIDTelemetry].mEngineOilTemp;
             _simData.currentLap = rfData.telemetry.mVehicles[playerIDTelemetry].mLapNumber;
             _simData.lapsCompleted = rfData.telemetry.mVehicles[playerIDTelemetry].mLapNumber;
             _simData.lapAmount = numLaps;
-            _simData.position = rfData.scoring.mVehicles[playerIDTelemetry].mPlace;
+            _simData.position = rfData.scoring.mVehicles[scoringPlayerID].mPlace;
             _simData.remainingTime = remainingTime;
             _simData.bestLapDelta = (float)rfData.telemetry.mVehicles[playerIDTelemetry].mDeltaBest;
             _simData.throttle = (float)rfData.telemetry.mVehicles[playerIDTelemetry].mUnfilteredThrottle;
@@ -809,9 +809,9 @@ blueActive;
 
             _simData.onPitRoad = inPit;
 
-            _simData.playerID = playerIDTelemetry;
+            _simData.playerID = scoringPlayerID;
 
-            _simData.predictedLapTime = ((float)rfData.scoring.mVehicles[playerIDTelemetry].mBestLapTime +
+            _simData.predictedLapTime = ((float)rfData.scoring.mVehicles[scoringPlayerID].mBestLapTime +
                 (float)rfData.telemetry.mVehicles[playerIDTelemetry].mDeltaBest) * 1000;
 
             if (rfData.telemetry.mVehicles[playerIDTelemetry].mRearFlapActivated == 1)
@@ -851,7 +851,7 @@ blueActive;
 
             for (int i = 0; i < rfData.telemetry.mNumVehicles; i++)
             {
-                if (i != playerIDTelemetry && rfData.scoring.mVehicles[playerIDTelemetry].mInPits == 0 && rfData.scoring.mVehicles[i].mInPits == 0)
+                if (i != playerIDTelemetry && rfData.scoring.mVehicles[scoringPlayerID].mInPits == 0 && rfData.scoring.mVehicles[i].mInPits == 0)
                 {
                     float[] coordinates = getAlignedXZCoordinates(playerRotationInRadians, playerX, playerZ,
                         (float)rfData.telemetry.mVehicles[i].mPos.x, (float)rfData.telemetry.mVehicles[i].mPos.z);
@@ -895,7 +895,7 @@ blueActive;
             _simData.RRtemp = rrtemp;
 
 
-            if (rfData.scoring.mVehicles[playerIDTelemetry].mInPits == 1)
+            if (rfData.scoring.mVehicles[scoringPlayerID].mInPits == 1)
             {
                 _simData.currentLapTime = 0;
                 _simData.lastLapTime = 0;
@@ -1014,7 +1014,7 @@ blueActive;
             else
             { isSectorYellow = false; }
 
-            bool pitlimiter = (rfData.telemetry.mVehicles[playerID].mSpeedLimiter == 1) ? true : false;
+            bool pitlimiter = (rfData.telemetry.mVehicles[playerIDTelemetry].mSpeedLimiter == 1) ? true : false;
             bool lowFuel = (_simData.fuelLevel < SettingsManager.ActiveSettings.DashSettings.lowFuelAmount) ? true : false;
 
             _simData.lowFuelWarning = lowFuel;
@@ -1252,7 +1252,7 @@ blueActive;
                 newpos = name.IndexOf(" ", pos, len);
                 if (newpos == -1)
                 {
-                    newpos2 = -1;
+                    if (pos == 0) newpos2 = -1;
                     break;
                 }
                 else
