@@ -1518,9 +1518,16 @@ namespace RaceDirector.Classes
                        _webSocket.State == WebSocketState.Open &&
                        !cancellationToken.IsCancellationRequested)
                 {
-                    WebSocketReceiveResult result = await _webSocket.ReceiveAsync(
-                        new ArraySegment<byte>(buffer),
-                        cancellationToken);
+                    WebSocketReceiveResult result;
+                    var messageBytes = new MemoryStream();
+                    do
+                    {
+                        result = await _webSocket.ReceiveAsync(
+                            new ArraySegment<byte>(buffer),
+                            cancellationToken);
+                        messageBytes.Write(buffer, 0, result.Count);
+                    }
+                    while (!result.EndOfMessage && result.MessageType != WebSocketMessageType.Close);
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
                         // Server closed the socket. The finally below mirrors this into IsWebSocketConnected.
@@ -1530,7 +1537,7 @@ namespace RaceDirector.Classes
 
                     messageCount++;
 
-                    string message = System.Text.Encoding.UTF8.GetString(buffer, 0, result.Count);
+                    string message = System.Text.Encoding.UTF8.GetString(messageBytes.GetBuffer(), 0, (int)messageBytes.Length);
                     SoloCommsLog.LogWebSocketMsg("<<<", message);
 
                     try
