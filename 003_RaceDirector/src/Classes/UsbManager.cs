@@ -142,7 +142,7 @@ namespace RaceDirector.Classes
                 if (topology.BusNumber > 0)
                 {
                     topology.HubId = topology.PortNumbers != null && topology.PortNumbers.Length > 0
-                        ? $"Bus{topology.BusNumber:D3}_Hub_Port[{string.Join(".", topology.PortNumbers)}]"
+                        ? $"Bus{topology.BusNumber:D3}_Hub_Port[{string.Join(".", topology.PortNumbers.Take(topology.PortNumbers.Length - 1))}]"
                         : $"Bus{topology.BusNumber:D3}_Hub";
                 }
             }
@@ -243,7 +243,7 @@ namespace RaceDirector.Classes
                     var value = prop.GetValue(hubObject);
                     if (value == null) continue;
 
-                    if (prop.Name.Contains("Address") || prop.Name.Contains("Id") || prop.Name.Contains("Number"))
+                    if (prop.Name.Contains("Address"))
                     {
                         if (IsNumericType(value))
                         {
