@@ -482,7 +482,7 @@ namespace RaceDirector.Hardware
                     await Task.Delay(RECONNECT_DELAY_MS);
                 }
 
-                if (DeviceAvailability != DeviceAvailability.Connected)
+                if (!IsConnected && DeviceAvailability != DeviceAvailability.Connected)
                 {
                     DeviceAvailability = DeviceAvailability.Virtual;
                 }
