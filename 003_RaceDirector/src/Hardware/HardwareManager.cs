@@ -180,7 +180,7 @@ internal static class HardwareManager
         Devices = await SearchForDevices();
             
         // Start background searches for non-connected devices
-        Parallel.ForEach(Devices, async (device) =>
+        await Task.WhenAll(Devices.ToList().Select(async (device) =>
         {
             if (!device.Enabled)
             {
@@ -259,7 +259,7 @@ internal static class HardwareManager
                     }
                 }
             }
-        });
+        }));
     }
 
     /// <summary>
@@ -319,7 +319,7 @@ internal static class HardwareManager
                 await Task.Delay(1000); // Search every 1 seconds
             }
 
-            if (device.DeviceAvailability != DeviceAvailability.Virtual)
+            if (device.DeviceAvailability != DeviceAvailability.Virtual && !device.IsConnected)
             {
                 device.DeviceAvailability = DeviceAvailability.Virtual;
                 Logging.Info($"{device.GetType().Name}: Background search ended, staying in virtual mode");
