@@ -31,7 +31,17 @@ namespace RaceDirector.Classes
             await Task.Run(() => Parallel.ForEach(profileFiles, s =>
             {
                 string json = File.ReadAllText(s);
-                var profile = JsonConvert.DeserializeObject<PedalProfile>(json, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, Formatting = Formatting.Indented });
+                PedalProfile profile;
+                try
+                {
+                    profile = JsonConvert.DeserializeObject<PedalProfile>(json, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, Formatting = Formatting.Indented });
+                }
+                catch (JsonException)
+                {
+                    return;
+                }
+
+                if (profile == null) return;
 
                 if (profile.ProfileName == "XP1 Pedals" || profile.ProfileName == "XB1 Handbrake")
                 {
