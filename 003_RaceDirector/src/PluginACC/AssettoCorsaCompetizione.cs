@@ -37,6 +37,7 @@ namespace RaceDirector.Classes.Sims
         private float rpmPerc = 0;
         
         private bool _graphicsInitialized = false;
+        private readonly object _physicsLock = new object();
 
         // custom fuel usage calculation
         private int currentLap = 0;
@@ -200,6 +201,7 @@ acc.Stop();
 
                 Task.Run(() =>
                 {
+                    lock (_physicsLock)
                     try
                     {
                         this.gear = e.Physics.Gear;
@@ -312,8 +314,9 @@ acc.Stop();
                         _simData.runningSim = "AC";
 
                         _simData.gear = gear;
-                        _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? e.Physics.SpeedKmh * 0.62137 : e.Physics.SpeedKmh;
+                        _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? e.Physics.SpeedKmh : e.Physics.SpeedKmh * 0.62137;
                         _simData.RPM = e.Physics.Rpms;
+                        var previousTc = _simData.tc;
                         _simData.tc = g.TC;
                         _simData.tc2 = g.TCCut;
                         _simData.fuelMix = g.EngineMap;
@@ -336,7 +339,7 @@ acc.Stop();
                         _simData.windDir = 57.29577951308232 * g.WindDirection;
                         _simData.trackTemp = e.Physics.RoadTemp;
                         _simData.latAcc = e.Physics.AccG[0];
-                        _simData.longAcc = e.Physics.AccG[1];
+                        _simData.longAcc = e.Physics.AccG[2];
                         _simData.onPitRoad = g.IsInPitLane == 1 ? true : false;
                         _simData.DRSActive = e.Physics.DrsEnabled;
                         _simData.RFPressure = e.Physics.WheelsPressure[1];
@@ -423,7 +426,7 @@ acc.Stop();
                         }
 
                         // TCS
-                        else if (_simData.tc != g.TC)
+                        else if (previousTc != g.TC)
                         {
                             _simData.tc = g.TC;
                             if (firstFrame > 0 && SettingsManager.ActiveSettings.specialScreenTimerDuration > 0)
@@ -444,6 +447,8 @@ acc.Stop();
                                 setSpecialScreen("Brake Bias", _simData.brakeBias.ToString("0.0") + "%");
                             }
                         }
+
+                        firstFrame = 1;
 
                         if (!SimConnectorManager.IsTestModalOpen)
                         {
@@ -663,6 +668,7 @@ acc.Stop();
             _simData.specialScreenValue = value;
             _simData.specialScreenActive = true;
 
+            if (specialScreenTimer == null) InitSpecialScreenTimer();
             specialScreenTimer.Stop();
             specialScreenTimer.Start();
         }
