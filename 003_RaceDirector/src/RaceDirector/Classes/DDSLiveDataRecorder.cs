@@ -70,7 +70,12 @@ namespace RaceDirector.Classes
                     return;
                 }
 
-                _sessionDir = Path.Combine(RootDir, $"session_{DateTime.Now:yyyyMMdd_HHmmss}");
+                string baseDir = Path.Combine(RootDir, $"session_{DateTime.Now:yyyyMMdd_HHmmss}");
+                _sessionDir = baseDir;
+                for (int n = 1; Directory.Exists(_sessionDir); n++)
+                {
+                    _sessionDir = $"{baseDir}_{n}";
+                }
                 Directory.CreateDirectory(_sessionDir);
                 _chunkIndex = 0;
                 _rowsInChunk = 0;
