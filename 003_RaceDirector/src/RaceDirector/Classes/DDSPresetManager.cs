@@ -166,6 +166,19 @@ namespace RaceDirector.Classes
             catch (Exception ex)
             {
                 Logging.Error($"DDSPresetManager: Error loading presets: {ex.Message}");
+                try
+                {
+                    var unreadablePath = GetPresetsFilePath();
+                    if (File.Exists(unreadablePath))
+                    {
+                        File.Copy(unreadablePath, unreadablePath + ".bak", true);
+                        Logging.Info($"DDSPresetManager: Copied unreadable presets file to {unreadablePath}.bak");
+                    }
+                }
+                catch (Exception backupEx)
+                {
+                    Logging.Error($"DDSPresetManager: Error backing up presets file: {backupEx.Message}");
+                }
                 _presets = new List<DDSPreset>();
             }
         }
