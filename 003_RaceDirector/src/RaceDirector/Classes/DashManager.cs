@@ -44,7 +44,23 @@ internal static class DashManager
         Parallel.ForEach(files, s =>
         {
             var jsonString = File.ReadAllText(s);
-            var dash = JsonConvert.DeserializeObject<DashMetadata>(jsonString);
+            DashMetadata dash;
+            try
+            {
+                dash = JsonConvert.DeserializeObject<DashMetadata>(jsonString);
+            }
+            catch (JsonException ex)
+            {
+                Logging.Info($"DashManager: Skipping unreadable dash file '{s}': {ex.Message}");
+                return;
+            }
+
+            if (dash == null)
+            {
+                Logging.Info($"DashManager: Skipping empty dash file '{s}'");
+                return;
+            }
+
             dashes.Add(dash);
         });
 
