@@ -54,6 +54,7 @@ namespace RaceDirector.Classes
                     return;
                 }
 
+                _thread = new Thread(WriterLoop) { IsBackground = true, Name = "DdsTelemetryLog", Priority = ThreadPriority.BelowNormal };
                 // Empty the drained queue, zero the drop counter.
                 while (_queue.TryDequeue(out _)) { }
                 Interlocked.Exchange(ref _queued, 0);
@@ -70,7 +71,6 @@ namespace RaceDirector.Classes
 
                 SubscribeBaseEvents();
 
-                _thread = new Thread(WriterLoop) { IsBackground = true, Name = "DdsTelemetryLog", Priority = ThreadPriority.BelowNormal };
                 _thread.Start(_sessionDir);
             }
             Logging.Info("DdsTelemetryLog: started → " + _sessionDir);
@@ -505,7 +505,7 @@ namespace RaceDirector.Classes
                 while (true)
                 {
                     bool did = false;
-                    while (_queue.TryDequeue(out var r))
+                    while ((_thread == null || _thread == Thread.CurrentThread) && _queue.TryDequeue(out var r))
                     {
                         Interlocked.Decrement(ref _queued);
                         did = true;
@@ -584,7 +584,7 @@ namespace RaceDirector.Classes
 
                     if (!did)
                     {
-                        if (!_enabled && _queue.IsEmpty) break;
+                        if ((!_enabled && _queue.IsEmpty) || (_thread != null && _thread != Thread.CurrentThread)) break;
                         Thread.Sleep(20);
                     }
                 }
