@@ -67,8 +67,13 @@ public static class DirectInputManager {
         var pressedButton = new ControllerBinding();
 
         foreach (var control in Controllers) {
-            if (!control.IsConnected)
-                control.Connect();
+            if (!control.IsConnected) {
+                try {
+                    control.Connect();
+                } catch (Exception ex) {
+                    Logging.Warn($"DirectInputManager: could not connect '{control.Name}' for capture: {ex.Message}");
+                }
+            }
         }
 
         var previous = new Dictionary<int, bool[]>();
@@ -574,6 +579,7 @@ public static class DirectInputManager {
                             (current, increases) = device.ReadBindable();
                         } catch (Exception ex) {
                             Logging.Error($"Controller exception: {ex}");
+                            device.IsConnected = false;
                             continue;
                         }
 
