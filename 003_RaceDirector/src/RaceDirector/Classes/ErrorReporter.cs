@@ -81,6 +81,22 @@ public static class ErrorReporter
                                 @"C:\\Users\\[^\\]+\\",
                                 @"C:\Users\[USER]\");
                         }
+
+                        // Apply the same replacement to the frames that are sent with the event
+                        if (sentryEvent.SentryExceptions != null)
+                        {
+                            foreach (var sentryException in sentryEvent.SentryExceptions)
+                            {
+                                if (sentryException?.Stacktrace?.Frames == null)
+                                    continue;
+
+                                foreach (var frame in sentryException.Stacktrace.Frames)
+                                {
+                                    frame.AbsolutePath = SanitizeUserPath(frame.AbsolutePath);
+                                    frame.FileName = SanitizeUserPath(frame.FileName);
+                                }
+                            }
+                        }
                     }
 
                     return sentryEvent;
@@ -108,6 +124,20 @@ public static class ErrorReporter
         {
             Logging.Error($"ErrorReporter: Failed to initialize Sentry - {ex.Message}");
         }
+    }
+
+    /// <summary>
+    /// Replace user-specific path segments with a generic placeholder.
+    /// </summary>
+    private static string SanitizeUserPath(string path)
+    {
+        if (path == null)
+            return null;
+
+        return System.Text.RegularExpressions.Regex.Replace(
+            path,
+            @"C:\\Users\\[^\\]+\\",
+            @"C:\Users\[USER]\");
     }
 
     /// <summary>
