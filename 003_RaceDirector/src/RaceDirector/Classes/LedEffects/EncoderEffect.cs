@@ -332,6 +332,10 @@ namespace RaceDirector.Classes.LedEffects
             if (!ledGroupDict.TryGetValue(encoderIndex, out string encoderGroup))
                 return;
             
+            // RSR only has push LEDs on encoders 5-8; leave any running effect untouched otherwise
+            if (isRSR && action == EncoderAction.Push && encoderIndex < 5)
+                return;
+            
             // Cancel any currently running effect in this group
             lock (_groupEffectLock)
             {
