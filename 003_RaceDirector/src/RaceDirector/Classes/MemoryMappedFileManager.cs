@@ -127,19 +127,18 @@ namespace RaceDirector.Classes
                     return default;
                 }
                 
+                bool locked = false;
+                bool pointerAcquired = false;
                 try
                 {
                     if (_mutex != null && !_mutex.SafeWaitHandle.IsClosed)
                     {
                         _mutex.WaitOne();
+                        locked = true;
                     }
                     _viewStream.SafeMemoryMappedViewHandle.AcquirePointer(ref pointer);
+                    pointerAcquired = true;
                     T thisTelemetryData = ByteArrayToDataStruct(pointer);
-                    _viewStream.SafeMemoryMappedViewHandle.ReleasePointer();
-                    if (_mutex != null && !_mutex.SafeWaitHandle.IsClosed)
-                    {
-                        _mutex.ReleaseMutex();
-                    }
 
                     return thisTelemetryData;
                 }
@@ -147,6 +146,22 @@ namespace RaceDirector.Classes
                 {
                     Logging.Warn($"SharedMemoryObject.Read: Object disposed during read from '{_name}' - {ex.Message}");
                     return default;
+                }
+                catch (AbandonedMutexException)
+                {
+                    locked = true;
+                    throw;
+                }
+                finally
+                {
+                    if (pointerAcquired)
+                    {
+                        _viewStream.SafeMemoryMappedViewHandle.ReleasePointer();
+                    }
+                    if (locked && !_mutex.SafeWaitHandle.IsClosed)
+                    {
+                        _mutex.ReleaseMutex();
+                    }
                 }
             }
 
@@ -191,6 +206,15 @@ namespace RaceDirector.Classes
                 catch (AbandonedMutexException ex)
                 {
                     Logging.Warn($"SharedMemoryObject.Write: Mutex abandoned for '{_name}' - {ex.Message}");
+                    try
+                    {
+                        _viewStream.Position = 0;
+                        _viewStream.Write(GetBytesFromDataStruct(ref data), 0, _size);
+                    }
+                    finally
+                    {
+                        _mutex.ReleaseMutex();
+                    }
                 }
             }
 
