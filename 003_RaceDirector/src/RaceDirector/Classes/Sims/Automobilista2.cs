@@ -51,6 +51,7 @@ namespace RaceDirector.Classes.Sims
 
         private const int PollingInterval = 16;
         private CancellationTokenSource _cancellationTokenSource;
+        private readonly object _dashUpdateLock = new object();
 
         /// <summary>
         /// Constructor
@@ -173,7 +174,10 @@ namespace RaceDirector.Classes.Sims
             {
                 try
                 {
-                    UpdateDashData(data);
+                    lock (_dashUpdateLock)
+                    {
+                        UpdateDashData(data);
+                    }
                 }
                 catch (Exception e)
                 {
