@@ -391,7 +391,7 @@ namespace RaceDirector.Classes.Sims
                         {
                             _simData.bestLapDeltaPreviousLap = (_lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS / 1000.0f) - _simData.bestLapTime;
                         }
-                        if ((_lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS / 1000) < _simData.bestLapTime || _simData.bestLapTime == 0)
+                        if (_lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS != 0 && ((_lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS / 1000.0f) < _simData.bestLapTime || _simData.bestLapTime == 0))
                         {
                             _simData.bestLapTime = _lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS / 1000.0f;
                             Logging.Info($"Lap was fastest: {_simData.bestLapTime} {deltaTimes.Count} records in deltatimes and {bestDeltaTimes.Count} recorrds in best delta");
@@ -506,7 +506,7 @@ namespace RaceDirector.Classes.Sims
                 _simData.drs = 2;
                 _simData.DRSActive = 2;
             }
-            else if (_telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
+            else if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
             {
                 _simData.drs = 3;
                 _simData.DRSActive = 3;
@@ -522,14 +522,14 @@ namespace RaceDirector.Classes.Sims
                 _simData.DRSActive = 0;
             }
 
-            if (_lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 0 || _simData.pitLimiterActive)
+            if ((_lapData != null && _lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 0) || _simData.pitLimiterActive)
             {
                     _blockSpecialScreen = true;
             }
 
             if (_blockSpecialScreen && !_blockTimerRunning)
             {
-                if (_lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 3 && !_simData.pitLimiterActive)
+                if (_lapData != null && _lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 3 && !_simData.pitLimiterActive)
                 {
                     _blockTimerRunning = true;
                     blockSpecialScreenAfterStart.Start();
@@ -650,7 +650,7 @@ namespace RaceDirector.Classes.Sims
             _simData.LRtemp = LRtemp;
             _simData.RRtemp = RRtemp;
             _simData.f1RevLeds = _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_revLightsBitValue;
-            if (_lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 0 && !_simData.redActive)
+            if (_lapData != null && _lapData.LapData.m_lapData[playerCarIndex].m_driverStatus == 0 && !_simData.redActive)
             {
                 _simData.gearSync = 0;
                 _simData.fuelLapTargetDelta = 0.00;
