@@ -49,7 +49,7 @@ namespace RaceDirector.Classes.Sims
             {
                 _simData.redActive = true;
             }
-            if (_simData.redActive && eventPacket.EventData.m_eventDetails.startLights.numLights == 1)
+            if (_simData.redActive && code == "STLG" && eventPacket.EventData.m_eventDetails.startLights.numLights == 1)
             {
                 _simData.redActive = false;
             }
@@ -155,13 +155,13 @@ namespace RaceDirector.Classes.Sims
             _simData.yellowActive = status.m_vehicleFiaFlags == 3;
             _simData.pitLimiterActive = status.m_pitLimiterStatus == 1;
 
-            if (status.m_drsAllowed == 1)
-            {
-                _simData.drs = 2;
-            }
-            else if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
+            if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
             {
                 _simData.drs = 3;
+            }
+            else if (status.m_drsAllowed == 1)
+            {
+                _simData.drs = 2;
             }
             else if (status.m_drsActivationDistance > 0)
             {
