@@ -257,7 +257,7 @@ namespace RaceDirector.Classes.Sims
                 else
                 {
                     var mVehicle = telemetry.mVehicles[playerID];
-                    var mScoring = scoring.mVehicles[playerID];
+                    var mScoring = scoring.mVehicles[playerIndex];
                     var mScoringInfo = scoring.mScoringInfo;
                     // FFB — feed the shared processor the player's live telemetry.
                     bool ffbLive = Math.Abs(mVehicle.mElapsedTime - mScoringInfo.mCurrentET) >= 30.0
@@ -326,10 +326,10 @@ namespace RaceDirector.Classes.Sims
                     {
                         Logging.Info($"New lap started");
                         elapsedTimeAtLapStart = (float)mVehicle.mElapsedTime;
-                        Logging.Info($"Last lap: {scoring.mVehicles[playerID].mLastLapTime}, Fastest: {scoring.mVehicles[playerID].mBestLapTime}");
-                        if (scoring.mVehicles[playerID].mLastLapTime == scoring.mVehicles[playerID].mBestLapTime)
+                        Logging.Info($"Last lap: {mScoring.mLastLapTime}, Fastest: {mScoring.mBestLapTime}");
+                        if (mScoring.mLastLapTime == mScoring.mBestLapTime)
                         {
-                            Logging.Info($"Best lap set: {scoring.mVehicles[playerID].mBestLapTime}");
+                            Logging.Info($"Best lap set: {mScoring.mBestLapTime}");
                             bestDeltaTimes.Clear();
                             foreach (var deltaTime in deltaTimes)
                             {
@@ -372,7 +372,7 @@ namespace RaceDirector.Classes.Sims
                         _simData.fuelLapTargetDelta = (-_simData.lastLapFuelUsage) - SettingsManager.ActiveSettings.DashSettings.fuelLapTarget;
                         _simData.fuelLapTarget = SettingsManager.ActiveSettings.DashSettings.fuelLapTarget;
                     }
-                    if (scoring.mVehicles[playerID].mPitState == (byte)PitState.Exiting)
+                    if (mScoring.mPitState == (byte)PitState.Exiting)
                     {
                         fuelInCar = 0; //reset the fuel for new tyres
 
@@ -467,11 +467,11 @@ namespace RaceDirector.Classes.Sims
                     {
                         _simData.sessionType = "Unknown";
                     }
-                    if (scoring.mVehicles[playerID].mInPits == 0)
+                    if (mScoring.mInPits == 0)
                     {
                         inPit = false;
                     }
-                    else if (scoring.mVehicles[playerID].mInPits == 1)
+                    else if (mScoring.mInPits == 1)
                     {
                         inPit = true;
                     }
@@ -502,15 +502,15 @@ namespace RaceDirector.Classes.Sims
                                 if (scoring.mVehicles[car].mInPits == 0 && telemetry.mVehicles[car].mEngineRPM > 0)
                                 {
                                     float relative =
-                                        calculateRelative((float)scoring.mVehicles[playerID].mTimeIntoLap, (float)scoring.mVehicles[car].mTimeIntoLap, (float)scoring.mVehicles[playerID].mEstimatedLapTime);
+                                        calculateRelative((float)mScoring.mTimeIntoLap, (float)scoring.mVehicles[car].mTimeIntoLap, (float)mScoring.mEstimatedLapTime);
                                     trackMap.relative.Add(new Relative(car, relative, initials_truncated, scoring.mVehicles[car].mPlace));
                                     trackMap_ddu10.relative.Add(new Relative_ddu10(car, relative, initials_truncated, scoring.mVehicles[car].mPlace));
                                 }
                                 else
                                 {
-                                    if (car == playerID) {
+                                    if (car == playerIndex) {
                                         float relative =
-                                        calculateRelative((float)scoring.mVehicles[playerID].mTimeIntoLap, (float)scoring.mVehicles[playerID].mTimeIntoLap, (float)scoring.mVehicles[playerID].mEstimatedLapTime);
+                                        calculateRelative((float)mScoring.mTimeIntoLap, (float)mScoring.mTimeIntoLap, (float)mScoring.mEstimatedLapTime);
                                         trackMap.relative.Add(new Relative(car, relative, initials_truncated, scoring.mVehicles[car].mPlace));
                                         trackMap_ddu10.relative.Add(new Relative_ddu10(car, relative, initials_truncated, scoring.mVehicles[car].mPlace));
                                     }
@@ -528,13 +528,13 @@ namespace RaceDirector.Classes.Sims
                                 if (y == null) return -1;
                                 return y.relative.CompareTo(x.relative);
                             });
-                            int idx = trackMap.relative.FindIndex(a => a != null && a.id == playerID);
+                            int idx = trackMap.relative.FindIndex(a => a != null && a.id == playerIndex);
                             if (trackMap.relative.Count > 5)
                             {
                                 if (idx > 2 && idx < trackMap.relative.Count - 2)
                                 {
                                     trackMap.relative.RemoveRange(0, idx - 2);
-                                    idx = trackMap.relative.FindIndex(a => a != null && a.id == playerID);
+                                    idx = trackMap.relative.FindIndex(a => a != null && a.id == playerIndex);
                                     trackMap.relative.RemoveRange(idx + 3, trackMap.relative.Count - (idx + 3));
                                 }
                                 else if (idx == 2)
@@ -618,7 +618,7 @@ namespace RaceDirector.Classes.Sims
                                     trackMap.timeTable[i].time = trackMap.timeTable[i].time - trackMap.timeTable[0].time;
                             }
                             
-                            int idx = trackMap.timeTable.FindIndex(a => a != null && a.id == playerID);
+                            int idx = trackMap.timeTable.FindIndex(a => a != null && a.id == playerIndex);
                             if ((idx == -1 || idx == 0) && trackMap.timeTable.Count > 6)
                             {
                                 trackMap.timeTable.RemoveRange(6, trackMap.timeTable.Count - 6);
@@ -628,7 +628,7 @@ namespace RaceDirector.Classes.Sims
                                 if (idx > 2 && idx < trackMap.timeTable.Count - 2)
                                 {
                                     trackMap.timeTable.RemoveRange(1, idx - 3);
-                                    idx = trackMap.timeTable.FindIndex(a => a != null && a.id == playerID);
+                                    idx = trackMap.timeTable.FindIndex(a => a != null && a.id == playerIndex);
                                     trackMap.timeTable.RemoveRange(idx + 3, trackMap.timeTable.Count - (idx + 3));
                                 }
                                 else if (idx == 2)
@@ -682,20 +682,20 @@ namespace RaceDirector.Classes.Sims
                     }
 
                     _simData.runningSim = "Le Mans Ultimate";
-                    _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? rawSpeed * 3.6 * 0.62137 : rawSpeed * 3.6;
+                    _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? rawSpeed * 3.6 : rawSpeed * 3.6 * 0.62137;
 
                     _simData.RPM = (float)mVehicle.mEngineRPM;
                     _simData.revPerc = (int)RPMPerc;
                     _simData.gear = gear;
                     _simData.fuelLevel = (float)mVehicle.mFuel;
-                    _simData.lastLapTime = (float)scoring.mVehicles[playerID].mLastLapTime * 1000;
-                    _simData.bestLapTime = (float)scoring.mVehicles[playerID].mBestLapTime * 1000;
+                    _simData.lastLapTime = (float)mScoring.mLastLapTime * 1000;
+                    _simData.bestLapTime = (float)mScoring.mBestLapTime * 1000;
                     _simData.waterTemp = (float)mVehicle.mEngineWaterTemp;
                     _simData.oilTemp = (float)mVehicle.mEngineOilTemp;
                     _simData.currentLap = mVehicle.mLapNumber;
                     _simData.lapsCompleted = mVehicle.mLapNumber;
                     _simData.lapAmount = maxLaps;
-                    _simData.position = scoring.mVehicles[playerID].mPlace;
+                    _simData.position = mScoring.mPlace;
                     _simData.remainingTime = remainingTime;
                     _simData.bestLapDelta = (float)mVehicle.mDeltaBest;
                     _simData.throttle = (float)mVehicle.mUnfilteredThrottle * 100;
@@ -721,7 +721,7 @@ namespace RaceDirector.Classes.Sims
                     _simData.latAcc = (float)mVehicle.mLocalAccel.x;
 
                     _simData.onPitRoad = inPit;
-                    _simData.playerID = playerID;
+                    _simData.playerID = playerIndex;
 
                     int changedType = rfData.lmuextended.mChangedParamType;
                     byte[] changedBytes = rfData.lmuextended.mChangedParamValue;
@@ -746,7 +746,7 @@ namespace RaceDirector.Classes.Sims
                         }
                     }
 
-                    _simData.predictedLapTime = ((float)scoring.mVehicles[playerID].mBestLapTime + (float)mVehicle.mDeltaBest) * 1000;
+                    _simData.predictedLapTime = ((float)mScoring.mBestLapTime + (float)mVehicle.mDeltaBest) * 1000;
 
                     if (isOnTrack == true)
                     {
@@ -769,7 +769,7 @@ namespace RaceDirector.Classes.Sims
                     int carsToCheck = Math.Min(telemetry.mNumVehicles, Math.Min(telemetry.mVehicles.Length, scoring.mVehicles.Length));
                     for (int vehicleIndex = 0; vehicleIndex < carsToCheck; vehicleIndex++)
                     {
-                        if (vehicleIndex != playerID && scoring.mVehicles[playerID].mInPits == 0 && scoring.mVehicles[vehicleIndex].mInPits == 0)
+                        if (vehicleIndex != playerID && mScoring.mInPits == 0 && scoring.mVehicles[vehicleIndex].mInPits == 0)
                         {
                             float[] alignedCoords = getAlignedXZCoordinates(rotationInRadians, playerX, playerZ, (float)telemetry.mVehicles[vehicleIndex].mPos.x, (float)telemetry.mVehicles[vehicleIndex].mPos.z);
 
@@ -794,7 +794,7 @@ namespace RaceDirector.Classes.Sims
                     _simData.LRtemp = tempsLRperc;
                     _simData.RRtemp = tempsRRperc;
 
-                    if (scoring.mVehicles[playerID].mInPits == 1)
+                    if (mScoring.mInPits == 1)
                     {
                         _simData.currentLapTime = 0;
                         _simData.lastLapTime = 0;
