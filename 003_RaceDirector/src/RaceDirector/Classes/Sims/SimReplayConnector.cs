@@ -25,6 +25,7 @@ namespace RaceDirector.Classes.Sims
         private bool _replayRunning = false;
         
         private static IntPtr Ptr;
+        private static readonly object PtrLock = new object();
         private readonly byte[] delimiter = new byte[] { 0xFE, 0x52, 0x44, 0xFF };
 
         public override string Name
@@ -103,11 +104,14 @@ namespace RaceDirector.Classes.Sims
                 Name = $"{recordingHeader.runningSim} (Replay)";
                 
                 // Free the old Ptr if it exists before allocating a new one
-                if (Ptr != IntPtr.Zero)
+                lock (PtrLock)
                 {
-                    Logging.Info($"SimReplayConnector: Freeing existing Ptr before allocating new one");
-                    Marshal.FreeHGlobal(Ptr);
-                    Ptr = IntPtr.Zero;
+                    if (Ptr != IntPtr.Zero)
+                    {
+                        Logging.Info($"SimReplayConnector: Freeing existing Ptr before allocating new one");
+                        Marshal.FreeHGlobal(Ptr);
+                        Ptr = IntPtr.Zero;
+                    }
                 }
                 
                 Ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(DataStruct)));
@@ -127,21 +131,23 @@ namespace RaceDirector.Classes.Sims
                 Logging.Info($"SimReplayConnector: Setting replay running to true and starting playback");
                 SimConnectorManager.TriggerSimulatorStatusChanged(true);
                 
+                var token = _cancellationToken.Token;
+                var fileStream = _currentFileStream;
                 Task.Run(() =>
                 {
                     // Since each request contains one packet, and is probably consumer-faster
                     // than we can read the files, we're going to loop the replay until
                     // there are no more packets to process
-                    while (!_cancellationToken.IsCancellationRequested)
+                    while (!token.IsCancellationRequested)
                     {
-                        _currentFileStream.Position = Marshal.SizeOf(typeof(RecordingHeader)) + delimiter.Length;
+                        fileStream.Position = Marshal.SizeOf(typeof(RecordingHeader)) + delimiter.Length;
 
                         var buffer = new byte[8192];
                         using (var memoryStream = new MemoryStream())
                         {
                             var continueReading = 0;
-                            while ((bytesRead = _currentFileStream.Read(buffer, 0, buffer.Length)) >
-                                   0 && !_cancellationToken.IsCancellationRequested)
+                            while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) >
+                                   0 && !token.IsCancellationRequested)
                             {
                                 // Append the read data to the buffer
                                 memoryStream.Write(buffer, 0, bytesRead);
@@ -164,13 +170,21 @@ namespace RaceDirector.Classes.Sims
                                     }
                                     catch (Exception)
                                     {
-                                        break;
+                                        RemoveProcessedData(memoryStream, delimiterIndex + delimiter.Length);
+                                        continue;
                                     }
 
                                     // Only update SimDataStruct if test modal isn't open
                                     if (!SimConnectorManager.IsTestModalOpen)
                                     {
-                                        SimConnectorManager.SimDataStruct = GetStructFromBytes(decompressedPacket);
+                                        DataStruct data;
+                                        lock (PtrLock)
+                                        {
+                                            if (token.IsCancellationRequested)
+                                                break;
+                                            data = GetStructFromBytes(decompressedPacket);
+                                        }
+                                        SimConnectorManager.SimDataStruct = data;
                                     }
 
                                     // Delay between data to stop 120hz DashWare/2000hz FFB madness
@@ -192,11 +206,14 @@ namespace RaceDirector.Classes.Sims
                     // Clean up file stream when playback completes
                     // Note: Ptr is NOT freed here to protect from race condition
                     // where a new recording could start before Disconnect() is called
-                    _currentFileStream?.Close();
-                    _currentFileStream?.Dispose();
-                    _currentFileStream = null;
-                    _replayRunning = false;
-                    SimConnectorManager.TriggerSimulatorStatusChanged(false);
+                    fileStream.Close();
+                    fileStream.Dispose();
+                    if (_currentFileStream == fileStream)
+                    {
+                        _currentFileStream = null;
+                        _replayRunning = false;
+                        SimConnectorManager.TriggerSimulatorStatusChanged(false);
+                    }
                 });
 
                 Logging.Info($"SimReplayConnector: Connect method completed successfully");
@@ -274,11 +291,14 @@ namespace RaceDirector.Classes.Sims
 
             // Free the IntPtr buffer when user explicitly disconnects
             // This ensures we don't have a race condition with new recordings
-            if (Ptr != IntPtr.Zero)
+            lock (PtrLock)
             {
-                Marshal.FreeHGlobal(Ptr);
-                Ptr = IntPtr.Zero;
-                Logging.Info($"SimReplayConnector: Ptr freed and reset to zero");
+                if (Ptr != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(Ptr);
+                    Ptr = IntPtr.Zero;
+                    Logging.Info($"SimReplayConnector: Ptr freed and reset to zero");
+                }
             }
 
             _cancellationToken?.Dispose();
