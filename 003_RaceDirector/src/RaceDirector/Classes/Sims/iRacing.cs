@@ -47,6 +47,7 @@ namespace RaceDirector.Classes.Sims
 
         private SdkWrapper.SessionInfoUpdatedEventArgs s = null;
         private string _lastFlagDiag = "";
+        private readonly object _telemetryLock = new object();
 
         public iRacing()
         {
@@ -174,7 +175,7 @@ namespace RaceDirector.Classes.Sims
                 _wrapper.GetTelemetryValue<bool>("BrakeABSactive")?.Value == true);
 
             // Run UI and processing in a separate thread to completely isolate from telemetry timing
-            Task.Run(() =>
+            Task.Run(() => { if (!System.Threading.Monitor.TryEnter(_telemetryLock)) return; try
             {
                 try
                 {
@@ -188,7 +189,7 @@ namespace RaceDirector.Classes.Sims
                     _simData.runningSim = Name;
                     _simData.gear = currentGear;
                     _previousGear = currentGear;
-                    _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? ((e.TelemetryInfo.Speed.Value * 3.6) * 0.62137) : ((e.TelemetryInfo.Speed.Value * 3.6));
+                    _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? ((e.TelemetryInfo.Speed.Value * 3.6)) : ((e.TelemetryInfo.Speed.Value * 3.6) * 0.62137);
                     _simData.RPM = e.TelemetryInfo.RPM.Value;
                     _simData.fuelMix = e.TelemetryInfo.dcFuelMixture.Value;
                     _simData.battery = e.TelemetryInfo.EnergyERSBatteryPct.Value * 100;
@@ -417,7 +418,6 @@ namespace RaceDirector.Classes.Sims
                             _simData.LastLapFuleUsage = tmpFuelUsage;
                             fuelUsage.Insert(0, tmpFuelUsage);
                             _simData.lastLapFuelUsage = tmpFuelUsage;
-                            _simData.fuelLapsLeft = fuelInCar / _simData.averageFuelUsage;
                             fuelInCar = e.TelemetryInfo.FuelLevel.Value;
                         }
                         else
@@ -436,6 +436,8 @@ namespace RaceDirector.Classes.Sims
                         double total = fuelUsage.Sum();
                         avgFuelUsage = total / tempCount;
                         _simData.averageFuelUsage = avgFuelUsage;
+                        if (tempCount > 0)
+                            _simData.fuelLapsLeft = fuelInCar / avgFuelUsage;
                         _simData.fuelLapTargetDelta = _simData.lastLapFuelUsage - SettingsManager.ActiveSettings.DashSettings.fuelLapTarget;
                         _simData.fuelLapTargetDeltaTotal = _simData.fuelLapTargetDeltaTotal + _simData.fuelLapTargetDelta;
                     }
@@ -628,8 +630,8 @@ namespace RaceDirector.Classes.Sims
                                     _simData.carAheadDelta = CalculateRelative(playerRelative, opponentRelative, estLapTime);
                                     try
                                     {
-                                        _simData.carAheadBestLaptime = (float.Parse(s.SessionInfo["SessionInfo"]["Sessions"]["SessionNum", sessionNr]["ResultsPositions"]["Position", opponentPosition]["FastestTime"].Value.Replace(".", ","))) * 1000;
-                                        _simData.carAheadLastLaptime = (float.Parse(s.SessionInfo["SessionInfo"]["Sessions"]["SessionNum", sessionNr]["ResultsPositions"]["Position", opponentPosition]["LastTime"].Value.Replace(".", ","))) * 1000;
+                                        _simData.carAheadBestLaptime = (float.Parse(s.SessionInfo["SessionInfo"]["Sessions"]["SessionNum", sessionNr]["ResultsPositions"]["Position", opponentPosition]["FastestTime"].Value, System.Globalization.CultureInfo.InvariantCulture)) * 1000;
+                                        _simData.carAheadLastLaptime = (float.Parse(s.SessionInfo["SessionInfo"]["Sessions"]["SessionNum", sessionNr]["ResultsPositions"]["Position", opponentPosition]["LastTime"].Value, System.Globalization.CultureInfo.InvariantCulture)) * 1000;
                                     }
                                     catch { }
                                 }
@@ -643,8 +645,8 @@ namespace RaceDirector.Classes.Sims
                                     _simData.carBehindDelta = CalculateRelative(playerRelative, opponentRelative, estLapTime);
                                     try
                                     {
-                                        _simData.carBehindBestLaptime = (float.Parse(s.SessionInfo["SessionInfo"]["Sessions"]["SessionNum", sessionNr]["ResultsPositions"]["Position", opponentPosition]["FastestTime"].Value.Replace(".", ","))) * 1000;
-                                        _simData.carBehindLastLaptime = (float.Parse(s.SessionInfo["SessionInfo"]["Sessions"]["SessionNum", sessionNr]["ResultsPositions"]["Position", opponentPosition]["LastTime"].Value.Replace(".", ","))) * 1000;
+                                        _simData.carBehindBestLaptime = (float.Parse(s.SessionInfo["SessionInfo"]["Sessions"]["SessionNum", sessionNr]["ResultsPositions"]["Position", opponentPosition]["FastestTime"].Value, System.Globalization.CultureInfo.InvariantCulture)) * 1000;
+                                        _simData.carBehindLastLaptime = (float.Parse(s.SessionInfo["SessionInfo"]["Sessions"]["SessionNum", sessionNr]["ResultsPositions"]["Position", opponentPosition]["LastTime"].Value, System.Globalization.CultureInfo.InvariantCulture)) * 1000;
                                     }
                                     catch { }
                                 }
@@ -820,7 +822,7 @@ namespace RaceDirector.Classes.Sims
                 {
                     Logging.Error(ex.ToString());
                 }
-            });
+            } finally { System.Threading.Monitor.Exit(_telemetryLock); } });
 
             if (firstFrame == 0)
             {
