@@ -66,6 +66,8 @@ namespace RaceDirector.Classes.Sims
 
         private System.Timers.Timer specialScreenTimer;
 
+        private readonly object _physicsLock = new object();
+
         #endregion
 
         public override string Name { get; protected set; } = "Assetto Corsa EVO";
@@ -196,6 +198,7 @@ namespace RaceDirector.Classes.Sims
 
             _ = Task.Run(() =>
             {
+                lock (_physicsLock)
                 try
                 {
                     gear = args.Physics.Gear;
@@ -273,7 +276,7 @@ namespace RaceDirector.Classes.Sims
                     _simData.runningSim = "AC";
 
                     _simData.gear = gearString;
-                    _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? args.Physics.SpeedKmh * 0.62137 : args.Physics.SpeedKmh;
+                    _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? args.Physics.SpeedKmh : args.Physics.SpeedKmh * 0.62137;
                     _simData.RPM = args.Physics.Rpms;
                     _simData.tc = g.TcActive ? 1 : 0;
                     _simData.tc2 = 0;
@@ -382,6 +385,8 @@ namespace RaceDirector.Classes.Sims
                         }
                     }
 
+                    firstFrame = 1;
+
                     if (!SimConnectorManager.IsTestModalOpen)
                     {
                         SimConnectorManager.SimDataStruct = _simData;
@@ -412,6 +417,7 @@ namespace RaceDirector.Classes.Sims
             _simData.specialScreenText = text;
             _simData.specialScreenValue = value;
             _simData.specialScreenActive = true;
+            if (specialScreenTimer == null) InitSpecialScreenTimer();
             specialScreenTimer.Stop();
             specialScreenTimer.Start();
         }
