@@ -345,8 +345,8 @@ namespace RaceDirector.Classes
             }
             if (inWin.Count == 0) return (0, 0);
             var distinct = inWin.Select(e => e.Key).Distinct().ToList();
-            int chosen = distinct.Count == 1 ? distinct[0] : -1;
-            if (chosen < 0)
+            int chosen = distinct.Count == 1 ? distinct[0] : 0;
+            if (distinct.Count != 1)
             {
                 var confirmed = distinct.Where(isConfirmed).ToList();
                 if (confirmed.Count != 1) return (0, 0);
