@@ -227,7 +227,7 @@ namespace RaceDirector.Classes
             var m = Measure(x, _fsHz);
 
             double lapTs = (_lapAtWindowStart >= 0 && lapNow >= 0)
-                            ? (_lapAtWindowStart + lapNow) / 2
+                            ? ((_lapAtWindowStart + lapNow + (lapNow < _lapAtWindowStart - 0.5 ? 1.0 : 0.0)) / 2) % 1.0
                             : lapNow;
             int seg = SegmentOf(lapTs);
             string ratioTxt = "NA";
