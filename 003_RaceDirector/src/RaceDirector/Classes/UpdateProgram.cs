@@ -114,7 +114,7 @@ internal static class UpdateProgram
 
                 return versionInfo.program == "AlnoNor Race Director" && (_latestVersion > CurrentVersion);
             }
-            catch (SystemException error)
+            catch (Exception error) when (error is SystemException || error is JsonException)
             {
                 Logging.Error(error.ToString());
 
