@@ -82,12 +82,14 @@ namespace RaceDirector.Hardware
                 var comPorts = SerialPortManager.GetCOMPortsFromVIDPID(_VID, _PID);
                 if (comPorts.Count > 0)
                 {
-                    foreach (var dev in directInputDevices)
+                    var count = Math.Min(directInputDevices.Count, comPorts.Count);
+                    for (var i = 0; i < count; i++)
                     {
+                        var dev = directInputDevices[i];
                         var returnDevice = new ButtonDevice(_VID, _PID)
                         {
                             _directInputDevice = dev,
-                            _serialInterface = new SerialDevice(comPorts[0], 32)
+                            _serialInterface = new SerialDevice(comPorts[i], 32)
                         };
                         returnDevices.Add(returnDevice);
                     }
