@@ -608,6 +608,12 @@ namespace RaceDirector.Hardware.Displays
                                                 
                                                 // Explicitly release device reference for garbage collection
                                                 device = null;
+                                                
+                                                // Release the claim if no serial was retrieved so the LCD can be matched later
+                                                if (result == null)
+                                                {
+                                                    _matchedDeviceKeys.Remove(deviceKey);
+                                                }
                                             }
                                             
                                             // If we got a result, we found our match and can stop searching
