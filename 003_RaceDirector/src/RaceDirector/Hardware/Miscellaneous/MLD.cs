@@ -1372,8 +1372,11 @@ namespace RaceDirector.Hardware.Miscellaneous
 
                     string currentProfileName = unit.LedDevice.SelectedLedProfile?.Name;
                     unit.LedDevice.LedProfiles = CloneProfilesForUnit(unit.RoleId);
-                    if (currentProfileName != null)
-                        unit.LedDevice.SelectedLedProfile = unit.LedDevice.LedProfiles?.FirstOrDefault(p => p.Name == currentProfileName);
+                    unit.LedDevice.SelectedLedProfile = currentProfileName == null
+                        ? null
+                        : unit.LedDevice.LedProfiles?.FirstOrDefault(p => p.Name == currentProfileName);
+                    if (unit.LedDevice.SelectedLedProfile == null)
+                        ApplyUnitProfileSelection(unit);
 
                     ApplyUnitOrientation(unit);
                     WireUnitEffectTracking(unit);
