@@ -21,6 +21,7 @@ namespace RaceDirector.Views.DDS
         private bool _isRegistering = false;
         private bool _isUpdating = false;
         private bool _dimensionsInitialized = false;
+        private int _loadRequestId = 0;
 
         public DDS_SharingHub(DDSProfile currentProfile)
         {
@@ -357,6 +358,7 @@ namespace RaceDirector.Views.DDS
 
         private async System.Threading.Tasks.Task LoadProfilesAsync()
         {
+            int requestId = ++_loadRequestId;
             LoadingText.Visibility = Visibility.Visible;
             NoResultsText.Visibility = Visibility.Collapsed;
             ProfileListPanel.Children.Clear();
@@ -377,6 +379,7 @@ namespace RaceDirector.Views.DDS
                 sort = sortItem.Tag.ToString();
 
             var result = await ProfileHubApiClient.SearchProfilesAsync(query, simulator, sort, _currentPage, 20, author, carSeries);
+            if (requestId != _loadRequestId) return;
 
             LoadingText.Visibility = Visibility.Collapsed;
 
