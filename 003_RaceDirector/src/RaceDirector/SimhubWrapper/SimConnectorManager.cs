@@ -98,6 +98,7 @@ namespace RaceDirector.Classes
                     {
                         if (!(ActiveSimConnector is null))
                         {
+                            ActiveSimConnector.HasExited -= Sim_HasExited;
                             ActiveSimConnector.Disconnect();
                             ActiveSimConnector = null;
                         }
@@ -107,6 +108,8 @@ namespace RaceDirector.Classes
                         if (!success)
                         {
                             ActiveSimConnector = null;
+                            StopSimulatorPolling();
+                            StartSimulatorPolling();
                             return;
                         }
 
@@ -163,12 +166,12 @@ namespace RaceDirector.Classes
 
                 if (_isRecordingEnabled)
                 {
-                    Logging.Info($"Recording started for sim: {ActiveSimConnector.Name}");
+                    Logging.Info($"Recording started for sim: {ActiveSimConnector?.Name}");
 
                 }
                 else
                 {
-                    Logging.Info($"Recording stopped for sim: {ActiveSimConnector.Name}");
+                    Logging.Info($"Recording stopped for sim: {ActiveSimConnector?.Name}");
                     var tempFile = _writerFileStream?.Name;
                     _writerFileStream?.Flush();
                     _writerFileStream?.Close();
@@ -183,7 +186,7 @@ namespace RaceDirector.Classes
                         InitialDirectory = AppDomain.CurrentDomain.BaseDirectory + @"Settings\Recordings\"
                     };
                     saveFileDialog.ShowDialog();
-                    if (!string.IsNullOrEmpty(saveFileDialog.FileName))
+                    if (tempFile != null && !string.IsNullOrEmpty(saveFileDialog.FileName))
                     {
                         if (File.Exists(saveFileDialog.FileName))
                         {
