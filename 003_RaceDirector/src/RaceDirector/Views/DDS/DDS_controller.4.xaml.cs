@@ -37,7 +37,7 @@ internal partial class DDS_controller : UserControl, INotifyPropertyChanged
         if (_isUpdatingSliders) return;
         if (TryParseDecimalInput(SpeedLimitInput.Text, out var value))
         {
-            value = Math.Max(TfbRumbleStripRealMax, Math.Min(800, value));
+            value = Math.Max(SpeedLimitSlider.Minimum, Math.Min(800, value));
             _isUpdatingFromTextBox = true;
             SpeedLimitSlider.Value = value;
             _isUpdatingFromTextBox = false;
@@ -47,7 +47,7 @@ internal partial class DDS_controller : UserControl, INotifyPropertyChanged
     private void SpeedLimitInput_LostFocus(object sender, RoutedEventArgs e)
     {
         if (!TryParseDecimalInput(SpeedLimitInput.Text, out var value)) value = SpeedLimitSlider.Value;
-        value = Math.Max(TfbRumbleStripRealMax, Math.Min(800, value));
+        value = Math.Max(SpeedLimitSlider.Minimum, Math.Min(800, value));
         SpeedLimitInput.Text = value.ToString("0", CultureInfo.InvariantCulture);
         SpeedLimitSlider.Value = value;
     }
