@@ -63,7 +63,7 @@ internal partial class FirmwareUpdate : System.Windows.Controls.UserControl, INo
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsUpdateAvailable)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowUpdateButton)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowUpdateSection)));
-            StartFirmwareUpdate.CanExecute(null);
+            ((RelayCommand<bool?>)StartFirmwareUpdate).NotifyCanExecuteChanged();
         }
     }
     private string _imagePath;
