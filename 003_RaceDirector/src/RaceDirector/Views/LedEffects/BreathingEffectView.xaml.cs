@@ -123,7 +123,7 @@ namespace RaceDirector.Views.LedEffects
                 {
                     var bindingStr = breathing.Binding;
                     var propStart = bindingStr.IndexOf("[dd.");
-                    var propEnd = bindingStr.IndexOf("]", propStart);
+                    var propEnd = propStart >= 0 ? bindingStr.IndexOf("]", propStart) : -1;
                     
                     if (propStart >= 0 && propEnd > propStart)
                     {
