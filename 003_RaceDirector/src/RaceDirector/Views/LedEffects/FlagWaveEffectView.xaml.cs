@@ -198,6 +198,18 @@ namespace RaceDirector.Views.LedEffects
                             _numericValue = "0";
                         }
 
+                        if (_selectedProperty.HasPredefinedValues)
+                        {
+                            PredefinedValuesList = _selectedProperty.PredefinedValues.ToList();
+                            int parsedValue;
+                            if (int.TryParse(_numericValue, out parsedValue))
+                            {
+                                _selectedPredefinedValue = parsedValue;
+                                OnPropertyChanged(nameof(SelectedPredefinedValue));
+                            }
+                            UpdateControlVisibility(true, true);
+                        }
+
                         // Now notify property changes
                         OnPropertyChanged(nameof(SelectedProperty));
                         OnPropertyChanged(nameof(SelectedOperator));
