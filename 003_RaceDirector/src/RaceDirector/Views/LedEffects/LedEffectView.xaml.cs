@@ -163,9 +163,8 @@ namespace RaceDirector.Views
                 parent = System.Windows.Media.VisualTreeHelper.GetParent(parent);
             }
 
-            if (parent is ILedControl ledControl)
+            if (parent is ILedControl ledControl && ledControl.GetLedDevice() is LedDevice leddevice)
             {
-                LedDevice leddevice = ledControl.GetLedDevice();
 
                 //if the ledDevice is currently in the process of blocking leds we will wait before proceeding
                 if (leddevice.BlockLedsStatus == true) await Task.Delay(50);
