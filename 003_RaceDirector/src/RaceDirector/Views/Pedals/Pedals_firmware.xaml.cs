@@ -33,7 +33,7 @@ namespace RaceDirector.Views.Pedals
             {
                 _isUpdateAvailable = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsUpdateAvailable)));
-                StartFirmwareUpdate.CanExecute(null);
+                (StartFirmwareUpdate as RelayCommand<bool?>)?.NotifyCanExecuteChanged();
             }
         }
 
@@ -91,7 +91,10 @@ namespace RaceDirector.Views.Pedals
                     watcher.Start();
                     await ActiveDevice.Disconnect(false);
                     var device = await ActiveDevice.SearchForAvailableDevices();
-                    ButtonDevice dev = (device[0] as XP_1Pedals).ButtonDevice;
+                    var pedalsDevice = device?.FirstOrDefault() as XP_1Pedals;
+                    if (pedalsDevice == null)
+                        return;
+                    ButtonDevice dev = pedalsDevice.ButtonDevice;
                     await dev.Connect();
                     await Task.Delay(1000);
                 }
