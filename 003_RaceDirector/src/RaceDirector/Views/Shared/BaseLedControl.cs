@@ -541,6 +541,13 @@ namespace RaceDirector.Views.Shared
                 return;
             }
 
+            if (profileName.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0)
+            {
+                validationMessage.Text = "The profile name contains characters that are not allowed.";
+                validationMessage.Visibility = Visibility.Visible;
+                return;
+            }
+
             var device = GetLedDevice();
             if (device?.LedProfiles == null)
             {
@@ -1371,6 +1378,7 @@ namespace RaceDirector.Views.Shared
 
                     // Map the filtered insert index to actual collection index
                     int actualInsertIndex = MapFilteredIndexToActualIndex(currentEffects, dropInfo.InsertIndex);
+                    actualInsertIndex -= shiftLightsEffects.Count(s => currentEffects.IndexOf(s) < actualInsertIndex);
 
                     // Remove all instances from their current positions
                     foreach (var effect in shiftLightsEffects)
