@@ -726,8 +726,9 @@ public partial class LedEffectsControl : UserControl, INotifyPropertyChanged
             _shiftLightsRepresentative = null;
         }
 
-        // Clear profile dirty states to free memory
-        _profileDirtyStates.Clear();
+        // Drop clean profile dirty states to free memory
+        foreach (var cleanKey in _profileDirtyStates.Where(p => !p.Value).Select(p => p.Key).ToList())
+            _profileDirtyStates.Remove(cleanKey);
     }
 
     #endregion
@@ -932,6 +933,7 @@ public partial class LedEffectsControl : UserControl, INotifyPropertyChanged
             OnPropertyChanged(nameof(IsButtonboxAdvancedMode));
             OnPropertyChanged(nameof(ButtonboxPageCount));
             SelectedPageFilter = 1; // Reset to the first page on mode change
+            OnPropertyChanged(nameof(FilteredLedEffects));
         }
         else if (e.PropertyName == nameof(ButtonboxPageCount))
         {
