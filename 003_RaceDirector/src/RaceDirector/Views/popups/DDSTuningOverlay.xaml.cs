@@ -70,7 +70,7 @@ namespace RaceDirector.Views.popups
             { DdsDriveState.EndStop, "Wheel rotation (°)" },
             { DdsDriveState.Bumpstop, "Bumpstop" },
             { DdsDriveState.SpeedLimit, "Speed limit (RPM)" },
-            { DdsDriveState.SlewRate, "Torque slew-rate" },
+            { DdsDriveState.SlewRate, "Slew rate (slow → fast)" },
             { DdsDriveState.TorqueControllerKp, "Response sharpness" },
             { DdsDriveState.TorqueControllerKi, "Force accuracy" },
             { DdsDriveState.SmoothingFilter, "Smoothing" },
