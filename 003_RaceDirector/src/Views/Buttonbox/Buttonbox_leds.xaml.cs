@@ -61,6 +61,8 @@ namespace RaceDirector.Views.Buttonbox
             PropertyChanged += OnSelfPropertyChanged;
             LedEffectsControl.PropertyChanged -= LedEffectsControl_PropertyChanged;
             LedEffectsControl.PropertyChanged += LedEffectsControl_PropertyChanged;
+            LedEffectsControl.DirtyStateChanged -= LedEffectsControl_DirtyStateChanged;
+            LedEffectsControl.DirtyStateChanged += LedEffectsControl_DirtyStateChanged;
             LedEffectsControl.RefreshPageFilter();
             OnPageFilterChanged(LedEffectsControl.SelectedPageFilter);
          };
