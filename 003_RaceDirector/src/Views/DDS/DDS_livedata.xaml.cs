@@ -998,7 +998,8 @@ namespace RaceDirector.Views.DDS
             var colB = new SolidColorBrush(Color.FromRgb(255, 0, 255));
             colB.Freeze();
 
-            int visA = _measureMarkerA - _viewOffset;
+            int shift = RightAnchorShift();
+            int visA = _measureMarkerA - _viewOffset + shift;
             if (visA >= 0 && visA < _maxDataPoints)
             {
                 double x = ((double)visA / (_maxDataPoints - 1)) * width;
@@ -1012,7 +1013,7 @@ namespace RaceDirector.Views.DDS
 
             if (_measureMarkerB < 0) return;
 
-            int visB = _measureMarkerB - _viewOffset;
+            int visB = _measureMarkerB - _viewOffset + shift;
             if (visB >= 0 && visB < _maxDataPoints)
             {
                 double x = ((double)visB / (_maxDataPoints - 1)) * width;
@@ -1446,7 +1447,7 @@ namespace RaceDirector.Views.DDS
             }
 
             // Calculate the sample index at mouse position accounting for view offset
-            int sampleIndex = _viewOffset + (int)((mouseX / width) * _maxDataPoints);
+            int sampleIndex = _viewOffset + (int)((mouseX / width) * _maxDataPoints) - RightAnchorShift();
             sampleIndex = Math.Max(0, Math.Min(sampleIndex, bufferCount - 1));
 
             // Get enabled parameters
@@ -1520,7 +1521,7 @@ namespace RaceDirector.Views.DDS
         // third click starts over. Works when not streaming and when data exists.
         private void GraphBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (SoloManager.IsWebSocketConnected) return; // don't interfere while live
+            if (_sampleTimer != null && SoloManager.IsWebSocketConnected) return; // don't interfere while live
 
             double width = GraphCanvas.ActualWidth;
             if (width <= 0) return;
@@ -1531,7 +1532,7 @@ namespace RaceDirector.Views.DDS
             if (bufferCount == 0) return;
 
             var pos = e.GetPosition(GraphCanvas);
-            int sampleIndex = _viewOffset + (int)((pos.X / width) * _maxDataPoints);
+            int sampleIndex = _viewOffset + (int)((pos.X / width) * _maxDataPoints) - RightAnchorShift();
             sampleIndex = Math.Max(0, Math.Min(sampleIndex, bufferCount - 1));
 
             if (_measureMarkerA < 0 || _measureMarkerB >= 0)
@@ -1547,7 +1548,7 @@ namespace RaceDirector.Views.DDS
                 // Complete the measurement
                 _measureMarkerB = sampleIndex;
                 int deltaSamples = Math.Abs(_measureMarkerB - _measureMarkerA);
-                const double msPerSample = 1000.0 / 72.0; // ~13.9ms
+                const double msPerSample = 30.0; // sample timer interval
                 double deltaMs = deltaSamples * msPerSample;
                 RedrawGraph();
                 UpdateStatus($"A=#{_measureMarkerA}  B=#{_measureMarkerB}  |  {deltaSamples} samples  |  ~{deltaMs:F1} ms  |  click to reset");
@@ -1688,6 +1689,13 @@ namespace RaceDirector.Views.DDS
             }));
         }
 
+        // Slots left empty on the left while the buffer holds fewer samples than the window.
+        private int RightAnchorShift()
+        {
+            int bufferCount = _dataBuffers.Values.Any() ? _dataBuffers.Values.Max(b => b.Count) : 0;
+            return Math.Max(0, _maxDataPoints - bufferCount);
+        }
+
         /// <summary>
         /// Draw marker lines for all placed markers
         /// </summary>
@@ -1701,10 +1709,11 @@ namespace RaceDirector.Views.DDS
             var labelBrush = new SolidColorBrush(Color.FromRgb(255, 255, 0));
             labelBrush.Freeze();
 
+            int shift = RightAnchorShift();
             foreach (int markerSampleIndex in _markers)
             {
                 // Calculate visible X position for the marker
-                int visibleIndex = markerSampleIndex - _viewOffset;
+                int visibleIndex = markerSampleIndex - _viewOffset + shift;
                 if (visibleIndex < 0 || visibleIndex >= _maxDataPoints) continue;
 
                 double x = ((double)visibleIndex / (_maxDataPoints - 1)) * width;
