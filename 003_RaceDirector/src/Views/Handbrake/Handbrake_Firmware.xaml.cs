@@ -95,6 +95,7 @@ internal partial class Handbrake_Firmware : UserControl,  INotifyPropertyChanged
            await ActiveDevice.Disconnect(false);
           
           var device = await ActiveDevice.SearchForAvailableDevices();
+          if (!device.Any()) return;
          var hid = ((Hardware.Miscellaneous.XB_1Handbrake)device[0]).ButtonDevice;
           await hid.Connect();
           await Task.Delay(1000);
