@@ -425,6 +425,11 @@ namespace RaceDirector.Views.Handbrake
 
         private async void saveProfile_Click(object sender, RoutedEventArgs e)
         {
+            if (_loadedProfile == null)
+            {
+                SaveProfileAs(sender, e);
+                return;
+            }
             string saveName = _loadedProfile.ProfileName;
             string filePath = Path.Combine(ProfilePath, saveName + ".json");
 
