@@ -111,6 +111,12 @@ namespace RaceDirector.Views.Shared
         protected virtual void ControllerBindingClicked(DirectInputManager.ControllerBinding binding)
         {
            
+            if (ActiveDevice == null)
+            {
+                Logging.Error("BaseWheelDisplayControl: No active device to bind buttons for");
+                return;
+            }
+
             if (!SettingsManager.ActiveSettings.EnabledDevices.TryGetValue(ActiveDevice.GetType(), out var deviceProperties))
             {
                 // Try using base type instead (for virtual devices)
