@@ -101,6 +101,18 @@ namespace RaceDirector.Views.Shared
         {
             InitializeComponent();
             this.Unloaded += LedProfileBar_Unloaded;
+            this.Loaded += LedProfileBar_Loaded;
+        }
+
+        private void LedProfileBar_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (_ledDevice != null)
+            {
+                _ledDevice.PropertyChanged -= LedDevice_PropertyChanged;
+                _ledDevice.PropertyChanged += LedDevice_PropertyChanged;
+                OnPropertyChanged(nameof(LedProfiles));
+                OnPropertyChanged(nameof(SelectedLedProfile));
+            }
         }
 
         private void LedProfileBar_Unloaded(object sender, RoutedEventArgs e)
