@@ -65,7 +65,7 @@ namespace RaceDirector.Views.LedEffects
 
             // Extract property name from binding: [dd.PropertyName]
             int startIdx = effect.Binding.IndexOf("[dd.");
-            int endIdx = effect.Binding.IndexOf("]", startIdx);
+            int endIdx = startIdx >= 0 ? effect.Binding.IndexOf("]", startIdx) : -1;
             if (startIdx >= 0 && endIdx > startIdx)
             {
                 string propName = effect.Binding.Substring(startIdx + 4, endIdx - startIdx - 4);
