@@ -175,6 +175,21 @@ namespace RaceDirector.Views.LedEffects
                 _numericValue = "0";
             }
 
+            if (_selectedProperty.HasPredefinedValues)
+            {
+                PredefinedValuesList = _selectedProperty.PredefinedValues.ToList();
+                if (int.TryParse(_numericValue, out int predefinedValue))
+                {
+                    _selectedPredefinedValue = predefinedValue;
+                    OnPropertyChanged(nameof(SelectedPredefinedValue));
+                }
+                UpdateControlVisibility(true, true);
+            }
+            else
+            {
+                UpdateControlVisibility(false, false);
+            }
+
             OnPropertyChanged(nameof(SelectedProperty));
             OnPropertyChanged(nameof(SelectedOperator));
             OnPropertyChanged(nameof(NumericValue));
