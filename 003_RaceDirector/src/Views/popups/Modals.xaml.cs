@@ -63,6 +63,14 @@ namespace RaceDirector.Views.popups
         private bool _isUpdating = false;
         private bool _dimensionsInitialized = false;
 
+        internal static Point OwnerOrigin(Window owner)
+        {
+            var source = PresentationSource.FromVisual(owner);
+            if (source?.CompositionTarget == null)
+                return new Point(owner.Left, owner.Top);
+            return source.CompositionTarget.TransformFromDevice.Transform(owner.PointToScreen(new Point(0, 0)));
+        }
+
         public Modals()
         {
             InitializeComponent();
@@ -134,10 +142,10 @@ namespace RaceDirector.Views.popups
             var owner = Owner as Window;
             if (owner != null && owner.WindowState == WindowState.Maximized)
             {
-                // When owner is maximized, position modal at screen level
-                var screenRect = SystemParameters.WorkArea;
-                Left = screenRect.Left;
-                Top = screenRect.Top;
+                // When owner is maximized, position modal at the owner's on-screen position
+                var screenOrigin = OwnerOrigin(Owner);
+                Left = screenOrigin.X;
+                Top = screenOrigin.Y;
             }
             else
             {
@@ -202,10 +210,10 @@ namespace RaceDirector.Views.popups
                 // Check if owner is maximized and handle accordingly
                 if (owner != null && owner.WindowState == WindowState.Maximized)
                 {
-                    // When owner is maximized, position modal at screen level
-                    var screenRect = SystemParameters.WorkArea;
-                    Left = screenRect.Left;
-                    Top = screenRect.Top;
+                    // When owner is maximized, position modal at the owner's on-screen position
+                    var screenOrigin = OwnerOrigin(Owner);
+                    Left = screenOrigin.X;
+                    Top = screenOrigin.Y;
                 }
                 else
                 {
