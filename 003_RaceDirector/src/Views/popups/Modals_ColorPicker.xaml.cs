@@ -402,11 +402,11 @@ namespace RaceDirector.Views.popups
         Point? closestPixelLocation = FindClosestPixelLocationWithColor(colorSelect, color);
         if (closestPixelLocation.HasValue)
         {
-          _selectorLocation.X = closestPixelLocation.Value.X - colorSelector.ActualWidth / 2;
-          _selectorLocation.Y = closestPixelLocation.Value.Y - colorSelector.ActualHeight / 2;
+          _selectorLocation.X = closestPixelLocation.Value.X;
+          _selectorLocation.Y = closestPixelLocation.Value.Y;
           
-          Canvas.SetLeft(colorSelector, _selectorLocation.X);
-          Canvas.SetTop(colorSelector, _selectorLocation.Y);
+          Canvas.SetLeft(colorSelector, _selectorLocation.X - colorSelector.ActualWidth / 2);
+          Canvas.SetTop(colorSelector, _selectorLocation.Y - colorSelector.ActualHeight / 2);
         }
         else
         {
