@@ -79,11 +79,18 @@ namespace RaceDirector.Views.popups
 
         private void SavePreferences(object sender, RoutedEventArgs e)
         {
-            SettingsManager.ActiveSettings.DashSettings.lowFuelAmount = int.Parse(lowFuelAmount.Text);
-            SettingsManager.ActiveSettings.DashSettings.AvgFuelCalcLapAmount = int.Parse(avgFuelAmount.Text);
-            SettingsManager.ActiveSettings.DashSettings.fuelLapTarget = double.Parse(FuelAmountTarget.Text.Replace(",", "."), CultureInfo.InvariantCulture);
+            if (!int.TryParse(lowFuelAmount.Text, out int lowFuel)
+                || !int.TryParse(avgFuelAmount.Text, out int avgFuel)
+                || !double.TryParse(FuelAmountTarget.Text.Replace(",", "."), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double fuelTarget)
+                || !int.TryParse(specialScreenDuration.Text, out int screenDuration))
+            {
+                return;
+            }
+            SettingsManager.ActiveSettings.DashSettings.lowFuelAmount = lowFuel;
+            SettingsManager.ActiveSettings.DashSettings.AvgFuelCalcLapAmount = avgFuel;
+            SettingsManager.ActiveSettings.DashSettings.fuelLapTarget = fuelTarget;
             SettingsManager.ActiveSettings.DashSettings.metric = units.SelectedIndex == 0 ? false : true;
-            SettingsManager.ActiveSettings.specialScreenTimerDuration = int.Parse(specialScreenDuration.Text);
+            SettingsManager.ActiveSettings.specialScreenTimerDuration = screenDuration;
             SettingsManager.Save();
 
             modalDashPreferences.Close();
