@@ -32,7 +32,7 @@ namespace RaceDirector.Extensions
 
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
-            var enumValues = Enum.GetValues(EnumType);
+            var enumValues = Enum.GetValues(Nullable.GetUnderlyingType(EnumType) ?? EnumType);
 
             return (from object enumValue in enumValues
                 select new EnumerationMember
@@ -44,7 +44,7 @@ namespace RaceDirector.Extensions
 
         private string GetDescription(object enumValue)
         {
-            var descriptionAttribute = EnumType
+            var descriptionAttribute = (Nullable.GetUnderlyingType(EnumType) ?? EnumType)
                 .GetField(enumValue.ToString())
                 .GetCustomAttributes(typeof(DescriptionAttribute), false)
                 .FirstOrDefault() as DescriptionAttribute;
