@@ -116,11 +116,21 @@ namespace F24
                 {
                     ProcessPacket(udpClient.EndReceive(ar, ref endpoint));
                 }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
                 catch (SocketException ex)
                 {
                     Logging.Warn("F1 24 UDP receive failed: " + ex.Message);
                 }
-                udpClient.BeginReceive(ReceiveCallback, udpClient);
+                try
+                {
+                    udpClient.BeginReceive(ReceiveCallback, udpClient);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
         }
 
