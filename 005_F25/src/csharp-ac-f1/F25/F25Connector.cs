@@ -183,10 +183,20 @@ namespace F25
                 {
                     Console.WriteLine("SocketException occurred: " + se.Message);
                 }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
 
 
 
-                u.BeginReceive(new AsyncCallback(ReceiveCallback), u);
+                try
+                {
+                    u.BeginReceive(new AsyncCallback(ReceiveCallback), u);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
 
         }
