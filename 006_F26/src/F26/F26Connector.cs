@@ -93,7 +93,17 @@ public class F26Connector
             {
                 Console.WriteLine($"SocketException occurred: {ex.Message}");
             }
-            u.BeginReceive(new AsyncCallback(ReceiveCallback), u);
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            try
+            {
+                u.BeginReceive(new AsyncCallback(ReceiveCallback), u);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
     }
     public void ProcessPacket(byte[] receivedData)
