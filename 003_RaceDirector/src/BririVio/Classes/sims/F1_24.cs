@@ -221,7 +221,7 @@ namespace RaceDirector.Classes.Sims
             }
 
             // if red active and only one light is shown remove red flag
-            if (_simData.redActive && eventPacket.EventData.m_eventDetails.startLights.numLights == 1)
+            if (_simData.redActive && Encoding.UTF8.GetString(eventPacket.EventData.m_eventStringCode) == "STLG" && eventPacket.EventData.m_eventDetails.startLights.numLights == 1)
             {
                 _simData.redActive = false ;
             }
@@ -645,7 +645,7 @@ namespace RaceDirector.Classes.Sims
                             _simData.bestLapDeltaPreviousLap = ((float) _lapData.LapData.m_lapData[playerIndex].m_lastLapTimeInMS /1000) - _simData.bestLapTime;
                         }
                         
-                        if (((((float)_lapData.LapData.m_lapData[playerIndex].m_lastLapTimeInMS/1000)) < _simData.bestLapTime || _simData.bestLapTime == 0))
+                        if (_lapData.LapData.m_lapData[playerIndex].m_lastLapTimeInMS != 0 && ((((float)_lapData.LapData.m_lapData[playerIndex].m_lastLapTimeInMS/1000)) < _simData.bestLapTime || _simData.bestLapTime == 0))
                         {
                             _simData.bestLapTime = ((float)_lapData.LapData.m_lapData[playerIndex].m_lastLapTimeInMS/1000);
                             
@@ -798,15 +798,15 @@ namespace RaceDirector.Classes.Sims
             
             _simData.pitLimiterActive = carStatus.CarStatusData.m_carStatusData[playerIndex].m_pitLimiterStatus == (int)F24.PitLimiterStatus.On ? true : false;
 
-            if (carStatus.CarStatusData.m_carStatusData[playerIndex].m_drsAllowed == 1)
-            {
-                _simData.drs = 2;
-                _simData.DRSActive = 2;
-            }
-            else if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerIndex].m_drs == 1)
+            if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerIndex].m_drs == 1)
             {
                 _simData.drs = 3;
                 _simData.DRSActive = 3;
+            }
+            else if (carStatus.CarStatusData.m_carStatusData[playerIndex].m_drsAllowed == 1)
+            {
+                _simData.drs = 2;
+                _simData.DRSActive = 2;
             }
             else if (carStatus.CarStatusData.m_carStatusData[playerIndex].m_drsActivationDistance > 0)
             {

@@ -217,7 +217,7 @@ namespace RaceDirector.Classes.Sims
                     deltaTimes.Clear();
                 }
             }
-            if (_simData.redActive && eventPacket.EventData.m_eventDetails.startLights.numLights == 1)
+            if (_simData.redActive && Encoding.UTF8.GetString(eventPacket.EventData.m_eventStringCode) == "STLG" && eventPacket.EventData.m_eventDetails.startLights.numLights == 1)
             {
                 _simData.redActive = false;
             }
@@ -501,15 +501,15 @@ namespace RaceDirector.Classes.Sims
             _simData.pitLimiterActive = (carStatus.CarStatusData.m_carStatusData[playerCarIndex].m_pitLimiterStatus == 1);
 
             
-            if (carStatus.CarStatusData.m_carStatusData[playerCarIndex].m_drsAllowed == 1)
-            {
-                _simData.drs = 2;
-                _simData.DRSActive = 2;
-            }
-            else if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
+            if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
             {
                 _simData.drs = 3;
                 _simData.DRSActive = 3;
+            }
+            else if (carStatus.CarStatusData.m_carStatusData[playerCarIndex].m_drsAllowed == 1)
+            {
+                _simData.drs = 2;
+                _simData.DRSActive = 2;
             }
             else if (carStatus.CarStatusData.m_carStatusData[playerCarIndex].m_drsActivationDistance > 0)
             {

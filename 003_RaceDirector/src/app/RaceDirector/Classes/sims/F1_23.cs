@@ -161,7 +161,7 @@ namespace RaceDirector.Classes.Sims
                 }
             }
 
-            if (_simData.redActive && eventPacket.EventData.m_eventDetails.startLights.numLights == 1)
+            if (_simData.redActive && Encoding.UTF8.GetString(eventPacket.EventData.m_eventStringCode) == "STLG" && eventPacket.EventData.m_eventDetails.startLights.numLights == 1)
             {
                 _simData.redActive = false;
             }
@@ -347,7 +347,7 @@ namespace RaceDirector.Classes.Sims
                         _simData.bestLapDeltaPreviousLap = _lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS / 1000.0000f - _simData.bestLapTime;
                     }
 
-                    if (_lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS / 1000.000f < _simData.bestLapTime || _simData.bestLapTime == 0)
+                    if (_lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS != 0 && (_lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS / 1000.000f < _simData.bestLapTime || _simData.bestLapTime == 0))
                     {
                         _simData.bestLapTime = _lapData.LapData.m_lapData[playerCarIndex].m_lastLapTimeInMS / 1000.000f;
                         Logging.Info($"Lap was fastest: {_simData.bestLapTime} {deltaTimes.Count} records in deltatimes and {bestDeltaTimes.Count} recorrds in best delta");
@@ -471,15 +471,15 @@ namespace RaceDirector.Classes.Sims
 
             _simData.pitLimiterActive = carStatus.CarStatusData.m_carStatusData[playerCarIndex].m_pitLimiterStatus == 1 ? true : false;
 
-            if (carStatus.CarStatusData.m_carStatusData[playerCarIndex].m_drsAllowed == 1)
-            {
-                _simData.drs = 2;
-                _simData.DRSActive = 2;
-            }
-            else if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
+            if (_telemetry != null && _telemetry.Telemetry.m_carTelemetryData[playerCarIndex].m_drs == 1)
             {
                 _simData.drs = 3;
                 _simData.DRSActive = 3;
+            }
+            else if (carStatus.CarStatusData.m_carStatusData[playerCarIndex].m_drsAllowed == 1)
+            {
+                _simData.drs = 2;
+                _simData.DRSActive = 2;
             }
             else if (carStatus.CarStatusData.m_carStatusData[playerCarIndex].m_drsActivationDistance > 0)
             {
