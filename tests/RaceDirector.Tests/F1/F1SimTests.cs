@@ -87,7 +87,9 @@ namespace RaceDirector.Tests.F1
             }
         }
 
-        // F1_25 reads both formats on one port: 2025 packets through F25, 2026 packets through F1_26.
+        // F1_25 reads both formats on one port: 2025 packets through F25, 2026 packets through F1_26. A car status
+        // before the first telemetry is read, and during a red flag only a start-lights event ends it, not a
+        // fastest lap of car 1.
         [Fact]
         public void F1_25FillsTheRecordFromBoth2025And2026Packets()
         {
@@ -96,7 +98,7 @@ namespace RaceDirector.Tests.F1
             sim.Connect().Wait();
             try
             {
-                Send(port, LapData(2025, 22, 88001, 2, 6), Event(2025, "RDFL", 0));
+                Send(port, LapData(2025, 22, 88001, 2, 6), Packet(2025, 7, 29 + 22 * 55), Event(2025, "RDFL", 0), Event(2025, "FTLP", 1));
                 Thread.Sleep(200);
                 Send(port, Telemetry(2025, 22, 60, 301, 8, 11800));
                 var record = WaitForRecord(d => d.speed == 301);
