@@ -23,6 +23,7 @@ namespace DDU10Display.Vocore
         private readonly object _usbLock = new object();
         private volatile bool _sendLoopRunning = false;
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+        private int _refCount = 1;
 
         const int Width = 854;
         const int Height = 480;
@@ -75,14 +76,33 @@ namespace DDU10Display.Vocore
                 // Clear the writer reference to prevent further USB operations
                 _writer = null;
                 
-                // Now safe to dispose unmanaged resources
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(_renderData);
-                _doubleBuffer?.Dispose();
-                _cancellationTokenSource?.Dispose();
+                // Unmanaged resources are freed once all background work has finished
+                ReleaseResources();
             }
             catch (Exception ex)
             {
                 Logging.Error("VoCore Dispose error: " + ex.Message);
+            }
+        }
+
+        private bool AcquireResources()
+        {
+            int c;
+            do
+            {
+                c = _refCount;
+                if (c == 0) return false;
+            } while (Interlocked.CompareExchange(ref _refCount, c + 1, c) != c);
+            return true;
+        }
+
+        private void ReleaseResources()
+        {
+            if (Interlocked.Decrement(ref _refCount) == 0)
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(_renderData);
+                _doubleBuffer?.Dispose();
+                _cancellationTokenSource?.Dispose();
             }
         }
 
@@ -92,10 +112,11 @@ namespace DDU10Display.Vocore
             {
                 return;
             }
+            if (!AcquireResources()) return;
             
             _sendLoopRunning = true;
             Logging.Info("VoCore: Starting send loop");
-            Task.Run(() => SendLoop(_cancellationTokenSource.Token));
+            Task.Run(() => { try { SendLoop(_cancellationTokenSource.Token); } finally { ReleaseResources(); } });
         }
 
         /// <summary>
@@ -248,6 +269,7 @@ namespace DDU10Display.Vocore
 
         private unsafe void RenderToFrameBuffer()
         {
+            if (!AcquireResources()) return;
             try
             {
                 // Render UI to RenderTargetBitmap - needs UI thread
@@ -269,6 +291,10 @@ namespace DDU10Display.Vocore
             catch (Exception ex)
             {
                 Logging.Error($"VocoreManager RenderToFrameBuffer error: {ex}");
+            }
+            finally
+            {
+                ReleaseResources();
             }
         }
 
