@@ -43,9 +43,12 @@ namespace RaceDirector.Classes
                     var dir = LogSessionManager.DdsDirectory;
                     // Restart into the same folder → separate subfolder,
                     // so a fresh events.txt never overwrites the preceding part of the session.
-                    _sessionDir = File.Exists(Path.Combine(dir, "events.txt"))
-                        ? Path.Combine(dir, "restart_" + DateTime.Now.ToString("HHmmss", CultureInfo.InvariantCulture))
-                        : dir;
+                    string restartDir = Path.Combine(dir, "restart_" + DateTime.Now.ToString("HHmmss", CultureInfo.InvariantCulture));
+                    _sessionDir = File.Exists(Path.Combine(dir, "events.txt")) ? restartDir : dir;
+                    for (int n = 1; _sessionDir != dir && Directory.Exists(_sessionDir); n++)
+                    {
+                        _sessionDir = $"{restartDir}_{n}";
+                    }
                     Directory.CreateDirectory(_sessionDir);
                 }
                 catch (Exception ex)
