@@ -81,19 +81,30 @@ namespace DDU10Display.SimConnector
                     }
                 }
 
-                _mutex.WaitOne();
+                try
+                {
+                    _mutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                    // The writer ended while holding the mutex; this thread owns it now
+                }
+                try
+                {
+                    //Get pointer to the memory-mapped file
+                    byte* ptr = null;
+                    _viewStream.SafeMemoryMappedViewHandle.AcquirePointer(ref ptr);
 
-                //Get pointer to the memory-mapped file
-                byte* ptr = null;
-                _viewStream.SafeMemoryMappedViewHandle.AcquirePointer(ref ptr);
+                    //Read from the memory-mapped file data into new struct
+                    T StructObj = ByteArrayToDataStruct(ptr);
 
-                //Read from the memory-mapped file data into new struct
-                T StructObj = ByteArrayToDataStruct(ptr);
-
-                _viewStream.SafeMemoryMappedViewHandle.ReleasePointer();
-                _mutex.ReleaseMutex();
-
-                return StructObj;
+                    _viewStream.SafeMemoryMappedViewHandle.ReleasePointer();
+                    return StructObj;
+                }
+                finally
+                {
+                    _mutex.ReleaseMutex();
+                }
             }
 
             private static unsafe T ByteArrayToDataStruct(byte* arr)
