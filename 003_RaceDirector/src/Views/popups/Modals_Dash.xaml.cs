@@ -87,9 +87,9 @@ namespace RaceDirector.Views.popups
             if (ownerWindow != null && ownerWindow.WindowState == WindowState.Maximized)
             {
                 
-                var workingArea = System.Windows.SystemParameters.WorkArea;
-                Left = workingArea.Left;
-                Top = workingArea.Top;
+                var ownerOrigin = Modals.OwnerOrigin(Owner);
+                Left = ownerOrigin.X;
+                Top = ownerOrigin.Y;
             }
             else
             {
@@ -153,9 +153,9 @@ namespace RaceDirector.Views.popups
                     if (ownerWindow != null && ownerWindow.WindowState == WindowState.Maximized)
                     {
                         
-                        var workingArea = System.Windows.SystemParameters.WorkArea;
-                        Left = workingArea.Left;
-                        Top = workingArea.Top;
+                        var ownerOrigin = Modals.OwnerOrigin(Owner);
+                        Left = ownerOrigin.X;
+                        Top = ownerOrigin.Y;
                     }
                     else
                     {

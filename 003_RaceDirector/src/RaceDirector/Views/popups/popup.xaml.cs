@@ -77,9 +77,9 @@ public partial class popup : Window
         var owner = Owner;
         if (owner != null && owner.WindowState == WindowState.Maximized)
         {
-            var workingArea = SystemParameters.WorkArea;
-            Left = workingArea.Left;
-            Top = workingArea.Top;
+            var ownerOrigin = Modals.OwnerOrigin(Owner);
+            Left = ownerOrigin.X;
+            Top = ownerOrigin.Y;
         }
         else
         {
@@ -145,9 +145,9 @@ public partial class popup : Window
             if (owner != null && owner.WindowState == WindowState.Maximized)
             {
                 // Use work area to get correct screen coordinates
-                var workingArea = SystemParameters.WorkArea;
-                Left = workingArea.Left;
-                Top = workingArea.Top;
+                var ownerOrigin = Modals.OwnerOrigin(Owner);
+                Left = ownerOrigin.X;
+                Top = ownerOrigin.Y;
             }
             else
             {

@@ -58,9 +58,9 @@ namespace RaceDirector.Views.DDS
             
             if (Owner.WindowState == WindowState.Maximized)
             {
-                var workingArea = SystemParameters.WorkArea;
-                Left = workingArea.Left;
-                Top = workingArea.Top;
+                var ownerOrigin = popups.Modals.OwnerOrigin(Owner);
+                Left = ownerOrigin.X;
+                Top = ownerOrigin.Y;
             }
             else
             {
@@ -118,9 +118,9 @@ namespace RaceDirector.Views.DDS
                     
                     if (Owner.WindowState == WindowState.Maximized)
                     {
-                        var workingArea = SystemParameters.WorkArea;
-                        Left = workingArea.Left;
-                        Top = workingArea.Top;
+                        var ownerOrigin = popups.Modals.OwnerOrigin(Owner);
+                        Left = ownerOrigin.X;
+                        Top = ownerOrigin.Y;
                     }
                     else
                     {
