@@ -32,7 +32,7 @@ internal partial class Handbrake_Firmware : UserControl,  INotifyPropertyChanged
         {
             _isUpdateAvailable = value;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsUpdateAvailable)));
-           StartFirmwareUpdate.CanExecute(null);
+           ((RelayCommand<bool?>)StartFirmwareUpdate).NotifyCanExecuteChanged();
         }
     }
 
