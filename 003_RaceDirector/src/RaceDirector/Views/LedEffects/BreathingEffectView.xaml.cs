@@ -193,6 +193,17 @@ namespace RaceDirector.Views.LedEffects
                                 }
                             }
 
+                            if (_selectedProperty.HasPredefinedValues)
+                            {
+                                PredefinedValuesList = _selectedProperty.PredefinedValues.ToList();
+                                if (int.TryParse(_numericValue, out int predefinedValue))
+                                {
+                                    _selectedPredefinedValue = predefinedValue;
+                                    OnPropertyChanged(nameof(SelectedPredefinedValue));
+                                }
+                                UpdateControlVisibility(true, true);
+                            }
+
                             // Update UI properties but don't trigger new binding
                             OnPropertyChanged(nameof(SelectedProperty));
                             OnPropertyChanged(nameof(SelectedOperator));
