@@ -43,6 +43,7 @@ namespace RaceDirector.Classes.Sims
         private int gearSync = 0;
 
         private Timer specialScreenTimer;
+        private readonly object _physicsLock = new object();
 
         public AssettoCorsaRally()
         {
@@ -175,6 +176,7 @@ namespace RaceDirector.Classes.Sims
 
                 Task.Run(() =>
                 {
+					lock (_physicsLock)
 					try {
 						firstFrame++;
 						this.gear = e.Physics.Gear;
@@ -264,7 +266,7 @@ namespace RaceDirector.Classes.Sims
 						_simData.windDir = (180 / Math.PI) * g.Graphics.WindDirection;
 						_simData.trackTemp = e.Physics.RoadTemp;
 						_simData.latAcc = ((e.Physics.AccG != null) && (e.Physics.AccG.Length > 0)) ? e.Physics.AccG[0] : 0;
-						_simData.longAcc = ((e.Physics.AccG != null) && (e.Physics.AccG.Length > 1)) ? e.Physics.AccG[1] : 0;
+						_simData.longAcc = ((e.Physics.AccG != null) && (e.Physics.AccG.Length > 2)) ? e.Physics.AccG[2] : 0;
 						_simData.onPitRoad = g.Graphics.IsInPitLane == 1;
 						_simData.DRSActive = e.Physics.DrsEnabled;
 						_simData.clutchPos = e.Physics.Clutch;
