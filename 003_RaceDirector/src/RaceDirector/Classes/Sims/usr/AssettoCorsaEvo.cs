@@ -278,7 +278,6 @@ namespace RaceDirector.Classes.Sims
                     _simData.gear = gearString;
                     _simData.speed = SettingsManager.ActiveSettings.DashSettings.metric ? args.Physics.SpeedKmh : args.Physics.SpeedKmh * 0.62137;
                     _simData.RPM = args.Physics.Rpms;
-                    _simData.tc = g.TcActive ? 1 : 0;
                     _simData.tc2 = 0;
                     _simData.fuelMix = 0;
                     _simData.fuelLevel = g.FuelLiterCurrentQuantity;
@@ -295,7 +294,7 @@ namespace RaceDirector.Classes.Sims
                     _simData.windDir = 0;
                     _simData.trackTemp = args.Physics.RoadTemp;
                     _simData.latAcc = args.Physics.AccG[0];
-                    _simData.longAcc = args.Physics.AccG[1];
+                    _simData.longAcc = args.Physics.AccG[2];
                     _simData.onPitRoad = g.CarLocation == ACEVO_CAR_LOCATION.ACEVO_PIT_LANE || g.CarLocation == ACEVO_CAR_LOCATION.ACEVO_PIT_BOX;
                     _simData.DRSActive = args.Physics.DrsEnabled;
                     _simData.RFPressure = args.Physics.WheelsPressure[1];
