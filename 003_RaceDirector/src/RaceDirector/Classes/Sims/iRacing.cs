@@ -871,7 +871,7 @@ namespace RaceDirector.Classes.Sims
 
                 //max fuel in liters
                 string maxFuel = e.SessionInfo["DriverInfo"]["DriverCarFuelMaxLtr"].Value;
-                _simData.maxFuel = float.Parse(maxFuel) / 1000;
+                _simData.maxFuel = float.Parse(maxFuel, System.Globalization.CultureInfo.InvariantCulture);
 
                 //estimated laptime used for the relative view
                 string estLap = s.SessionInfo["DriverInfo"]["DriverCarEstLapTime"].Value;
