@@ -920,7 +920,7 @@ namespace RaceDirector.Classes.Sims
                     {
                         inYellow = false;
                     }
-                    bool pitLimiter = telemetry.mVehicles[playerID].mSpeedLimiter == 1;
+                    bool pitLimiter = mVehicle.mSpeedLimiter == 1;
                     bool lowRPM = _simData.rpmPercentage > 80;
                     bool lowFuel = _simData.fuelLevel < SettingsManager.ActiveSettings.DashSettings.lowFuelAmount;
                     _simData.lowFuelWarning = lowFuel;
@@ -1314,7 +1314,7 @@ namespace RaceDirector.Classes.Sims
                 lastIndex = name.IndexOf(" ", start, substringLength);
                 if (lastIndex == -1)
                 {
-                    firstSpace = -1;
+                    if (start == 0) firstSpace = -1;
                     break;
                 }
                 else
