@@ -921,6 +921,7 @@ blueActive;
                 _simData.brakeBias = 100 - (float)rfData.telemetry.mVehicles[playerIDTelemetry].mRearBrakeBias * 100;
                 if (firstFrame > 0 && SettingsManager.ActiveSettings.specialScreenTimerDuration > 0) setSpecialScreen("Brake Bias", _simData.brakeBias.ToString("0.00"));
             }
+            firstFrame = 1;
 
             if (rfData.telemetry.mVehicles[playerIDTelemetry].mLapNumber != currentLap && !trackMapRecording)
             {
@@ -1220,6 +1221,7 @@ blueActive;
             _simData.specialScreenValue = value;
             _simData.specialScreenActive = true;
 
+            if (specialScreenTimer == null) InitSpecialScreenTimer();
             specialScreenTimer.Stop();
             specialScreenTimer.Start();
         }
