@@ -87,6 +87,24 @@ namespace RaceDirector.Tests.DDU10Display
             }
         }
 
+        // A broken or empty file in a dash folder is skipped; the folder's other dashes still load.
+        [Fact]
+        public void BrokenDashFilesAreSkipped()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(dir, "Good.json"), @"{ ""Name"": ""Good"", ""pages"": [] }");
+            File.WriteAllText(Path.Combine(dir, "Cut.json"), @"{ ""Name"": ");
+            File.WriteAllText(Path.Combine(dir, "Empty.json"), "");
+            try
+            {
+                Assert.Equal("Good", Assert.Single(DashManager.LoadDashes(dir, "BrokenDashFiles")).Name);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Fact]
         public void EachArgumentFormChoosesItsDriver()
         {
@@ -147,6 +165,24 @@ namespace RaceDirector.Tests.DDU10Display
 
             Assert.Equal((frame, 0, VocoreFrameLength), (writer.Buffer, writer.Offset, writer.Count));
             Assert.Equal((0x40, 0xB0), (device.Setup.RequestType, device.Setup.Request));
+        }
+
+        // Disposed at shutdown while the send loop reads the front buffer: the buffer is freed when the loop
+        // releases it, not under it.
+        [Fact]
+        public void FrontBufferHeldBySendLoopOutlivesDispose()
+        {
+            var buffers = new DoubleBufferManager(VocoreFrameLength);
+            buffers.GetBackBufferForWrite();
+            buffers.CommitBackBuffer();
+            var held = buffers.AcquireFrontBufferForRead();
+            var front = typeof(DoubleBufferManager).GetField("_frontBuffer", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            buffers.Dispose();
+            Assert.Equal(held, (IntPtr)front.GetValue(buffers));
+
+            buffers.ReleaseFrontBuffer();
+            Assert.Equal(IntPtr.Zero, (IntPtr)front.GetValue(buffers));
         }
 
         private static void SetField(object target, string name, object value)

@@ -71,5 +71,27 @@ namespace RaceDirector.Tests.Dds
                 foreach (var preset in new[] { disabled, exact, any }) DDSPresetManager.RemovePreset(preset.Id);
             }
         }
+
+        // An unreadable presets file is kept as presets.json.bak before the next save writes over it.
+        [Fact]
+        public void UnreadablePresetsFileIsKeptBeforeTheNextSave()
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "Settings", "Presets", "presets.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, @"[ { ""Simulator"": ");
+            var preset = new DDSPreset { ProfileName = "New" };
+            try
+            {
+                DDSPresetManager.Reload();
+                DDSPresetManager.AddPreset(preset);
+
+                Assert.Equal(@"[ { ""Simulator"": ", File.ReadAllText(file + ".bak"));
+            }
+            finally
+            {
+                DDSPresetManager.RemovePreset(preset.Id);
+                File.Delete(file + ".bak");
+            }
+        }
     }
 }

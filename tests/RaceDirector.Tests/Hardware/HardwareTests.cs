@@ -65,5 +65,24 @@ namespace RaceDirector.Tests.Hardware
             Assert.Equal(new[] { "clutch", "brake", "throttle" }, profile.Pedals.Select(p => p.PedalName.ToLowerInvariant()));
             Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings", "Pedals", "XP1 Pedals.json")));
         }
+
+        // A broken or empty file among the pedal profiles is skipped; the others still load.
+        [Fact]
+        public async Task BrokenPedalProfileFilesAreSkipped()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(dir, "Cut.json"), @"{ ""ProfileName"": ");
+            File.WriteAllText(Path.Combine(dir, "Empty.json"), "");
+            try
+            {
+                var profiles = await RaceDirector.Classes.MiscProfileManager.LoadPedalProfiles(dir, "XP_1PedalsBrokenFiles");
+
+                Assert.Equal("XP1 Pedals", Assert.Single(profiles).ProfileName);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
