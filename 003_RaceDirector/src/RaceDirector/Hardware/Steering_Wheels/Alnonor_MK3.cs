@@ -1,36 +1,43 @@
-using HidSharp;
-using HidSharp.Reports;
-using HidSharp.Reports.Encodings;
-using RaceDirector.Hardware.Displays;
 using System;
-using System.Threading.Tasks;
+using RaceDirector.Hardware.Displays;
 
-namespace RaceDirector.Hardware.Steering_Wheels
+namespace RaceDirector.Hardware.Steering_Wheels;
+
+public class Alnonor_MK3 : Porsche_963
 {
-    internal class VirtualAlnonor_MK3 : Alnonor_MK3
+    private const uint MK3VidController = 0x04D8;
+    private const uint MK3PidController = 0xE403;
+    private const uint MK3VidLed = 0x04D8;
+    private const uint MK3PidLed = 0xE402;
+    private const uint MK3VidDisplay = 0x2ADD;
+    private const uint MK3PidDisplay = 0x1005;
+
+    public Alnonor_MK3()
     {
-        private const uint vid = 0x04d8;
-        private const uint pid = 0xe403;
-
-        public override async Task<bool> Initialise()
-        {
-            IsConnected = true;
-
-            await LedDevice.Initialise();
-            await ButtonDevice.Initialise();
-            if (DisplayDevice != null)
-            {
-                await DisplayDevice.Initialise(this.GetType().Name);
-            }
-
-            return true;
-        }
-
-        public override LedDevice LedDevice { get; set; } = new VirtualLedDevice(28, vid, pid, false);
-        public override DisplayDevice DisplayDevice { get; set; } = new VirtualDisplayDevice(typeof(VirtualAlnonor_MK3));
-        public override ButtonDevice ButtonDevice { get; set; } = new VirtualButtonDevice(vid, pid, false);
-
-        public override string Name { get; set; } = "Alnonor MK3 Steering Wheel (Demo)";
-        public override string ShortName { get; set; } = "Alnonor MK3 (Demo)";
     }
+
+    protected override uint VidController => MK3VidController;
+    protected override uint PidController => MK3PidController;
+    protected override uint VidLed => MK3VidLed;
+    protected override uint PidLed => MK3PidLed;
+    protected override uint VidDisplay => MK3VidDisplay;
+    protected override uint PidDisplay => MK3PidDisplay;
+
+    public override string LedProfilesPath => AppDomain.CurrentDomain.BaseDirectory + "\\Settings\\Wheels\\MK3";
+
+    protected override string DisplayTypeName => "MK3";
+    protected override string ControllerFirmwareFilename => "Alnonor_MK3_Controls.X.production";
+    protected override string LedFirmwareFilename => "Alnonor_MK3_Leds.X.production";
+
+    public override LedDevice LedDevice { get; set; } = new(28, 0x04D8, 0xE402, true);
+    public override DisplayDevice DisplayDevice { get; set; } = new AlnonorLCDDevice(MK3VidDisplay, MK3PidDisplay);
+    public override ButtonDevice ButtonDevice { get; set; } = new(0x04D8, 0xE403, true);
+    public override string Name { get; set; } = "Alnonor MK3 Steering Wheel";
+    public override string FirmwareName { get; set; } = "MK3";
+
+    public override string SideBarName { get; set; } = "MK3";
+    public override string ShortName { get; set; } = "Alnonor MK3";
+    public override string ImagePath { get; set; } = "/Assets/renders/963_render.png";
+    public override string IconPath { get; set; } = "/Assets/Icons/Normal/rsr911.png";
+    public override string BannerPath { get; set; } = "/Assets/banners/P911_header.png";
 }

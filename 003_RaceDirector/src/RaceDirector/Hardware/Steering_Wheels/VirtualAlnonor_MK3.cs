@@ -1,0 +1,36 @@
+using HidSharp;
+using HidSharp.Reports;
+using HidSharp.Reports.Encodings;
+using RaceDirector.Hardware.Displays;
+using System;
+using System.Threading.Tasks;
+
+namespace RaceDirector.Hardware.Steering_Wheels
+{
+    internal class VirtualAlnonor_MK3 : Alnonor_MK3
+    {
+        private const uint vid = 0x04d8;
+        private const uint pid = 0xe403;
+
+        public override async Task<bool> Initialise()
+        {
+            IsConnected = true;
+
+            await LedDevice.Initialise();
+            await ButtonDevice.Initialise();
+            if (DisplayDevice != null)
+            {
+                await DisplayDevice.Initialise(this.GetType().Name);
+            }
+
+            return true;
+        }
+
+        public override LedDevice LedDevice { get; set; } = new VirtualLedDevice(28, vid, pid, false);
+        public override DisplayDevice DisplayDevice { get; set; } = new VirtualDisplayDevice(typeof(VirtualAlnonor_MK3));
+        public override ButtonDevice ButtonDevice { get; set; } = new VirtualButtonDevice(vid, pid, false);
+
+        public override string Name { get; set; } = "Alnonor MK3 Steering Wheel (Demo)";
+        public override string ShortName { get; set; } = "Alnonor MK3 (Demo)";
+    }
+}
