@@ -97,16 +97,16 @@ namespace SoloApiServer
 
         private static JObject Error(string message) => new JObject { ["error"] = message };
 
-        private static async Task<(int, JToken)> RouteAsync(string method, string[] s, string body)
+        private static async Task<(int, JToken)> RouteAsync(string method, string[] segments, string body)
         {
             JObject json = string.IsNullOrWhiteSpace(body) ? new JObject() : JObject.Parse(body);
-            if (s.Length < 2 || s[0] != "api") return (404, Error("not found"));
+            if (segments.Length < 2 || segments[0] != "api") return (404, Error("not found"));
 
-            if (s[1] == "firmware") return await FirmwareAsync(method, s, json);
-            if (s[1] != "connections") return (404, Error("not found"));
+            if (segments[1] == "firmware") return await FirmwareAsync(method, segments, json);
+            if (segments[1] != "connections") return (404, Error("not found"));
 
             // /api/connections
-            if (s.Length == 2)
+            if (segments.Length == 2)
             {
                 if (method == "GET") return (200, new JObject { ["list"] = new JArray(_connections.Keys.Select(k => new JObject { ["id"] = k })) });
                 if (method != "POST") return (405, Error("method not allowed"));
@@ -116,25 +116,25 @@ namespace SoloApiServer
                     ? (201, new JObject { ["id"] = id, ["type"] = json["type"], ["baudrate"] = json["baudrate"] })
                     : (409, Error($"connection '{id}' already exists"));
             }
-            if (!_connections.ContainsKey(s[2])) return (404, Error($"connection '{s[2]}' not found"));
+            if (!_connections.ContainsKey(segments[2])) return (404, Error($"connection '{segments[2]}' not found"));
             // /api/connections/{c}/ports
-            if (s.Length == 4 && s[3] == "ports" && method == "GET")
+            if (segments.Length == 4 && segments[3] == "ports" && method == "GET")
                 return (200, new JObject { ["list"] = new JArray(_connectedPorts.Keys.Select(p => new JObject { ["port_name"] = p.Substring(p.IndexOf('/') + 1) })) });
-            if (s.Length < 6 || s[3] != "ports") return (404, Error("not found"));
-            string portKey = s[2] + "/" + s[4];
+            if (segments.Length < 6 || segments[3] != "ports") return (404, Error("not found"));
+            string portKey = segments[2] + "/" + segments[4];
 
             // .../ports/{p}/system/connect|disconnect
-            if (s.Length == 7 && s[5] == "system" && method == "POST")
+            if (segments.Length == 7 && segments[5] == "system" && method == "POST")
             {
-                if (s[6] == "connect") { _connectedPorts[portKey] = true; return (200, new JObject { ["status"] = "connected" }); }
-                if (s[6] == "disconnect") { _connectedPorts.TryRemove(portKey, out _); return (200, new JObject { ["status"] = "disconnected" }); }
+                if (segments[6] == "connect") { _connectedPorts[portKey] = true; return (200, new JObject { ["status"] = "connected" }); }
+                if (segments[6] == "disconnect") { _connectedPorts.TryRemove(portKey, out _); return (200, new JObject { ["status"] = "disconnected" }); }
             }
-            if (!_connectedPorts.ContainsKey(portKey)) return (409, Error($"port '{s[4]}' is not connected"));
+            if (!_connectedPorts.ContainsKey(portKey)) return (409, Error($"port '{segments[4]}' is not connected"));
 
             // .../ports/{p}/mmap/start|stop|status
-            if (s.Length == 7 && s[5] == "mmap")
+            if (segments.Length == 7 && segments[5] == "mmap")
             {
-                if (s[6] == "start" && method == "POST")
+                if (segments[6] == "start" && method == "POST")
                 {
                     var parameters = json["parameters"] as JArray ?? new JArray();
                     _mmap[portKey] = new JObject
@@ -145,47 +145,47 @@ namespace SoloApiServer
                     };
                     return (200, _mmap[portKey]);
                 }
-                if (s[6] == "stop" && method == "POST")
+                if (segments[6] == "stop" && method == "POST")
                 {
                     _mmap.TryRemove(portKey, out _);
                     return (200, new JObject { ["active"] = false, ["state"] = "stopped" });
                 }
-                if (s[6] == "status" && method == "GET")
+                if (segments[6] == "status" && method == "GET")
                     return (200, _mmap.TryGetValue(portKey, out var mmap) ? mmap : new JObject { ["active"] = false, ["state"] = "stopped" });
             }
 
             // .../ports/{p}/devices/{a}/parameters[/{id}]
-            if (s.Length >= 8 && s[5] == "devices" && s[7] == "parameters")
+            if (segments.Length >= 8 && segments[5] == "devices" && segments[7] == "parameters")
             {
-                string prefix = portKey + "/" + s[6] + "/";
-                if (s.Length == 8 && method == "GET")
+                string prefix = portKey + "/" + segments[6] + "/";
+                if (segments.Length == 8 && method == "GET")
                     return (200, new JObject
                     {
                         ["parameters"] = new JArray(_parameters.Where(kv => kv.Key.StartsWith(prefix))
                             .Select(kv => new JObject { [kv.Key.Substring(prefix.Length)] = kv.Value }))
                     });
-                if (s.Length == 9)
+                if (segments.Length == 9)
                 {
-                    string key = prefix + Register(s[8]);
+                    string key = prefix + Register(segments[8]);
                     if (method == "PATCH")
                     {
                         if (json["value"] == null) return (400, Error("value missing"));
                         _parameters[key] = json["value"];
-                        if (_readRegisterOf.TryGetValue(Register(s[8]), out string readRegister)) _parameters[prefix + readRegister] = json["value"];
+                        if (_readRegisterOf.TryGetValue(Register(segments[8]), out string readRegister)) _parameters[prefix + readRegister] = json["value"];
                         return (200, new JObject { ["value"] = json["value"] });
                     }
                     if (method == "GET")
                         return _parameters.TryGetValue(key, out var value)
                             ? (200, new JObject { ["value"] = value })
-                            : (404, Error($"parameter {s[8]} has no value (no drive behind this stand-in)"));
+                            : (404, Error($"parameter {segments[8]} has no value (no drive behind this stand-in)"));
                 }
             }
             return (404, Error("not found"));
         }
 
-        private static async Task<(int, JToken)> FirmwareAsync(string method, string[] s, JObject json)
+        private static async Task<(int, JToken)> FirmwareAsync(string method, string[] segments, JObject json)
         {
-            string what = string.Join("/", s.Skip(2));
+            string what = string.Join("/", segments.Skip(2));
             if (what == "packages" && method == "GET")
                 return (200, new JObject { ["packages"] = new JArray(_packages.Keys) });
             if (what == "download" && method == "POST")

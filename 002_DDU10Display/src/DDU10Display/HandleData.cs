@@ -125,10 +125,10 @@ namespace DDU10Display
         private DashPage DrawPage(int page)
         {
             Logging.Info(page.ToString());
-            Page _page = _dashContent.pages.Find(p => p.page == page);
+            Page pageData = _dashContent.pages.Find(p => p.page == page);
 
             DashPage dashPage = new DashPage();
-            dashPage.Index = _page.page;
+            dashPage.Index = pageData.page;
             Application.Current.Dispatcher.Invoke(() =>
             {
                 dashPage.Canvas = new Canvas();
@@ -137,9 +137,9 @@ namespace DDU10Display
             List<DynamicElement> dynamicElements = new List<DynamicElement>();
             dashPage.DynamicElements = dynamicElements;
 
-            for (int i = 0; i < _page.items.Count; i++)
+            for (int i = 0; i < pageData.items.Count; i++)
             {
-                PageItem dashItem = _page.items[i];
+                PageItem dashItem = pageData.items[i];
                 UIElement uiElement = null;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -177,7 +177,7 @@ namespace DDU10Display
                 {
                     dashPage.DynamicElements.Add(GetDynamicElement(dashItem.bindings, uiElement));
                 }
-                Logging.Info($"{page}: ({i + 1}/{_page.items.Count}) {dashItem.GetType().Name}");
+                Logging.Info($"{page}: ({i + 1}/{pageData.items.Count}) {dashItem.GetType().Name}");
             }
 
             return dashPage;
@@ -272,9 +272,9 @@ namespace DDU10Display
 
                 foreach (string param in parameters)
                 {
-                    string[] param2 = param.Split('.');
-                    string objName = param2[0];
-                    string propertyName = param2[1];
+                    string[] paramParts = param.Split('.');
+                    string objName = paramParts[0];
+                    string propertyName = paramParts[1];
                     if (objName == "dd")
                     {
                         FieldInfo fieldInfo = typeof(SimDataStruct.DataStruct).GetField(propertyName);

@@ -45,7 +45,7 @@ namespace DDU10Display
                     if (logs.Length > 10)
                     {
                         DateTime oldestLog = DateTime.Now;
-                        string dateStr = "";
+                        string oldestLogPath = "";
                         foreach (string log in logs)
                         {
                             DateTime fileDate = File.GetCreationTime(log);
@@ -53,10 +53,10 @@ namespace DDU10Display
                             if (fileDate < oldestLog)
                             {
                                 oldestLog = fileDate;
-                                dateStr = log;
+                                oldestLogPath = log;
                             }
                         }
-                        File.Delete(dateStr);
+                        File.Delete(oldestLogPath);
                     }
                 }
 

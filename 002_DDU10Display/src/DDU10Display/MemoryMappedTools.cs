@@ -109,8 +109,7 @@ namespace DDU10Display.SimConnector
 
             private static unsafe T ByteArrayToDataStruct(byte* arr)
             {
-                T str = (T)Marshal.PtrToStructure(new IntPtr(arr), typeof(T));
-                return str;
+                return (T)Marshal.PtrToStructure(new IntPtr(arr), typeof(T));
             }
         }
     }

@@ -204,7 +204,7 @@ namespace DDU10Display.Vocore
             if (!reconnecting && !Globals.shuttingDown)
             {
                 _busy = true;
-                Error ec = 0;
+                Error ec = Error.Success;
                 if (oddFrame)
                 {
                     lock (_imageEvenLock)
@@ -223,7 +223,7 @@ namespace DDU10Display.Vocore
 
                     }
                 }
-                if (ec != 0)
+                if (ec != Error.Success)
                     Console.WriteLine($@"Error: {ec}");
             }
             else

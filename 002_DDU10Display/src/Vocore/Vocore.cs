@@ -162,21 +162,21 @@ namespace DDU10Display.Vocore
 
         private string GetSerial(IUsbDevice usbDevice)
         {
-            byte[] writeBuf2 = { 0x51, 0x02, 0x08, 0x1F, 0xF0 };
+            byte[] buffer = { 0x51, 0x02, 0x08, 0x1F, 0xF0 };
             byte[] readBuf = new byte[9];
             var packet = new UsbSetupPacket(0x40, 0xB5, 0, 0, 5);
             usbDevice.ControlTransfer(
                 in packet,
-                writeBuf2,
-                writeBuf2.Length,
-                writeBuf2.Length);
+                buffer,
+                buffer.Length,
+                buffer.Length);
 
             packet = new UsbSetupPacket(0xC0, 0xB6, 0, 0, 1);
             usbDevice.ControlTransfer(
                 in packet,
-                writeBuf2,
+                buffer,
                 1,
-                writeBuf2.Length);
+                buffer.Length);
 
             packet = new UsbSetupPacket(0xC0, 0xB7, 0, 0, 9);
             usbDevice.ControlTransfer(
@@ -189,66 +189,66 @@ namespace DDU10Display.Vocore
 
         private VocoreDevice.VocoreType GetDeviceType(IUsbDevice usbDevice)
         {
-            byte[] writeBuf2 = { 0x51, 0x02, 0x04, 0x1F, 0xFC };
+            byte[] buffer = { 0x51, 0x02, 0x04, 0x1F, 0xFC };
             var packet = new UsbSetupPacket(0x40, 0xB5, 0, 0, 5);
             usbDevice.ControlTransfer(
                 in packet,
-                writeBuf2,
-                writeBuf2.Length,
-                writeBuf2.Length);
+                buffer,
+                buffer.Length,
+                buffer.Length);
 
             packet = new UsbSetupPacket(0xC0, 0xB6, 0, 0, 1);
             usbDevice.ControlTransfer(
                 in packet,
-                writeBuf2,
+                buffer,
                 1,
-                writeBuf2.Length);
+                buffer.Length);
 
             packet = new UsbSetupPacket(0xC0, 0xB7, 0, 0, 5);
             usbDevice.ControlTransfer(
                 in packet,
-                writeBuf2,
-                writeBuf2.Length,
-                writeBuf2.Length);
-            return (VocoreDevice.VocoreType)writeBuf2[1];
+                buffer,
+                buffer.Length,
+                buffer.Length);
+            return (VocoreDevice.VocoreType)buffer[1];
         }
 
         private int GetDeviceVersion(IUsbDevice usbDevice)
         {
-            byte[] writeBuf2 = { 0x51, 0x02, 0x04, 0x1F, 0xF8 };
+            byte[] buffer = { 0x51, 0x02, 0x04, 0x1F, 0xF8 };
             var packet = new UsbSetupPacket(0x40, 0xB5, 0, 0, 5);
             usbDevice.ControlTransfer(
                 in packet,
-                writeBuf2,
-                writeBuf2.Length,
-                writeBuf2.Length);
+                buffer,
+                buffer.Length,
+                buffer.Length);
 
             packet = new UsbSetupPacket(0xC0, 0xB6, 0, 0, 1);
             usbDevice.ControlTransfer(
                 in packet,
-                writeBuf2,
+                buffer,
                 1,
-                writeBuf2.Length);
+                buffer.Length);
 
             packet = new UsbSetupPacket(0xC0, 0xB7, 0, 0, 5);
             usbDevice.ControlTransfer(
                 in packet,
-                writeBuf2,
-                writeBuf2.Length,
-                writeBuf2.Length);
+                buffer,
+                buffer.Length,
+                buffer.Length);
 
-            return BitConverter.ToInt32(writeBuf2, 1);
+            return BitConverter.ToInt32(buffer, 1);
         }
 
         public void SetBackLight(int screenNumber, byte brightness)
         {
-            byte[] writeBuf2 = { 0x00, 0x51, 0x02, 0x00, 0x00, 0x00, brightness, 0x00 };
+            byte[] buffer = { 0x00, 0x51, 0x02, 0x00, 0x00, 0x00, brightness, 0x00 };
             var packet = new UsbSetupPacket(0x40, 0xB0, 0, 0, 8);
             Globals.vocoreConnect.vocores[screenNumber].UsbDevice.ControlTransfer(
                 in packet,
-                writeBuf2,
-                writeBuf2.Length,
-                writeBuf2.Length);
+                buffer,
+                buffer.Length,
+                buffer.Length);
         }
 
         private void Connect(VocoreDevice device)

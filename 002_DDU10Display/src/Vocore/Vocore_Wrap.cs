@@ -201,7 +201,7 @@ namespace DDU10Display.Vocore
                 if (!reconnecting && !Globals.shuttingDown)
                 {
                     _busy = true;
-                    Error ec = 0;
+                    Error ec = Error.Success;
                     if (oddFrame)
                     {
                         ec = _writer.Write(_imageEven, 0, 819840, 60, out var transfered);
@@ -211,7 +211,7 @@ namespace DDU10Display.Vocore
                     {
                         ec = _writer.Write(_imageOdd, 0, 819840, 60, out var transfered);
                     }
-                    if (ec != 0)
+                    if (ec != Error.Success)
                         Console.WriteLine($@"Error: {ec}");
                 }
                 else

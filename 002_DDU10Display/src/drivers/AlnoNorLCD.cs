@@ -102,9 +102,9 @@ namespace DDU10Display.DDUDrivers
             try
             {
                 string lockName = "VELDENIX-AlnonorLCD";
-                if (usbDevice is LibUsbDotNet.LibUsb.UsbDevice windowsDevice)
+                if (usbDevice is LibUsbDotNet.LibUsb.UsbDevice libUsbDevice)
                 {
-                    lockName = $"VELDENIX-AlnonorLCD-{windowsDevice.BusNumber}-{windowsDevice.Address}";
+                    lockName = $"VELDENIX-AlnonorLCD-{libUsbDevice.BusNumber}-{libUsbDevice.Address}";
                 }
 
                 _panelLock = new Mutex(true, lockName, out bool createdNew);
@@ -178,9 +178,9 @@ namespace DDU10Display.DDUDrivers
 
                 , FiveInch_800x480x16_DLC0500ACP12RF_2 = 1
 
-                , SixPointEightIch_800x480x16_DLC0675ADP27RF_1 = 2
+                , SixPointEightInch_800x480x16_DLC0675ADP27RF_1 = 2
 
-                , SixPointEightIch_800x480x16_D680FPC930G_A = 0x07
+                , SixPointEightInch_800x480x16_D680FPC930G_A = 0x07
             }
         }
 
@@ -255,7 +255,7 @@ namespace DDU10Display.DDUDrivers
                 // First stop all timers and threads
                 try
                 {
-                    _alnonorLCDManager.StopAlnonorLCDTimers();
+                    _alnonorLCDManager.StopSendLoop();
                     await Task.Delay(100);
                 }
                 catch (Exception ex)

@@ -255,7 +255,7 @@ namespace DDU10Display.DDUDrivers
                 
                 // First stop all timers and threads
                 Logging.Info("DDU5 Shutdown: Stopping VoCore timers");
-                _vocoreManager.StopVocoreTimers();
+                _vocoreManager.StopSendLoop();
                 await Task.Delay(100);
 
                 // Send black screen

@@ -84,7 +84,7 @@ namespace F25
     }
     public class LapPositionPacket
     {
-        public LapPositionPacket(PacketLapPositionData lapData) { LapPositionData = lapData; }
+        public LapPositionPacket(PacketLapPositionData lapPositionData) { LapPositionData = lapPositionData; }
         public PacketLapPositionData LapPositionData { get; private set; }
     }
 
@@ -169,14 +169,14 @@ namespace F25
 
         private void ReceiveCallback(IAsyncResult ar)
         {
-            UdpClient u = (UdpClient)ar.AsyncState;
-            IPEndPoint e = null;
+            UdpClient udpClient = (UdpClient)ar.AsyncState;
+            IPEndPoint endpoint = null;
 
             if (this._running)
             {
                 try
                 {
-                    Byte[] receiveBytes = u.EndReceive(ar, ref e);
+                    Byte[] receiveBytes = udpClient.EndReceive(ar, ref endpoint);
                     ProcessPacket(receiveBytes);
                 }
                 catch (SocketException se)
@@ -192,7 +192,7 @@ namespace F25
 
                 try
                 {
-                    u.BeginReceive(new AsyncCallback(ReceiveCallback), u);
+                    udpClient.BeginReceive(new AsyncCallback(ReceiveCallback), udpClient);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -405,12 +405,12 @@ namespace F25
 
         private static T ByteArrayToData<T>(byte[] bytes)
         {
-            T stuff = default(T);
+            T parsed = default(T);
             int size = Marshal.SizeOf<T>();
             if (bytes.Length < size)
             {
                 if (typeof(T) != typeof(PacketSessionHistoryData) && typeof(T) != typeof(PacketLapPositionData))
-                    return stuff;
+                    return parsed;
 
                 byte[] padded = new byte[size];
                 Buffer.BlockCopy(bytes, 0, padded, 0, bytes.Length);
@@ -421,7 +421,7 @@ namespace F25
             try
             {
                 // This is where the exception might be thrown
-                stuff = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
+                parsed = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
             }
             catch (Exception ex)
             {
@@ -432,7 +432,7 @@ namespace F25
                 handle.Free();
             }
 
-            return stuff;
+            return parsed;
         }
     }
 

@@ -80,13 +80,13 @@ public class F26Connector
 
     private void ReceiveCallback(IAsyncResult ar)
     {
-        UdpClient? u = (UdpClient?)ar.AsyncState;
-        IPEndPoint? e = null;
+        UdpClient? udpClient = (UdpClient?)ar.AsyncState;
+        IPEndPoint? endpoint = null;
         if (_running)
         {
             try
             {
-                byte[]? receivedData = u.EndReceive(ar, ref e);
+                byte[]? receivedData = udpClient.EndReceive(ar, ref endpoint);
                 ProcessPacket(receivedData);
             }
             catch (SocketException ex)
@@ -99,7 +99,7 @@ public class F26Connector
             }
             try
             {
-                u.BeginReceive(new AsyncCallback(ReceiveCallback), u);
+                udpClient.BeginReceive(new AsyncCallback(ReceiveCallback), udpClient);
             }
             catch (ObjectDisposedException)
             {

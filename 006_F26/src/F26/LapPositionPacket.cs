@@ -1,9 +1,9 @@
 namespace F26;
 public class LapPositionPacket
 {
-    public LapPositionPacket(PacketLapPositionData lapData)
+    public LapPositionPacket(PacketLapPositionData lapPositionData)
     {
-        LapPositionData = lapData;
+        LapPositionData = lapPositionData;
     }
     public PacketLapPositionData LapPositionData { get; private set; }
 }

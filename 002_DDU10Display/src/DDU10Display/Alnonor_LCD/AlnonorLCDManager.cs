@@ -14,7 +14,7 @@ namespace DDU10Display.AlnonorLCD
     public class AlnonorLCDManager
     {
         private readonly IntPtr _renderData = System.Runtime.InteropServices.Marshal.AllocHGlobal(RenderDataLength);
-        private readonly RenderTargetBitmap _rtb = new RenderTargetBitmap(800, 480, 96, 96, PixelFormats.Pbgra32);
+        private readonly RenderTargetBitmap _rtb = new RenderTargetBitmap(Width, Height, 96, 96, PixelFormats.Pbgra32);
         private readonly DrawingVisual _frameVisual = new DrawingVisual();
         private readonly DoubleBufferManager _doubleBuffer;
         
@@ -41,7 +41,7 @@ namespace DDU10Display.AlnonorLCD
             StartSendLoop();
         }
 
-        public void StopAlnonorLCDTimers()
+        public void StopSendLoop()
         {
             _cancellationTokenSource.Cancel();
             _sendLoopRunning = false;
@@ -49,7 +49,7 @@ namespace DDU10Display.AlnonorLCD
 
         public void Dispose()
         {
-            StopAlnonorLCDTimers();
+            StopSendLoop();
             // Give threads a moment to stop
             System.Threading.Thread.Sleep(100);
             

@@ -21,7 +21,7 @@ namespace DDU10Display.DDUDrivers
 
             NativeMethods.EnumDisplayDevices(displayName, 0, ref d, 0);
             Logging.Info(string.Format("Display enumerated: {0}\n", d));
-            if (NativeMethods.EnumDisplaySettings(displayName, -1, ref dm) == 0)
+            if (NativeMethods.EnumDisplaySettings(displayName, NativeMethods.ENUM_CURRENT_SETTINGS, ref dm) == 0)
             {
                 throw new Exception("Failed to enumerate display details");
             }

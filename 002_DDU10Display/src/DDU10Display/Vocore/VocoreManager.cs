@@ -14,7 +14,7 @@ namespace DDU10Display.Vocore
     public class VocoreManager
     {
         private readonly IntPtr _renderData = System.Runtime.InteropServices.Marshal.AllocHGlobal(RenderDataLength);
-        private readonly RenderTargetBitmap _rtb = new RenderTargetBitmap(480, 854, 96, 96, PixelFormats.Pbgra32);
+        private readonly RenderTargetBitmap _rtb = new RenderTargetBitmap(Height, Width, 96, 96, PixelFormats.Pbgra32);
         private readonly DrawingVisual _frameVisual = new DrawingVisual();
         private readonly DoubleBufferManager _doubleBuffer;
         
@@ -55,7 +55,7 @@ namespace DDU10Display.Vocore
             StartSendLoop();
         }
 
-        public void StopVocoreTimers()
+        public void StopSendLoop()
         {
             _cancellationTokenSource.Cancel();
             _sendLoopRunning = false;
@@ -68,7 +68,7 @@ namespace DDU10Display.Vocore
                 // Set shutdown flag globally
                 Globals.shuttingDown = true;
                 
-                StopVocoreTimers();
+                StopSendLoop();
                 
                 // Give the send loop time to stop before disposing
                 System.Threading.Thread.Sleep(200);
@@ -159,7 +159,7 @@ namespace DDU10Display.Vocore
                                 Logging.Error($"VoCore USB Write Error: {error} ({(int)error})");
                                 
                                 // Handle disconnect more aggressively to stop endless loops
-                                if ((int)error == -4 || (int)error == -5) // No device or not found
+                                if (error == Error.NoDevice || error == Error.NotFound) // No device or not found
                                 {
                                     Logging.Error("VoCore: USB device disconnected - stopping display");
                                     Globals.shuttingDown = true; // Force shutdown

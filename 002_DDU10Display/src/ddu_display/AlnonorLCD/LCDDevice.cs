@@ -19,12 +19,12 @@ namespace DDU10Display.AlnonorLCD
             /// <summary>
             /// 6.8" 480x800 16M https://www.dalipu.net/product/6-8-inch-800480-tft-lcd-module-touch-screen-dlc0675adp27rf-1
             /// </summary>
-            SixPointEightIch_800x480x16_DLC0675ADP27RF_1 = 2,
+            SixPointEightInch_800x480x16_DLC0675ADP27RF_1 = 2,
 
             /// <summary>
             /// 6.8" 480x800 16M https://www.dalipu.net/product/6-8-inch-800480-tft-lcd-module-touch-screen-d680fpc930g-a
             /// </summary>
-            SixPointEightIch_800x480x16_D680FPC930G_A = 7
+            SixPointEightInch_800x480x16_D680FPC930G_A = 7
         }
 
         public readonly IUsbDevice UsbDevice;

@@ -24,8 +24,7 @@ namespace DDU10Display.SimConnector
                     {
                         byte[] bytes = new BinaryReader(stream).ReadBytes(Marshal.SizeOf(typeof(T)));
 
-                        T data = byteArrayToDataStruct(bytes);
-                        return data;
+                        return byteArrayToDataStruct(bytes);
                     }
                 }
                 }

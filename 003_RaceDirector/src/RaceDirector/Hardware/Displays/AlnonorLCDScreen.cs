@@ -26,8 +26,8 @@ namespace RaceDirector.Hardware.Displays
         {
             FourPointThreeInch_800x480x16_DLC0430DDP10RF_2 = 0, // Formerly known as DLC0430DDP10RF-2
             FiveInch_800x480x16_DLC0500ACP12RF_2 = 1,  // Formerly known as DLC0500ACP12RF-2
-            SixPointEightIch_800x480x16_DLC0675ADP27RF_1 = 2,  // Formerly known as DLC0675ADP27RF-1
-            SixPointEightIch_800x480x16_D680FPC930G_A = 7 // Formerly known as FPC D680FPC-930G-A
+            SixPointEightInch_800x480x16_DLC0675ADP27RF_1 = 2,  // Formerly known as DLC0675ADP27RF-1
+            SixPointEightInch_800x480x16_D680FPC930G_A = 7 // Formerly known as FPC D680FPC-930G-A
         }
     }
 }
