@@ -237,7 +237,7 @@ namespace RaceDirector.Classes.Sims
             float roadNm = chosenDiff * FFBManager.RoadTextureGain * 120f;
 
             // --- Engine vibration, ABS, limiters ---
-            float rpm = (float)e.TelemetryInfo.RPM.Value;
+            float rpm = e.TelemetryInfo.RPM.Value;
             float engineHz = rpm < 300f ? 0f : 16f + Math.Min(1f, (rpm - 300f) / 7200f) * 14f;
             FFBManager.EngineVibFreqHz = engineHz;
             FFBManager.EngineVibAmplitudeNm = FFBManager.EngineVibrationGain * FFBManager.OutputRange * 0.5f;

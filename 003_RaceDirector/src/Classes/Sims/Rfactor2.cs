@@ -1345,9 +1345,9 @@ blueActive;
             return true;
         }
 
-        public float[] getAlignedXZCoordinates(float playerRotationInRadians, float playerX, float playerZ, float oppponentX, float opponentZ)
+        public float[] getAlignedXZCoordinates(float playerRotationInRadians, float playerX, float playerZ, float opponentX, float opponentZ)
         {
-            float opponentX_player_relative = oppponentX - playerX;
+            float opponentX_player_relative = opponentX - playerX;
             float opponentZ_player_relative = opponentZ - playerZ;
             float opponentZ_aligned = (float)(Math.Cos(playerRotationInRadians) * opponentX_player_relative + Math.Sin(playerRotationInRadians) * opponentZ_player_relative);
             float opponentX_aligned = (float)(Math.Cos(playerRotationInRadians) * opponentZ_player_relative - Math.Sin(playerRotationInRadians) * opponentX_player_relative);

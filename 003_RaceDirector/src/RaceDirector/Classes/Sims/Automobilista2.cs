@@ -345,7 +345,7 @@ namespace RaceDirector.Classes.Sims
             simData.blueActive = flag == AMS2.FlagColourBlue;
             simData.whiteActive = flag == AMS2.FlagColourWhiteSlowCar || flag == AMS2.FlagColourWhiteFinalLap;
             simData.redActive = flag == AMS2.FlagColourRed;
-            simData.yellowActive = flag == AMS2.FlagColourYellow || flag == AMS2.FlagColourDoubleYellow || _data.mYellowFlagState > 0;
+            simData.yellowActive = flag == AMS2.FlagColourYellow || flag == AMS2.FlagColourDoubleYellow || _data.mYellowFlagState > AMS2.YfsNone;
             simData.blackActive = flag == AMS2.FlagColourBlack;
             simData.checkeredActive = flag == AMS2.FlagColourChequered;
 

@@ -321,7 +321,7 @@ namespace RaceDirector.Classes.Sims
                         else if (closestBestLap.time > 0)
                         {
                             var delta = _simData.currentLapTime - closestBestLap.time;
-                            _simData.bestLapDelta = (float)delta / 1000;
+                            _simData.bestLapDelta = delta / 1000;
                         }
 
                         prevDistPercDelta = distPercDelta;
@@ -696,10 +696,10 @@ namespace RaceDirector.Classes.Sims
                 _simData.lapsCompleted = sessionHistory.SessionHistoryData.m_numLaps - 1;
             }
         }
-        public float[] getAlignedXZCoordinates(float playerRotationInRadians, float playerX, float playerZ, float oppponentX, float opponentZ)
+        public float[] getAlignedXZCoordinates(float playerRotationInRadians, float playerX, float playerZ, float opponentX, float opponentZ)
         {
 
-            var deltaX = oppponentX - playerX;
+            var deltaX = opponentX - playerX;
             var deltaZ = opponentZ - playerZ;
 
             // Rotate the opponent's coordinates so they are aligned in axis with the player's rotation.

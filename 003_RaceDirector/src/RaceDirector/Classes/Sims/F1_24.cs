@@ -590,7 +590,7 @@ namespace RaceDirector.Classes.Sims
                         BestDeltaTimes ClosestDeltaTime = bestDeltaTimes.Aggregate((x, y) =>
                         Math.Abs(x.trackLocation - distPercDelta) < Math.Abs(y.trackLocation - distPercDelta) ? x : y);
 
-                        if (_lapData.LapData.m_lapData[playerIndex].m_driverStatus == 3)
+                        if (_lapData.LapData.m_lapData[playerIndex].m_driverStatus == (int)F24.DriverStatus.OutLap)
                         {
                             _simData.bestLapDelta = 0;
                         }
@@ -667,7 +667,7 @@ namespace RaceDirector.Classes.Sims
                         //Count Fuel
                         if (_fuelAmountPreviousLap == 0)
                         {
-                            _fuelAmountPreviousLap = (float)_simData.fuelLevel;
+                            _fuelAmountPreviousLap = _simData.fuelLevel;
                         }
                         else
                         {
@@ -692,7 +692,7 @@ namespace RaceDirector.Classes.Sims
                 {
                     // if the previous status was outlap and the car is now on track -> reset fuel delta
 
-                    if ((_lapData.LapData.m_lapData[playerIndex].m_driverStatus == 1 || _lapData.LapData.m_lapData[playerIndex].m_driverStatus == 4) && _previousDriverStatus == 3)
+                    if ((_lapData.LapData.m_lapData[playerIndex].m_driverStatus == (int)F24.DriverStatus.FlyingLap || _lapData.LapData.m_lapData[playerIndex].m_driverStatus == (int)F24.DriverStatus.OnTrack) && _previousDriverStatus == (int)F24.DriverStatus.OutLap)
                     {
                         Logging.Info("lap was outlap");
                         _simData.fuelLapTargetDeltaTotal = 0;
@@ -827,7 +827,7 @@ namespace RaceDirector.Classes.Sims
 
             if (_blockSpecialScreen && _blockTimerRunning == false)
             {
-                if (_lapData != null && _lapData.LapData.m_lapData[playerIndex].m_driverStatus == 3 && _simData.pitLimiterActive == false)
+                if (_lapData != null && _lapData.LapData.m_lapData[playerIndex].m_driverStatus == (int)F24.DriverStatus.OutLap && _simData.pitLimiterActive == false)
                 {
                     _blockTimerRunning = true;
                     blockSpecialScreenAfterStart.Start();
@@ -923,7 +923,7 @@ namespace RaceDirector.Classes.Sims
             _simData.MGUKDeployMode = carStatus.CarStatusData.m_carStatusData[playerIndex].m_ersDeployMode;
             _simData.overtake = carStatus.CarStatusData.m_carStatusData[playerIndex].m_ersDeployMode == (int)F24.ERSDeployMode.Overtake;
 
-            _simData.battery = (float)carStatus.CarStatusData.m_carStatusData[playerIndex].m_ersStoreEnergy / 4000000 * 100;
+            _simData.battery = carStatus.CarStatusData.m_carStatusData[playerIndex].m_ersStoreEnergy / 4000000 * 100;
 
             if (firstFrame == 0)
             {
@@ -1049,9 +1049,9 @@ namespace RaceDirector.Classes.Sims
         }
 
         // Get aligned coordinates
-        public float[] getAlignedXZCoordinates (float playerRotationInRadians, float  playerX, float playerZ, float oppponentX, float opponentZ)
+        public float[] getAlignedXZCoordinates (float playerRotationInRadians, float  playerX, float playerZ, float opponentX, float opponentZ)
         {
-            double deltaX = oppponentX - playerX;
+            double deltaX = opponentX - playerX;
             double deltaZ = opponentZ - playerZ;
             var x = (float)(Math.Cos(playerRotationInRadians) * deltaX + Math.Sin(playerRotationInRadians) * deltaZ);
             var z = (float)(Math.Cos(playerRotationInRadians) * deltaZ - Math.Sin(playerRotationInRadians) * deltaX);

@@ -361,7 +361,7 @@ namespace RaceDirector.Classes.Sims
                         else if (closest.time > 0)
                         {
                             var currentDelta = _simData.currentLapTime - closest.time;
-                            _simData.bestLapDelta = (float)currentDelta / 1000.0f;
+                            _simData.bestLapDelta = currentDelta / 1000.0f;
                         }
                         prevDistPercDelta = distPercDelta;
                     }
@@ -742,9 +742,9 @@ namespace RaceDirector.Classes.Sims
             }
         }
 
-        public float[] getAlignedXZCoordinates(float playerRotationInRadians, float playerX, float playerZ, float oppponentX, float opponentZ)
+        public float[] getAlignedXZCoordinates(float playerRotationInRadians, float playerX, float playerZ, float opponentX, float opponentZ)
         {
-            float deltaX = oppponentX - playerX;
+            float deltaX = opponentX - playerX;
             float deltaZ = opponentZ - playerZ;
 
             float outOpponentXZARound0 = (float)((Math.Cos(playerRotationInRadians) * deltaX) + (Math.Sin(playerRotationInRadians) * deltaZ));

@@ -395,15 +395,15 @@ namespace RaceDirector.Classes.Sims
                     var numDriverTest = Math.Min(scoring.mScoringInfo.mNumVehicles, scoring.mVehicles.Length);
                     for (var car = 0; car < numDriverTest; car++)
                     {
-                        var bool1 = true;
+                        var onPitRoad = true;
 
                         if (scoring.mVehicles[car].mInPits == 0)
                         {
-                            bool1 = false;
+                            onPitRoad = false;
                         }
                         else if (scoring.mVehicles[car].mInPits == 1)
                         {
-                            bool1 = true;
+                            onPitRoad = true;
                         }
 
                         double trackLength1 = scoring.mScoringInfo.mLapDist;
@@ -415,7 +415,7 @@ namespace RaceDirector.Classes.Sims
                         double distPercDelta1 = (carDist1 / trackLength1);
                         string initials1 = getInitials(GetStringFromBytes(scoring.mVehicles[car].mDriverName));
 
-                        trackMap.trackLocation.Add(new TrackLocation(car, (float)distPercDelta1, initials1, bool1));
+                        trackMap.trackLocation.Add(new TrackLocation(car, (float)distPercDelta1, initials1, onPitRoad));
 
                         #region try to assisgn tracklocation to special array
                         if (car < _simData.driverInfo_DDU10.Length)
@@ -424,7 +424,7 @@ namespace RaceDirector.Classes.Sims
                             {
                                 _simData.driverInfo_DDU10[car].id = car;
                                 _simData.driverInfo_DDU10[car].initials= initials1;
-                                _simData.driverInfo_DDU10[car].onPitRoad = bool1;
+                                _simData.driverInfo_DDU10[car].onPitRoad = onPitRoad;
                                 _simData.driverInfo_DDU10[car].trackLocation = (float)distPercDelta1;
 
                             }
@@ -489,30 +489,30 @@ namespace RaceDirector.Classes.Sims
 
                             for (var car = 0; car < numDriverRelative; car++)
                             {
-                                var initials1 = GetStringFromBytes(scoring.mVehicles[car].mDriverName);
-                                var initials_truncated = "";
-                                if (initials1.Length > 15)
+                                var fullDriverName = GetStringFromBytes(scoring.mVehicles[car].mDriverName);
+                                var driverName = "";
+                                if (fullDriverName.Length > 15)
                                 {
-                                    initials_truncated = initials1.Substring(0, 15);
+                                    driverName = fullDriverName.Substring(0, 15);
                                 }
                                 else
                                 {
-                                    initials_truncated = initials1;
+                                    driverName = fullDriverName;
                                 }
                                 if (scoring.mVehicles[car].mInPits == 0 && telemetry.mVehicles[car].mEngineRPM > 0)
                                 {
                                     float relative =
                                         calculateRelative((float)mScoring.mTimeIntoLap, (float)scoring.mVehicles[car].mTimeIntoLap, (float)mScoring.mEstimatedLapTime);
-                                    trackMap.relative.Add(new Relative(car, relative, initials_truncated, scoring.mVehicles[car].mPlace));
-                                    trackMap_ddu10.relative.Add(new Relative_ddu10(car, relative, initials_truncated, scoring.mVehicles[car].mPlace));
+                                    trackMap.relative.Add(new Relative(car, relative, driverName, scoring.mVehicles[car].mPlace));
+                                    trackMap_ddu10.relative.Add(new Relative_ddu10(car, relative, driverName, scoring.mVehicles[car].mPlace));
                                 }
                                 else
                                 {
                                     if (car == playerIndex) {
                                         float relative =
                                         calculateRelative((float)mScoring.mTimeIntoLap, (float)mScoring.mTimeIntoLap, (float)mScoring.mEstimatedLapTime);
-                                        trackMap.relative.Add(new Relative(car, relative, initials_truncated, scoring.mVehicles[car].mPlace));
-                                        trackMap_ddu10.relative.Add(new Relative_ddu10(car, relative, initials_truncated, scoring.mVehicles[car].mPlace));
+                                        trackMap.relative.Add(new Relative(car, relative, driverName, scoring.mVehicles[car].mPlace));
+                                        trackMap_ddu10.relative.Add(new Relative_ddu10(car, relative, driverName, scoring.mVehicles[car].mPlace));
                                     }
                                 }
                             }
@@ -1385,10 +1385,10 @@ namespace RaceDirector.Classes.Sims
             }
             return true;
         }
-        public float[] getAlignedXZCoordinates(float playerRotationInRadians, float playerX, float playerZ, float oppponentX, float opponentZ)
+        public float[] getAlignedXZCoordinates(float playerRotationInRadians, float playerX, float playerZ, float opponentX, float opponentZ)
         {
             // Calculate the relative coordinates of the opponent with respect to the player
-            float relativeX = oppponentX - playerX;
+            float relativeX = opponentX - playerX;
             float relativeZ = opponentZ - playerZ;
 
             // Rotate the relative coordinates to align with the player's rotation

@@ -86,9 +86,9 @@ namespace RaceDirector.Classes.Sims {
             double cutR = 0.0;
             if (speedMs > MinSpeedMs && brakeFiltered > MinBrake
                 && rearBrakeBias > MinBrake && rearBrakeBias < TcCutRatio) {
-                double love = (pressLF + pressRF + pressLR + pressRR)
+                double totalRatio = (pressLF + pressRF + pressLR + pressRR)
                     / (2.0 * brakeFiltered);
-                if (love < MaxTotalRatio) {
+                if (totalRatio < MaxTotalRatio) {
                     double expectedFront = brakeFiltered * (1.0 - rearBrakeBias);
                     double expectedRear = brakeFiltered * rearBrakeBias;
                     // Per side, folded to the worst wheel. The left column feeds

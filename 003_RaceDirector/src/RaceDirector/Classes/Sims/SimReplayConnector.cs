@@ -20,7 +20,7 @@ namespace RaceDirector.Classes.Sims
         private string _name = "Replay";
         
         private string _replayPath;
-        private CancellationTokenSource _cancellationToken;
+        private CancellationTokenSource _cancellationTokenSource;
         private FileStream _currentFileStream;
         private bool _replayRunning = false;
         
@@ -54,9 +54,9 @@ namespace RaceDirector.Classes.Sims
                 Logging.Info($"Starting replay connector");
 
                 // Initialize the cancellation token for the playback task
-                _cancellationToken?.Cancel();
-                _cancellationToken?.Dispose();
-                _cancellationToken = new CancellationTokenSource();
+                _cancellationTokenSource?.Cancel();
+                _cancellationTokenSource?.Dispose();
+                _cancellationTokenSource = new CancellationTokenSource();
 
                 // Close previous stream before reinitializing
                 _currentFileStream?.Close();
@@ -131,7 +131,7 @@ namespace RaceDirector.Classes.Sims
                 Logging.Info($"SimReplayConnector: Setting replay running to true and starting playback");
                 SimConnectorManager.TriggerSimulatorStatusChanged(true);
                 
-                var token = _cancellationToken.Token;
+                var token = _cancellationTokenSource.Token;
                 var fileStream = _currentFileStream;
                 Task.Run(() =>
                 {
@@ -279,7 +279,7 @@ namespace RaceDirector.Classes.Sims
         internal override Task Disconnect()
         {
             Logging.Info($"SimReplayConnector: Disconnect called");
-            _cancellationToken?.Cancel();
+            _cancellationTokenSource?.Cancel();
             _replayRunning = false;
             _currentFileStream?.Close();
             _currentFileStream?.Dispose();
@@ -301,8 +301,8 @@ namespace RaceDirector.Classes.Sims
                 }
             }
 
-            _cancellationToken?.Dispose();
-            _cancellationToken = null;
+            _cancellationTokenSource?.Dispose();
+            _cancellationTokenSource = null;
             return Task.FromResult(true);
         }
 
@@ -370,8 +370,7 @@ namespace RaceDirector.Classes.Sims
             }
 
             Marshal.Copy(buffer, 0, Ptr, requestedStructSize);
-            var data = Marshal.PtrToStructure<DataStruct>(Ptr);
-            return data;
+            return Marshal.PtrToStructure<DataStruct>(Ptr);
         }
 
         private static T GetStructFromBytes<T>(byte[] buffer) where T : struct

@@ -369,25 +369,25 @@ namespace RaceDirector.Classes.Sims
                         }
                     }
 
-                    var tires = new double[3];
-                    tires[0] = e.TelemetryInfo.LFtempM.Value;
-                    tires[1] = e.TelemetryInfo.LFtempM.Value;
-                    tires[2] = e.TelemetryInfo.LFtempM.Value;
+                    var tempsLF = new double[3];
+                    tempsLF[0] = e.TelemetryInfo.LFtempM.Value;
+                    tempsLF[1] = e.TelemetryInfo.LFtempM.Value;
+                    tempsLF[2] = e.TelemetryInfo.LFtempM.Value;
 
-                    var tiref = new double[3];
-                    tiref[0] = e.TelemetryInfo.RFtempM.Value;
-                    tiref[1] = e.TelemetryInfo.RFtempM.Value;
-                    tiref[2] = e.TelemetryInfo.RFtempM.Value;
+                    var tempsRF = new double[3];
+                    tempsRF[0] = e.TelemetryInfo.RFtempM.Value;
+                    tempsRF[1] = e.TelemetryInfo.RFtempM.Value;
+                    tempsRF[2] = e.TelemetryInfo.RFtempM.Value;
 
-                    var tirer = new double[3];
-                    tirer[0] = e.TelemetryInfo.LRtempM.Value;
-                    tirer[1] = e.TelemetryInfo.LRtempM.Value;
-                    tirer[2] = e.TelemetryInfo.LRtempM.Value;
+                    var tempsLR = new double[3];
+                    tempsLR[0] = e.TelemetryInfo.LRtempM.Value;
+                    tempsLR[1] = e.TelemetryInfo.LRtempM.Value;
+                    tempsLR[2] = e.TelemetryInfo.LRtempM.Value;
 
-                    var tirel = new double[3];
-                    tirel[0] = e.TelemetryInfo.RRtempM.Value;
-                    tirel[1] = e.TelemetryInfo.RRtempM.Value;
-                    tirel[2] = e.TelemetryInfo.RRtempM.Value;
+                    var tempsRR = new double[3];
+                    tempsRR[0] = e.TelemetryInfo.RRtempM.Value;
+                    tempsRR[1] = e.TelemetryInfo.RRtempM.Value;
+                    tempsRR[2] = e.TelemetryInfo.RRtempM.Value;
 
                     if(!e.TelemetryInfo.IsOnTrack.Value)
                     {
@@ -568,15 +568,15 @@ namespace RaceDirector.Classes.Sims
                             {
                                 if (pos[i] != 999)
                                 {
-                                    string opponentInitials;
+                                    string opponentShortName;
                                     string opponentFName;
                                     if (s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value.Length > 15)
                                     {
-                                        opponentInitials = s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value.Substring(0, 15);
+                                        opponentShortName = s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value.Substring(0, 15);
                                     }
                                     else
                                     {
-                                        opponentInitials = s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value;
+                                        opponentShortName = s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value;
                                     }
 
                                     if (s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value.Length > 24)
@@ -590,17 +590,17 @@ namespace RaceDirector.Classes.Sims
 
                                     if (e.TelemetryInfo.CarIdxOnPitRoad.Value[pos[i]] == false && e.TelemetryInfo.CarIdxRPM.Value[pos[i]] > 0.0)
                                     {
-                                        float tmp = CalculateRelative(e.TelemetryInfo.CarIdxEstTime.Value[playerID], e.TelemetryInfo.CarIdxEstTime.Value[pos[i]], estLapTime);
+                                        float relative = CalculateRelative(e.TelemetryInfo.CarIdxEstTime.Value[playerID], e.TelemetryInfo.CarIdxEstTime.Value[pos[i]], estLapTime);
 
-                                        trackMap.relative.Add(new devices.SimDash.dashes.Relative(pos[i], tmp, opponentInitials, e.TelemetryInfo.CarIdxClassPosition.Value[pos[i]]));
-                                        trackMap_ddu10.relative.Add(new devices.SimDash.dashes.Relative_ddu10(pos[i], tmp, opponentFName, e.TelemetryInfo.CarIdxClassPosition.Value[pos[i]]));
+                                        trackMap.relative.Add(new devices.SimDash.dashes.Relative(pos[i], relative, opponentShortName, e.TelemetryInfo.CarIdxClassPosition.Value[pos[i]]));
+                                        trackMap_ddu10.relative.Add(new devices.SimDash.dashes.Relative_ddu10(pos[i], relative, opponentFName, e.TelemetryInfo.CarIdxClassPosition.Value[pos[i]]));
                                     }
                                     else if (pos[i] == playerID)
                                     {
-                                        float tmp = CalculateRelative(e.TelemetryInfo.CarIdxEstTime.Value[playerID], e.TelemetryInfo.CarIdxEstTime.Value[pos[i]], estLapTime);
-                                        trackMap.relative.Add(new devices.SimDash.dashes.Relative(pos[i], tmp, s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value,
+                                        float relative = CalculateRelative(e.TelemetryInfo.CarIdxEstTime.Value[playerID], e.TelemetryInfo.CarIdxEstTime.Value[pos[i]], estLapTime);
+                                        trackMap.relative.Add(new devices.SimDash.dashes.Relative(pos[i], relative, s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value,
                                             e.TelemetryInfo.CarIdxClassPosition.Value[pos[i]]));
-                                        trackMap_ddu10.relative.Add(new devices.SimDash.dashes.Relative_ddu10(pos[i], tmp, s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value,
+                                        trackMap_ddu10.relative.Add(new devices.SimDash.dashes.Relative_ddu10(pos[i], relative, s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[i]]["UserName"].Value,
                                             e.TelemetryInfo.CarIdxClassPosition.Value[pos[i]]));
                                     }
                                 }
@@ -792,12 +792,12 @@ namespace RaceDirector.Classes.Sims
                                 var driverTmp = s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[x]]["UserName"];
                                 if (driverTmp.TryGetValue(out string opponentName))
                                 {
-                                    int opponenCarID = Int32.Parse(s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[x]]["CarIdx"].Value);
+                                    int opponentCarID = Int32.Parse(s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[x]]["CarIdx"].Value);
                                     string opponentCode = GetInitials(s.SessionInfo["DriverInfo"]["Drivers"]["CarIdx", pos[x]]["UserName"].Value);
                                     float opponentLocation = e.TelemetryInfo.CarIdxLapDistPct.Value[pos[x]];
                                     bool opponentOnPitRoad = e.TelemetryInfo.CarIdxOnPitRoad.Value[pos[x]];
 
-                                    trackMap.trackLocation.Add(new devices.SimDash.dashes.TrackLocation(opponenCarID, opponentLocation,
+                                    trackMap.trackLocation.Add(new devices.SimDash.dashes.TrackLocation(opponentCarID, opponentLocation,
                                         opponentName, opponentOnPitRoad));
 
                                     _simData.driverInfo_DDU10[x].id = x;
@@ -859,11 +859,11 @@ namespace RaceDirector.Classes.Sims
             try
             {
                 //get maximum RPM of given car to calculate the light percentages 
-                string tmp1 = e.SessionInfo["DriverInfo"]["DriverCarSLBlinkRPM"].Value;
+                string blinkRpm = e.SessionInfo["DriverInfo"]["DriverCarSLBlinkRPM"].Value;
 
-                string[] maxrevstmp = tmp1.Split('.');
+                string[] blinkRpmParts = blinkRpm.Split('.');
 
-                maxRevs = int.Parse(maxrevstmp[0]);
+                maxRevs = int.Parse(blinkRpmParts[0]);
 
                 //with the session number we dynamically get the amount of laps in a race
                 var lapAmount = e.SessionInfo["SessionInfo"]["Sessions"]["SessionNum", sessionNr]["SessionLaps"];
