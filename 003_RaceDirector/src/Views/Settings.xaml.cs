@@ -162,7 +162,7 @@ namespace RaceDirector.Views
                 bool showRestart = false;
 
                 if (!valid) warning = "Use a port between 1024 and 65535. Port 8080 is used until then.";
-                else if (ignored && port != 8080)
+                else if (ignored && port != SoloManager.DefaultApiPort)
                     warning = "The installed DDS server does not support another port, port 8080 is used.";
                 else if (serverRunning && port == runningPort) warning = null;
                 else if (IsTcpPortInUse(port)) warning = "Port is already in use by another application";

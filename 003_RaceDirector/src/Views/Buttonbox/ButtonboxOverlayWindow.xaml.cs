@@ -207,7 +207,7 @@ namespace RaceDirector.Views.Buttonbox
         {
             IntPtr hwnd = new WindowInteropHelper(this).Handle;
             if (hwnd == IntPtr.Zero) return;
-            int style = (int)GetWindowLong(hwnd, GWL_EXSTYLE);
+            int style = GetWindowLong(hwnd, GWL_EXSTYLE);
             style = _clickThrough ? (style | WS_EX_TRANSPARENT) : (style & ~WS_EX_TRANSPARENT);
             SetWindowLong(hwnd, GWL_EXSTYLE, style);
         }
@@ -251,7 +251,7 @@ namespace RaceDirector.Views.Buttonbox
         {
             IntPtr hwnd = new WindowInteropHelper(this).Handle;
             if (hwnd == IntPtr.Zero) return;
-            int style = (int)GetWindowLong(hwnd, GWL_EXSTYLE);
+            int style = GetWindowLong(hwnd, GWL_EXSTYLE);
             style = noActivate ? (style | WS_EX_NOACTIVATE) : (style & ~WS_EX_NOACTIVATE);
             SetWindowLong(hwnd, GWL_EXSTYLE, style);
         }

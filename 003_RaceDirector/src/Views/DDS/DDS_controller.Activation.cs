@@ -589,7 +589,7 @@ namespace RaceDirector.Views.DDS
                     if (!double.IsNaN(_wheelLastRotation))
                     {
                         _wheelOffsetKnown = false;
-                        _wheelHoldUntilUtc = now.AddMilliseconds(300);
+                        _wheelHoldUntilUtc = now.AddMilliseconds(WheelRotationChangeHoldMs);
                         _wheelSpeedDegPerSec = 0;
                     }
                     _wheelLastRotation = rotation;
@@ -607,7 +607,7 @@ namespace RaceDirector.Views.DDS
                         _wheelTargetOffsetDeg = _wheelOffsetDeg = sample;
                         _wheelOffsetKnown = true;
                     }
-                    else if (_wheelSpeedDegPerSec < 8)
+                    else if (_wheelSpeedDegPerSec < WheelOffsetLearnMaxDegPerSec)
                     {
                         if (Math.Abs(sample - _wheelTargetOffsetDeg) > WheelOffsetSnapDeg)
                             _wheelTargetOffsetDeg = _wheelOffsetDeg = sample;
@@ -623,8 +623,8 @@ namespace RaceDirector.Views.DDS
                 else
                 {
                     // The Windows axis drives the motion; the offset glides towards its target.
-                    double basleLearnMs = 1.0 - Math.Exp(-Math.Max(0.0, tickWallMs) / 300.0);
-                    _wheelOffsetDeg += (_wheelTargetOffsetDeg - _wheelOffsetDeg) * basleLearnMs;
+                    double fadeFraction = 1.0 - Math.Exp(-Math.Max(0.0, tickWallMs) / WheelOffsetFadeTauMs);
+                    _wheelOffsetDeg += (_wheelTargetOffsetDeg - _wheelOffsetDeg) * fadeFraction;
                     resultantAngle = windowsAngle.Value + _wheelOffsetDeg;
                 }
             }

@@ -151,7 +151,7 @@ namespace RaceDirector.Views.DDS
         private void DualThumbCanvas_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             _trackWidth = e.NewSize.Width;
-            if (_trackWidth < TfbEngineVibrationRealMax) return;
+            if (_trackWidth < 20) return;
 
             if (DualThumbTrack != null)
                 DualThumbTrack.Width = _trackWidth;

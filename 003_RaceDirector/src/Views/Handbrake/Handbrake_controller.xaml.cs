@@ -908,7 +908,7 @@ namespace RaceDirector.Views.Handbrake
                 while (_pageloaded)
                 {
                     await Task.Run(() => UpdateControllerStatus(ActiveDevice.ButtonDevice));
-                    await Task.Delay(Convert.ToInt32(10));
+                    await Task.Delay(10);
                 }
             });
         }

@@ -36,7 +36,7 @@ namespace RaceDirector.Views.MPX
                 };
                 webpage.Start();
             }
-            catch (Exception execr)
+            catch (Exception ex)
             {
                 // ignore
             }
@@ -59,7 +59,7 @@ namespace RaceDirector.Views.MPX
                 };
                 webpage.Start();
             }
-            catch (Exception execr)
+            catch (Exception ex)
             {
                 // ignore
             }
@@ -117,7 +117,7 @@ namespace RaceDirector.Views.MPX
                 };
                 webpage.Start();
             }
-            catch (Exception execr)
+            catch (Exception ex)
             {
                 // ignore
             }

@@ -34,8 +34,7 @@ namespace RaceDirector.Views.Shared
             get
             {
                 var selectedDashProperty = ActiveDevice?.GetType().GetProperty("SelectedDash");
-                var dash = selectedDashProperty?.GetValue(ActiveDevice) as DashMetadata;
-                return dash;
+                return selectedDashProperty?.GetValue(ActiveDevice) as DashMetadata;
             }
             set
             {

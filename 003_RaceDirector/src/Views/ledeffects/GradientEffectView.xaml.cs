@@ -111,7 +111,7 @@ namespace RaceDirector.Views.LedEffects
         private void InitializeLedPreview()
         {
             _ledRectangles.Clear();
-            double totalLedWidth = 25 * 12 + 24 * 1;
+            double totalLedWidth = LedCount * LedWidth + (LedCount - 1) * LedSpacing;
             double marginLeft = (LedPreviewCanvas.ActualWidth - totalLedWidth) / 2;
             if (marginLeft < 0) marginLeft = 5;
 

@@ -72,7 +72,7 @@ internal partial class DDS_controller : UserControl, INotifyPropertyChanged
         TorqueSyncSlider.Value = value;
     }
 
-    internal static double MinMotorForceAmps => SliderToRealCurrentLimit(0.5);
+    internal static double MinMotorForceAmps => SliderToRealCurrentLimit(MinMotorForceNm);
 
     internal static double SliderToRealCurrentLimit(double sliderValue)
     {
@@ -118,12 +118,12 @@ internal partial class DDS_controller : UserControl, INotifyPropertyChanged
 
     internal static double SliderToRealSpringCentering(int sliderValue)
     {
-        return sliderValue * WheelOffsetLearnRate / 100.0;
+        return sliderValue * 0.3 / 100.0;
     }
 
     internal static int RealToSliderSpringCentering(double realValue)
     {
-        return (int) Math.Round(realValue * 100.0 / WheelOffsetLearnRate);
+        return (int) Math.Round(realValue * 100.0 / 0.3);
     }
 
     internal static double SliderToRealNonlinearDamping(int sliderValue)
@@ -138,22 +138,22 @@ internal partial class DDS_controller : UserControl, INotifyPropertyChanged
 
     internal static double SliderToRealTorqueControllerKp(int sliderValue)
     {
-        return 0.004 + sliderValue * 1.076 / 100.0;
+        return TorqueControllerKpMin + sliderValue * 1.076 / 100.0;
     }
 
     internal static int RealToSliderTorqueControllerKp(double realValue)
     {
-        return (int) Math.Round((realValue - 0.004) * 100.0 / 1.076);
+        return (int) Math.Round((realValue - TorqueControllerKpMin) * 100.0 / 1.076);
     }
 
     internal static double SliderToRealTorqueControllerKi(int sliderValue)
     {
-        return 0.004 + sliderValue * 0.044 / 100.0;
+        return TorqueControllerKiMin + sliderValue * 0.044 / 100.0;
     }
 
     internal static int RealToSliderTorqueControllerKi(double realValue)
     {
-        return (int) Math.Round((realValue - 0.004) * 100.0 / 0.044);
+        return (int) Math.Round((realValue - TorqueControllerKiMin) * 100.0 / 0.044);
     }
 
     internal static double SliderToRealBumpstop(int sliderValue)
@@ -186,7 +186,7 @@ internal partial class DDS_controller : UserControl, INotifyPropertyChanged
             SetGroupChild(TfbRoadTextureSlider, TfbRoadTextureInput, FFBManager.RoadTextureBaseGain * 100.0, roadG);
             SetGroupChild(TfbRumbleStripSlider, TfbRumbleStripInput, GainToSlider(FFBManager.RumbleStripBaseGain, TfbRumbleStripRealMax), roadG);
             SetGroupChild(TfbSurfaceRumbleSlider, TfbSurfaceRumbleInput, GainToSlider(FFBManager.SurfaceRumbleBaseGain, 40), roadG);
-            SetGroupChild(TfbBottomingSlider, TfbBottomingInput, GainToSlider(FFBManager.BottomingBaseGain, TfbRumbleStripRealMax), roadG);
+            SetGroupChild(TfbBottomingSlider, TfbBottomingInput, GainToSlider(FFBManager.BottomingBaseGain, FFBManager.TfbBottomingRealMax), roadG);
             SetGroupChild(TfbEngineVibrationSlider, TfbEngineVibrationInput, GainToSlider(FFBManager.EngineVibrationBaseGain, TfbEngineVibrationRealMax), carG);
             SetGroupChild(TfbGearChangeSlider, TfbGearChangeInput, GainToSlider(FFBManager.GearChangeBaseGain, TfbGearChangeRealMax), carG);
             SetGroupChild(TfbRevLimiterSlider, TfbRevLimiterInput, GainToSlider(FFBManager.RevLimiterBaseGain, TfbRevLimiterRealMax), carG);

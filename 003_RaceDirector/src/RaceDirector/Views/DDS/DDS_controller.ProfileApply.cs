@@ -202,7 +202,7 @@ namespace RaceDirector.Views.DDS
             FFBManager.OversteerBaseGain = TfbSliderToGain(profile.TfbOversteer, 100.0);
             FFBManager.CorneringForceBaseGain = TfbSliderToGain(profile.TfbCorneringForce, 12.0);
             FFBManager.SurfaceRumbleBaseGain = TfbSliderToGain(profile.TfbSurfaceRumble, 40.0);
-            FFBManager.BottomingBaseGain = TfbSliderToGain(profile.TfbBottoming, TfbRumbleStripRealMax);
+            FFBManager.BottomingBaseGain = TfbSliderToGain(profile.TfbBottoming, FFBManager.TfbBottomingRealMax);
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace RaceDirector.Views.DDS
                 TfbOversteer = GainToSlider(FFBManager.OversteerBaseGain, 100.0),
                 TfbCorneringForce = GainToSlider(FFBManager.CorneringForceBaseGain, 12.0),
                 TfbSurfaceRumble = GainToSlider(FFBManager.SurfaceRumbleBaseGain, 40.0),
-                TfbBottoming = GainToSlider(FFBManager.BottomingBaseGain, TfbRumbleStripRealMax),
+                TfbBottoming = GainToSlider(FFBManager.BottomingBaseGain, FFBManager.TfbBottomingRealMax),
                 TfbClippingWarning = TfbClippingWarningToggle.IsChecked == true,
                 TfbSoundEffects = TfbSoundEffectsToggle.IsChecked == true,
                 TfbLedRing = TfbLedRingToggle.IsChecked == true,
@@ -114,7 +114,7 @@ namespace RaceDirector.Views.DDS
 
             profileNameBox.MinWidth = 270;
             profileNameBox.HorizontalAlignment = HorizontalAlignment.Left;
-            profileNameBox.Margin = new Thickness(0, TfbRevLimiterRealMax, 0, 0);
+            profileNameBox.Margin = new Thickness(0, 30, 0, 0);
             saveModal.popupContent.Children.Add(profileNameBox);
 
             var fault = new Wpf.Ui.Controls.TextBlock
@@ -158,7 +158,7 @@ namespace RaceDirector.Views.DDS
                     Text = $"A profile with the name '{name}' already exists.\n\nDo you want to overwrite it?",
                     Style = (Style)FindResource("FontStyleDark"),
                     TextWrapping = TextWrapping.Wrap,
-                    Margin = new Thickness(0, TfbEngineVibrationRealMax, 0, TfbEngineVibrationRealMax)
+                    Margin = new Thickness(0, 20, 0, 20)
                 };
                 confirmModal.popupContent.Children.Add(message);
 
@@ -264,8 +264,8 @@ namespace RaceDirector.Views.DDS
                 BumpstopSlider.Value = 67;
                 EndStopSlider.Value = 900;
                 SpeedLimitSlider.Value = 400;
-                SlewRateSlider.Value = TfbEngineVibrationRealMax;
-                TorqueSyncSlider.Value = TfbRumbleStripRealMax;
+                SlewRateSlider.Value = SlewRateSliderMax;
+                TorqueSyncSlider.Value = 50;
 
                 // Update associated input boxes and text (no ValueChanged fires)
                 if (CurrentLimitInput != null) CurrentLimitInput.Text = CurrentLimitSlider.Value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
@@ -290,21 +290,21 @@ namespace RaceDirector.Views.DDS
                 if (EndStopText != null) EndStopText.Text = "(900)";
                 if (SpeedLimitInput != null) SpeedLimitInput.Text = "400";
                 if (SpeedLimitText != null) SpeedLimitText.Text = "(400)";
-                if (SlewRateInput != null) SlewRateInput.Text = SlewRateInputText(TfbEngineVibrationRealMax);
+                if (SlewRateInput != null) SlewRateInput.Text = SlewRateInputText(SlewRateSliderMax);
                 if (SlewRateText != null) SlewRateText.Text = "(off)";
                 if (TorqueSyncInput != null) TorqueSyncInput.Text = "50";
-                if (TorqueSyncText != null) TorqueSyncText.Text = $"({DdsTorqueSync.SliderToReal(TfbRumbleStripRealMax):F3})";
+                if (TorqueSyncText != null) TorqueSyncText.Text = $"({DdsTorqueSync.SliderToReal(50):F3})";
 
                 // TFB proprietary sliders defaults
                 if (TfbMasterGainSlider != null) TfbMasterGainSlider.Value = 0;
                 if (TfbMasterGainRealText != null) TfbMasterGainRealText.Text = "(0.00)";
-                if (TfbRoadTextureSlider != null) TfbRoadTextureSlider.Value = TfbRumbleStripRealMax;
-                if (TfbEngineVibrationSlider != null) TfbEngineVibrationSlider.Value = TfbRumbleStripRealMax;
-                if (TfbRumbleStripSlider != null) TfbRumbleStripSlider.Value = TfbRumbleStripRealMax;
-                if (TfbAbsSlider != null) TfbAbsSlider.Value = TfbRumbleStripRealMax;
-                if (TfbAbsFreqSlider != null) TfbAbsFreqSlider.Value = TfbRumbleStripRealMax;
-                if (TfbGearChangeSlider != null) TfbGearChangeSlider.Value = TfbRumbleStripRealMax;
-                if (TfbRevLimiterSlider != null) TfbRevLimiterSlider.Value = TfbRumbleStripRealMax;
+                if (TfbRoadTextureSlider != null) TfbRoadTextureSlider.Value = 50;
+                if (TfbEngineVibrationSlider != null) TfbEngineVibrationSlider.Value = 50;
+                if (TfbRumbleStripSlider != null) TfbRumbleStripSlider.Value = 50;
+                if (TfbAbsSlider != null) TfbAbsSlider.Value = 50;
+                if (TfbAbsFreqSlider != null) TfbAbsFreqSlider.Value = 50;
+                if (TfbGearChangeSlider != null) TfbGearChangeSlider.Value = 50;
+                if (TfbRevLimiterSlider != null) TfbRevLimiterSlider.Value = 50;
 
                 // Update TFB input boxes
                 if (TfbMasterGainInput != null) TfbMasterGainInput.Text = "0";
@@ -495,9 +495,9 @@ namespace RaceDirector.Views.DDS
             var currentProfile = CreateProfileFromSliders("Current Settings");
 
             // Open the Community Hub
-            var huddle = new DDS_SharingHub(currentProfile);
-            huddle.ProfileDownloaded += OnCommunityProfileDownloaded;
-            huddle.OpenModal();
+            var sharingHub = new DDS_SharingHub(currentProfile);
+            sharingHub.ProfileDownloaded += OnCommunityProfileDownloaded;
+            sharingHub.OpenModal();
         }
         
         /// <summary>

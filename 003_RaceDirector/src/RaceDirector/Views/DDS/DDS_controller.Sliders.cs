@@ -212,12 +212,12 @@ namespace RaceDirector.Views.DDS
             if (KpKiPadVLine != null)
             {
                 KpKiPadVLine.X1 = KpKiPadVLine.X2 = cx; KpKiPadVLine.Y1 = 0; KpKiPadVLine.Y2 = h;
-                KpKiPadVLine.StrokeDashOffset = ((WheelOffsetSnapDeg - cy / KpKiPadVLine.StrokeThickness) % 6 + 6) % 6;
+                KpKiPadVLine.StrokeDashOffset = ((1.5 - cy / KpKiPadVLine.StrokeThickness) % 6 + 6) % 6;
             }
             if (KpKiPadHLine != null)
             {
                 KpKiPadHLine.Y1 = KpKiPadHLine.Y2 = cy; KpKiPadHLine.X1 = 0; KpKiPadHLine.X2 = w;
-                KpKiPadHLine.StrokeDashOffset = ((WheelOffsetSnapDeg - cx / KpKiPadHLine.StrokeThickness) % 6 + 6) % 6;
+                KpKiPadHLine.StrokeDashOffset = ((1.5 - cx / KpKiPadHLine.StrokeThickness) % 6 + 6) % 6;
             }
 
             UpdateKpKiPadThumbFromSliders();
@@ -324,18 +324,18 @@ namespace RaceDirector.Views.DDS
         public static double ClampSlewRate(double v)
         {
             if (double.IsNaN(v) || v <= 0) return 0;
-            return Math.Max(1, Math.Min(TfbEngineVibrationRealMax, Math.Round(v)));
+            return Math.Max(1, Math.Min(SlewRateRealMax, Math.Round(v)));
         }
         public static double SliderToRealSlewRate(double slider)
         {
             if (double.IsNaN(slider)) return 0;
             int s = (int)Math.Round(slider);
-            return s >= 20 ? 0 : Math.Max(0, s) + 1;
+            return s >= SlewRateSliderMax ? 0 : Math.Max(0, s) + 1;
         }
         public static double RealToSliderSlewRate(double real)
         {
             double v = ClampSlewRate(real);
-            return v == 0 ? TfbEngineVibrationRealMax : v - 1;
+            return v == 0 ? SlewRateSliderMax : v - 1;
         }
 
         private void SlewRateSlider_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
@@ -498,7 +498,7 @@ namespace RaceDirector.Views.DDS
                 // 0x93: board temperature in thousandths of a degree.
                 object temp = await SoloManager.ReadParameterAsync("0x93", "INT32");
                 if (_pageLoaded && temp != null)
-                    BoardTempReadout.Text = $"{Convert.ToDouble(temp) * 0.001:0.0} °C";
+                    BoardTempReadout.Text = $"{Convert.ToDouble(temp) * Parameters.BoardTemperatureScale:0.0} °C";
             }
             catch
             {

@@ -100,7 +100,7 @@ namespace RaceDirector.Views.DDS
             SyncTfbInputFromSlider(TfbBottomingInput, e.NewValue);
             if (_isUpdatingSliders) return;
             MarkProfileAsChanged();
-            FFBManager.BottomingBaseGain = TfbSliderToGain(e.NewValue, TfbRumbleStripRealMax);
+            FFBManager.BottomingBaseGain = TfbSliderToGain(e.NewValue, FFBManager.TfbBottomingRealMax);
         }
 
         // Mirrors a slider's value into its paired numeric box (copy side of the
@@ -295,15 +295,15 @@ namespace RaceDirector.Views.DDS
         private void TfbLedForceColor_Click(object sender, MouseButtonEventArgs e)
         {
             if (TfbLedForceColorBrush == null) return;
-            var cpp = new RaceDirector.Views.popups.Modals_ColorPicker
+            var picker = new RaceDirector.Views.popups.Modals_ColorPicker
             {
                 Owner = System.Windows.Application.Current.MainWindow,
                 SelectedColor = TfbLedForceColorBrush.Color
             };
-            cpp.ShowDialog();
-            if (cpp.DialogResult == true)
+            picker.ShowDialog();
+            if (picker.DialogResult == true)
             {
-                TfbLedForceColorBrush.Color = cpp.SelectedColor;
+                TfbLedForceColorBrush.Color = picker.SelectedColor;
                 // Picking a static colour means the user wants it, not rainbow.
                 if (DdsLedRing.ForceRainbow)
                 {

@@ -352,11 +352,10 @@ namespace RaceDirector.Views.DDS
         private string[] GetProfileList()
         {
             // Get DDS profiles from the profile manager
-            var ddsProfiles = DDSProfileManager.LoadProfilesSync("DDS")
+            return DDSProfileManager.LoadProfilesSync("DDS")
                 .Select(p => p.ProfileName)
                 .OrderBy(n => n)
                 .ToArray();
-            return ddsProfiles;
         }
 
         /// <summary>

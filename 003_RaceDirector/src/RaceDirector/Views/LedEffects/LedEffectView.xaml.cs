@@ -66,23 +66,23 @@ namespace RaceDirector.Views
         private void ColorChoice(KeyValuePair<int, System.Windows.Media.Color> color)
         {
             
-            var controlEditor = new Views.popups.Modals_ColorPicker();
-            controlEditor.Owner = Application.Current.MainWindow;
+            var picker = new Views.popups.Modals_ColorPicker();
+            picker.Owner = Application.Current.MainWindow;
             
-            controlEditor.SelectedColor = color.Value;
+            picker.SelectedColor = color.Value;
             
             // Set the initial LED count for color mirroring
             var effect = DataContext as LedEffect;
             if (effect?.TargetColours != null && FindParentLedControl() is MLD.BaseMldLedControl mldControl)
             {
-                controlEditor.SelectedLedCount = effect.TargetColours.Count;
+                picker.SelectedLedCount = effect.TargetColours.Count;
             }
             
-            controlEditor.ShowDialog();
+            picker.ShowDialog();
             
-            if (controlEditor.DialogResult == true)
+            if (picker.DialogResult == true)
             {
-                var tempColor = new KeyValuePair<int, System.Windows.Media.Color>(color.Key, controlEditor.SelectedColor);
+                var tempColor = new KeyValuePair<int, System.Windows.Media.Color>(color.Key, picker.SelectedColor);
                 var ledeffect = DataContext as LedEffect;
                 if (ledeffect != null)
                 {
@@ -100,13 +100,13 @@ namespace RaceDirector.Views
                     // Only update if a matching key was found
                     if (index >= 0)
                     {
-                        if (controlEditor.ApplyToAll)
+                        if (picker.ApplyToAll)
                         {
                             // Apply selected color to all LEDs
                             for (int i = 0; i < ledeffect.TargetColours.Count; i++)
                             {
                                 int key = ledeffect.TargetColours[i].Key;
-                                ledeffect.TargetColours[i] = new KeyValuePair<int, Color>(key, controlEditor.SelectedColor);
+                                ledeffect.TargetColours[i] = new KeyValuePair<int, Color>(key, picker.SelectedColor);
                             }
                         }
                         else
@@ -134,7 +134,7 @@ namespace RaceDirector.Views
                                 device.ForceFrameUpdate();
 
                                 // Update the last used color property
-                                device.UpdateLastUsedColor(controlEditor.SelectedColor);
+                                device.UpdateLastUsedColor(picker.SelectedColor);
                             }
                         }
                     }

@@ -160,8 +160,7 @@ namespace RaceDirector.Views.Shared
         {
             get
             {
-                var value = GetPropertyValue<byte>(nameof(Brightness));
-                return value;
+                return GetPropertyValue<byte>(nameof(Brightness));
             }
             set
             {

@@ -538,14 +538,14 @@ namespace RaceDirector.Views.popups
             StatusText.Text = SoloManager.IsConnected ? "" : "device offline: device sliders inactive";
 
             AddHeader(LeftPanel, "Wheel");
-            AddRow(LeftPanel, new Row { Label = "Motor force (Nm)", Min = 0.5, Max = SoloManager.DdsRatedTorqueNm, Tick = 0.1, Format = "0.0", GetInitial = () => DdsDriveState.SliderOr(DdsDriveState.CurrentLimit, DDS_controller.RealToSliderCurrentLimit(_profile?.CurrentLimit ?? 0)), ApplyLive = v => { if (_profile != null) _profile.CurrentLimit = DDS_controller.SliderToRealCurrentLimit(v); }, Commit = v => WriteDrive(DdsDriveState.CurrentLimit, DdsDriveState.CurrentLimit.SliderToReal(v)) });
+            AddRow(LeftPanel, new Row { Label = "Motor force (Nm)", Min = DDS_controller.MinMotorForceNm, Max = SoloManager.DdsRatedTorqueNm, Tick = 0.1, Format = "0.0", GetInitial = () => DdsDriveState.SliderOr(DdsDriveState.CurrentLimit, DDS_controller.RealToSliderCurrentLimit(_profile?.CurrentLimit ?? 0)), ApplyLive = v => { if (_profile != null) _profile.CurrentLimit = DDS_controller.SliderToRealCurrentLimit(v); }, Commit = v => WriteDrive(DdsDriveState.CurrentLimit, DdsDriveState.CurrentLimit.SliderToReal(v)) });
             AddRow(LeftPanel, new Row { Label = "Wheel rotation (°)", Min = 180, Max = 1200, GetInitial = () => DdsDriveState.SliderOr(DdsDriveState.EndStop, _profile?.EndStop ?? 900), ApplyLive = v => { if (_profile != null) _profile.EndStop = v; }, Commit = v => WriteDrive(DdsDriveState.EndStop, v / 2.0) });
             AddRow(LeftPanel, new Row { Label = "Bumpstop", GetInitial = () => DdsDriveState.SliderOr(DdsDriveState.Bumpstop, _profile?.Bumpstop ?? 67), ApplyLive = v => { if (_profile != null) _profile.Bumpstop = v; }, Commit = v => WriteDrive(DdsDriveState.Bumpstop, DDS_controller.SliderToRealBumpstop((int)v)) });
             AddRow(LeftPanel, new Row { Label = "Speed limit (RPM)", Min = 400, Max = 800, GetInitial = () => DdsDriveState.SliderOr(DdsDriveState.SpeedLimit, _profile?.SpeedLimit ?? 400), ApplyLive = v => { if (_profile != null) _profile.SpeedLimit = v; }, Commit = v => WriteDrive(DdsDriveState.SpeedLimit, v) });
             AddRow(LeftPanel, new Row
             {
                 Label = "Slew rate (slow → fast)",
-                Max = 20,
+                Max = DDS_controller.SlewRateSliderMax,
                 Formatter = v => DdsFormat.SlewRate(v),
                 GetInitial = () => DdsDriveState.SliderOr(DdsDriveState.SlewRate, DDS_controller.RealToSliderSlewRate(_profile?.SlewRate ?? 0)),
                 ApplyLive = v => { if (_profile != null) _profile.SlewRate = DDS_controller.SliderToRealSlewRate(v); },
@@ -910,9 +910,8 @@ namespace RaceDirector.Views.popups
             {
                 string lastSelectedName = SettingsManager.ActiveSettings?.DDSSelectedProfile ?? "";
                 var profiles = DDSProfileManager.LoadProfilesSync("DDS");
-                var active = profiles.FirstOrDefault(p => p.ProfileName == lastSelectedName)
+                return profiles.FirstOrDefault(p => p.ProfileName == lastSelectedName)
                           ?? profiles.FirstOrDefault(p => p.ProfileName == "DDS Default");
-                return active;
             }
             catch (Exception ex)
             {
