@@ -919,8 +919,8 @@ namespace RaceDirector.Classes
 
                     // ==================== Slot value conversion + clamp ====================
                     float normalized = value / OutputRange * TELEMETRY_FFB_MAX;
-                    if (normalized > 0x7FFF) normalized = 0x7FFF;
-                    if (normalized < -0x7FFF) normalized = -0x7FFF;
+                    if (normalized > TELEMETRY_FFB_MAX) normalized = TELEMETRY_FFB_MAX;
+                    if (normalized < -TELEMETRY_FFB_MAX) normalized = -TELEMETRY_FFB_MAX;
                     LastWrittenValue = value;
                     _writeTick++;
 
@@ -964,7 +964,7 @@ namespace RaceDirector.Classes
                         ddsOut[17] = value;
                         ddsOut[18] = TelemetryFfbMuted ? 1 : 0;
                         ddsOut[19] = _lastSlotValue == int.MinValue ? 0 : _lastSlotValue;
-                        ddsOut[20] = (float)SimConnectorManager.SimDataStruct.ingameFFB;
+                        ddsOut[20] = SimConnectorManager.SimDataStruct.ingameFFB;
                         TorqueSyncLatencyProbe.RecordSimTorque(SimConnectorManager.SimDataStruct.ingameFFB);
                         ddsOut[21] = LastGameWheelPosition;
                         ddsOut[22] = SimConnectorManager.SimDataStruct.throttle;

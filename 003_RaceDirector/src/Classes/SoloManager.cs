@@ -838,9 +838,7 @@ namespace RaceDirector.Classes
                     SoloCommsLog.LogResponse("GET", portsUrl, (int)response.StatusCode, json);
                     JObject data = JsonConvert.DeserializeObject<JObject>(json);
                     List<JObject> ports = data["list"]?.ToObject<List<JObject>>();
-                    List<string> portList = ports?.Select(p => p["port_name"]?.ToString()).ToList() ?? new List<string>();
-
-                    return portList;
+                    return ports?.Select(p => p["port_name"]?.ToString()).ToList() ?? new List<string>();
                 }
                 else
                 {
@@ -970,8 +968,7 @@ namespace RaceDirector.Classes
                     string json = await response.Content.ReadAsStringAsync();
                     SoloCommsLog.LogResponse("GET", url, (int)response.StatusCode, json);
                     JObject data = JsonConvert.DeserializeObject<JObject>(json);
-                    JToken value = data["value"];
-                    return value;
+                    return data["value"];
                 }
                 else
                 {

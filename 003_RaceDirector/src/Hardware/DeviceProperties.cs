@@ -47,7 +47,7 @@ namespace RaceDirector.Hardware
         internal byte PageNavBtn2 { get; set; }
         internal byte EncoderAlsoJoystick { get; set; }
 
-        // ==================== Phase 1 Lighting State ====================
+        // ==================== Lighting State ====================
 
         // Current page (1-8)
         internal int CurrentPage { get; set; } = 1;

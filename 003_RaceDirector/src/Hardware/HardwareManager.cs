@@ -534,7 +534,6 @@ internal static class HardwareManager
         {
             device.Enabled = SettingsManager.ActiveSettings.EnabledDevices.ContainsKey(device.GetType()) && SettingsManager.ActiveSettings.EnabledDevices[device.GetType()].IsEnabled;
         }
-        var enabledDevices = DeviceManagers.Where(device => device.Enabled).ToList();
-        return enabledDevices;
+        return DeviceManagers.Where(device => device.Enabled).ToList();
     }
 }

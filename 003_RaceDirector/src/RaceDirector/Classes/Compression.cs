@@ -17,10 +17,10 @@ internal static class Compression
 
     public static void CompressToFile(byte[] input, FileStream fileStream)
     {
-        using (var resultStream = new MemoryStream(input))
+        using (var inputStream = new MemoryStream(input))
         using (var deflateStream = new DeflateStream(fileStream, CompressionMode.Compress))
         {
-            resultStream.CopyTo(deflateStream);
+            inputStream.CopyTo(deflateStream);
         }
     }
 }

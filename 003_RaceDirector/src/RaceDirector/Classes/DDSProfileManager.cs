@@ -189,8 +189,7 @@ namespace RaceDirector.Classes
                 }
             }
 
-            var sortedProfiles = profiles.OrderBy(p => p.ProfileName).ToList();
-            return sortedProfiles;
+            return profiles.OrderBy(p => p.ProfileName).ToList();
         }
 
         private static void CreateDefaultProfile(string filePath)

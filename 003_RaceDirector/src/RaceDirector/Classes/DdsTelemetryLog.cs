@@ -122,7 +122,7 @@ namespace RaceDirector.Classes
             arr[i++] = FFBManager.SteeringAngleRad;
             arr[i++] = FFBManager.SurfaceRumbleIntensity;
             arr[i++] = FFBManager.FloorScrapeIntensity;
-            arr[i++] = (float)SimConnectorManager.SimDataStruct.ingameFFB;
+            arr[i++] = SimConnectorManager.SimDataStruct.ingameFFB;
             arr[i++] = FFBManager.LastWrittenValue;
             // Economy
             arr[i++] = FFBManager.RoadTextureGain;  arr[i++] = FFBManager.RumbleStripGain;

@@ -135,15 +135,13 @@ internal static class LedProfileManager
 
                 // Deserialization returned null - file might be empty or invalid JSON
                 Logging.Error($"Default profile deserialization returned null for {deviceType} - file may be corrupt. Creating fallback profile in memory only.");
-                var fallbackProfile = CreateDefaultProfile(deviceType);
-                return fallbackProfile;
+                return CreateDefaultProfile(deviceType);
             }
             catch (Exception ex)
             {
                 // Log error but DON'T recreate - preserve user's existing profile
                 Logging.Error($"Error reading existing Default profile for {deviceType}: {ex.Message}. Using fallback profile in memory only - existing file preserved.");
-                var fallbackProfile = CreateDefaultProfile(deviceType);
-                return fallbackProfile;
+                return CreateDefaultProfile(deviceType);
             }
         }
 

@@ -138,9 +138,7 @@ namespace RaceDirector.Classes
                     }
                     _viewStream.SafeMemoryMappedViewHandle.AcquirePointer(ref pointer);
                     pointerAcquired = true;
-                    T thisTelemetryData = ByteArrayToDataStruct(pointer);
-
-                    return thisTelemetryData;
+                    return ByteArrayToDataStruct(pointer);
                 }
                 catch (ObjectDisposedException ex)
                 {
@@ -247,8 +245,7 @@ namespace RaceDirector.Classes
                     return default;
                 }
                 IntPtr ptr = new(arr);
-                T thisTelemetryData = (T)Marshal.PtrToStructure(ptr, typeof(T));
-                return thisTelemetryData;
+                return (T)Marshal.PtrToStructure(ptr, typeof(T));
             }
 
             private readonly MemoryMappedViewStream _viewStream;

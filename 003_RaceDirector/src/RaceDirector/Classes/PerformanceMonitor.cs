@@ -72,12 +72,10 @@ namespace RaceDirector.Classes
             _displayUpdates = 0;
             _lastReport = DateTime.Now;
 
-            var report = $"Performance Report:\n" +
+            return $"Performance Report:\n" +
                          $"  FFB: {ffbHz:F1} Hz | Latency: Avg={ffbAvg:F2}ms, Min={ffbMin:F2}ms, Max={ffbMax:F2}ms\n" +
                          $"  Display: {displayHz:F1} Hz | Latency: Avg={displayAvg:F2}ms, Min={displayMin:F2}ms, Max={displayMax:F2}ms\n" +
                          $"  Uptime: {_uptimeTimer.Elapsed}";
-
-            return report;
         }
 
         /// <summary>

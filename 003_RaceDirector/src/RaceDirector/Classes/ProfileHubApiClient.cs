@@ -233,8 +233,7 @@ namespace RaceDirector.Classes
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var result = JsonConvert.DeserializeObject<RatingResponse>(responseBody);
-                    return result;
+                    return JsonConvert.DeserializeObject<RatingResponse>(responseBody);
                 }
                 else
                 {

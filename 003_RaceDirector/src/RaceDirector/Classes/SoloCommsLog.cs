@@ -51,8 +51,8 @@ namespace RaceDirector.Classes
                 var ver = asm.GetName().Version;
                 var info = System.Reflection.CustomAttributeExtensions
                     .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(asm)?.InformationalVersion;
-                var quip = string.IsNullOrEmpty(info) ? "" : $" ({info})";
-                w.WriteLine($"=== SOLO Comms Log Started {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} — RD {ver}{quip} ===");
+                var infoSuffix = string.IsNullOrEmpty(info) ? "" : $" ({info})";
+                w.WriteLine($"=== SOLO Comms Log Started {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} — RD {ver}{infoSuffix} ===");
                 w.WriteLine();
                 lock (_lock)
                 {

@@ -63,9 +63,9 @@ namespace RaceDirector.Classes
             if (samplesSeconds == null || samplesSeconds.Count < minSamples) return double.NaN;
             var sorted = samplesSeconds.OrderBy(x => x).ToList();
             double p20 = sorted[(int)(sorted.Count * 0.2)];
-            var em = sorted.Where(x => x >= p20 && x <= p20 + 0.03).ToList();
-            if (em.Count < minCluster) return double.NaN;
-            return (em.Count % 2 == 1 ? em[em.Count / 2] : 0.5 * (em[em.Count / 2 - 1] + em[em.Count / 2])) * 1000.0;
+            var cluster = sorted.Where(x => x >= p20 && x <= p20 + 0.03).ToList();
+            if (cluster.Count < minCluster) return double.NaN;
+            return (cluster.Count % 2 == 1 ? cluster[cluster.Count / 2] : 0.5 * (cluster[cluster.Count / 2 - 1] + cluster[cluster.Count / 2])) * 1000.0;
         }
 
         /// <summary>Raised with the current status text whenever the probe state changes.</summary>
@@ -286,7 +286,7 @@ namespace RaceDirector.Classes
             double delay = t - tEdge;
             if (delay < 0.008 || delay > 0.120)
             {
-                if (_axisHits.TryGetValue(key, out int leg) && leg >= ConfirmHits)
+                if (_axisHits.TryGetValue(key, out int priorHits) && priorHits >= ConfirmHits)
                     SoloCommsLog.Log(string.Format(CultureInfo.InvariantCulture, "TSDELAY: pedal sample {0:0.0} ms rejected (outside 8-120 ms window)", delay * 1000));
                 return;
             }

@@ -123,7 +123,7 @@ namespace RaceDirector.Classes
             if (_lastRawBatchTicks != 0)
             {
                 double gap = (t1 - _lastRawBatchTicks) / (double)Stopwatch.Frequency;
-                if (gap > MinActivityRad && gap < 2.0) dt = gap;
+                if (gap > 0.02 && gap < 2.0) dt = gap;
             }
             _lastRawBatchTicks = t1;
             lock (_lock)

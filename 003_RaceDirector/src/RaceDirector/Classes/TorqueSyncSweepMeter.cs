@@ -254,8 +254,8 @@ namespace RaceDirector.Classes
             else if (_baseline.Count > 0)
             {
                 // no baseline for this segment yet: compare against the median of all segments.
-                double sib = Median(_baseline.Values.SelectMany(v => v).ToList());
-                ratioTxt = "~" + F(m.RingRms / Math.Max(1e-9, sib));
+                double overallBaseline = Median(_baseline.Values.SelectMany(v => v).ToList());
+                ratioTxt = "~" + F(m.RingRms / Math.Max(1e-9, overallBaseline));
             }
 
             _accepted++;

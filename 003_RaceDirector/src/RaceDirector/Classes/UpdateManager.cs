@@ -122,9 +122,9 @@ namespace RaceDirector.Classes
         {
             string jsonManifest = JsonConvert.SerializeObject(updatedManifest, Formatting.Indented);
 
-            string localManifefestPath = LocalPath + "/Settings/version_manifest.json";
+            string localManifestPath = LocalPath + "/Settings/version_manifest.json";
 
-            File.WriteAllText(localManifefestPath, jsonManifest);
+            File.WriteAllText(localManifestPath, jsonManifest);
         }
 
         private static List<FileManifestEntry> GetFilesToUpdate(List<FileManifestEntry> serverManifest)

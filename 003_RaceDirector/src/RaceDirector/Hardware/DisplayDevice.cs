@@ -109,7 +109,7 @@ namespace RaceDirector.Hardware
             }
         }
 
-        public void CanBeUSed(string device)
+        public void CanBeUsed(string device)
         {
         }
 

@@ -130,7 +130,7 @@ namespace RaceDirector.Classes.LedEffects
         /// before the ring and fades out <paramref name="fadeBackMs"/> after it.
         /// The last value tells whether the ripple touches the button at all.
         /// </summary>
-        public static (double Brightness, double Ring, bool Finished) Shape(
+        public static (double Brightness, double Ring, bool Touches) Shape(
             double distance, double elapsedMs, int speedMsPerButton, double ringWidth,
             double reach, int fadeOffMs, int fadeBackMs)
         {
@@ -353,7 +353,7 @@ namespace RaceDirector.Classes.LedEffects
                     var d = Math.Sqrt((px - r.OriginX) * (px - r.OriginX)
                                     + (py - r.OriginY) * (py - r.OriginY));
                     var shape = Shape(d, now - r.StartTicks, spd, width, rch, fo, fb);
-                    if (!shape.Finished) continue;
+                    if (!shape.Touches) continue;
                     any = true;
                     if (shape.Brightness > strongest) strongest = shape.Brightness;
                     if (shape.Ring > ringStrongest) ringStrongest = shape.Ring;

@@ -250,8 +250,7 @@ namespace RaceDirector.Hardware.Displays
             setup = new UsbSetupPacket(0xC0, 0xB7, 0, 0, 9);
             usbDevice.ControlTransfer(in setup, id, 9, id.Length);
 
-            var actual = string.Join("-", id.Skip(1).Select(x => x.ToString("X2")).ToArray());
-            return actual;
+            return string.Join("-", id.Skip(1).Select(x => x.ToString("X2")).ToArray());
         }
 
         private static AlnonorLCDScreen.AlnonorLCDType GetDeviceType(IUsbDevice usbDevice)
@@ -265,8 +264,7 @@ namespace RaceDirector.Hardware.Displays
             setup = new UsbSetupPacket(0xC0, 0xB7, 0, 0, 5);
             usbDevice.ControlTransfer(in setup, buf, 5, buf.Length);
 
-            var actual = (AlnonorLCDScreen.AlnonorLCDType)buf[1];
-            return actual;
+            return (AlnonorLCDScreen.AlnonorLCDType)buf[1];
         }
 
         private static int GetDeviceVersion(IUsbDevice usbDevice)
@@ -280,8 +278,7 @@ namespace RaceDirector.Hardware.Displays
             setup = new UsbSetupPacket(0xC0, 0xB7, 0, 0, 5);
             usbDevice.ControlTransfer(in setup, buf, 5, buf.Length);
 
-            var actual = BitConverter.ToInt32(buf, 1);
-            return actual;
+            return BitConverter.ToInt32(buf, 1);
         }
 
         public override async Task<string?> GetMatchingLcdSerial(uint ledVid, uint ledPid)
@@ -810,8 +807,7 @@ namespace RaceDirector.Hardware.Displays
                     {
                         Logging.Warn($"        LocationInformation only has Port (no Hub): Port_#{portMatch.Groups[1].Value}");
                         Logging.Warn($"        Cannot reliably match without hub info - will use port-only fallback");
-                        var portOnlyHubId = $"Port_#{portMatch.Groups[1].Value}";
-                        return portOnlyHubId;
+                        return $"Port_#{portMatch.Groups[1].Value}";
                     }
                     
                     Logging.Warn($"        Could not parse LocationInformation format: '{locationInfoValue}'");

@@ -112,12 +112,12 @@ namespace RaceDirector.Hardware.Displays
                 Logging.Error("SearchForAvailableDevices Vocore error: " + ex);
             }
 
-            var deviceList2 = deviceList.Select(display => new VoCoreDevice(_vid, _pid)
+            var devicesFound = deviceList.Select(display => new VoCoreDevice(_vid, _pid)
             {
                 _screen = display
             }).Cast<DisplayDevice>().ToList();
 
-            return Task.FromResult(deviceList2);
+            return Task.FromResult(devicesFound);
         }
 
         /// <summary>
@@ -242,9 +242,7 @@ namespace RaceDirector.Hardware.Displays
             setup = new UsbSetupPacket(0xC0, 0xB7, 0, 0, 9);
             usbDevice.ControlTransfer(setup, id, 9, id.Length);
 
-            var serial = string.Join("-", id.Skip(1).Select(x => x.ToString("X2")));
-            
-            return serial;
+            return string.Join("-", id.Skip(1).Select(x => x.ToString("X2")));
         }
 
         /// <summary>

@@ -61,10 +61,10 @@ internal class XB_1Handbrake : GridDevice
     private const uint vidHid = 0x4D8;
     private const uint pidHid = 0xE760;
 
-    public ButtonDevice ButtonDeviceSerial { get; set; } = new(0x4D8, 0xE760, false);
-    public ButtonDevice ButtonDeviceHid { get; set; } = new(0x4D8, 0xE760, true);
+    public ButtonDevice ButtonDeviceSerial { get; set; } = new(vid, pid, false);
+    public ButtonDevice ButtonDeviceHid { get; set; } = new(vidHid, pidHid, true);
 
-    public ButtonDevice ButtonDevice { get; set; } = new(0x4D8, 0xE760, false);
+    public ButtonDevice ButtonDevice { get; set; } = new(vid, pid, false);
 
     public override bool IsV1Device { get; set; } = false;
 
@@ -275,7 +275,7 @@ internal class XB_1Handbrake : GridDevice
         List<RaceDirector.Views.PedalGraph.ChartPoints> newCurve = null;
         if (presetType == ButtonDevice.PresetType.Linear)
         {
-            newCurve = await presetLineair(pedalType, curvePoints);
+            newCurve = await presetLinear(pedalType, curvePoints);
         }
         else if (presetType == ButtonDevice.PresetType.Aggressive)
         {
@@ -300,7 +300,7 @@ internal class XB_1Handbrake : GridDevice
         return newCurve;
     }
     
-    private async Task<List<RaceDirector.Views.PedalGraph.ChartPoints>> presetLineair(ButtonDevice.PedalType pedalType,
+    private async Task<List<RaceDirector.Views.PedalGraph.ChartPoints>> presetLinear(ButtonDevice.PedalType pedalType,
         List<RaceDirector.Views.PedalGraph.ChartPoints> curvePoints)
     {
         int startPoint = curvePoints[0].Y;

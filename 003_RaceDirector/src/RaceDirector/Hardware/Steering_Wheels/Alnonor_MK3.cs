@@ -29,9 +29,9 @@ public class Alnonor_MK3 : Porsche_963
     protected override string ControllerFirmwareFilename => "Alnonor_MK3_Controls.X.production";
     protected override string LedFirmwareFilename => "Alnonor_MK3_Leds.X.production";
 
-    public override LedDevice LedDevice { get; set; } = new(28, 0x04D8, 0xE402, true);
+    public override LedDevice LedDevice { get; set; } = new(28, MK3VidLed, MK3PidLed, true);
     public override DisplayDevice DisplayDevice { get; set; } = new AlnonorLCDDevice(MK3VidDisplay, MK3PidDisplay);
-    public override ButtonDevice ButtonDevice { get; set; } = new(0x04D8, 0xE403, true);
+    public override ButtonDevice ButtonDevice { get; set; } = new(MK3VidController, MK3PidController, true);
     public override string Name { get; set; } = "Alnonor MK3 Steering Wheel";
     public override string FirmwareName { get; set; } = "MK3";
 
