@@ -61,14 +61,7 @@ namespace RaceDirector.Classes
                 catch (Exception ex)
                 {
                     Logging.Error("Buttonbox: Error reading icons.json: " + ex.Message);
-                    try
-                    {
-                        if (File.Exists(FilePath)) File.Copy(FilePath, FilePath + ".bak", true);
-                    }
-                    catch (Exception backupEx)
-                    {
-                        Logging.Error("Buttonbox: Error backing up icons.json: " + backupEx.Message);
-                    }
+                    ButtonboxPaths.KeepUnreadable(FilePath);
                 }
             }
             Publish();

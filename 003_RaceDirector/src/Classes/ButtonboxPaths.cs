@@ -50,5 +50,18 @@ namespace RaceDirector.Classes
                 Logging.Error("Buttonbox: Error moving " + Path.GetFileName(from) + ": " + ex.Message);
             }
         }
+
+        /// <summary>Keeps a data file that could not be read as <c>.bak</c> before the next save writes over it.</summary>
+        public static void KeepUnreadable(string file)
+        {
+            try
+            {
+                if (File.Exists(file)) File.Copy(file, file + ".bak", true);
+            }
+            catch (Exception ex)
+            {
+                Logging.Error("Buttonbox: Error backing up " + Path.GetFileName(file) + ": " + ex.Message);
+            }
+        }
     }
 }

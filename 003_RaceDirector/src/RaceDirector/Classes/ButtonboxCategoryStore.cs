@@ -87,14 +87,7 @@ internal static class ButtonboxCategoryStore
         catch (Exception ex)
         {
             Logging.Error("Buttonbox: Error reading categories.json: " + ex.Message);
-            try
-            {
-                if (File.Exists(FilePath)) File.Copy(FilePath, FilePath + ".bak", true);
-            }
-            catch (Exception backupEx)
-            {
-                Logging.Error("Buttonbox: Error backing up categories.json: " + backupEx.Message);
-            }
+            ButtonboxPaths.KeepUnreadable(FilePath);
         }
     }
 
